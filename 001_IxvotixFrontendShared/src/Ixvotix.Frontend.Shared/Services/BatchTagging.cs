@@ -1,0 +1,3 @@
+namespace Ixvotix.Frontend.Shared.Services;
+
+public record TagInput(string Name, string Description, string Color);

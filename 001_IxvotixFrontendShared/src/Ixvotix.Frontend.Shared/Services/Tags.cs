@@ -1,0 +1,3 @@
+namespace Ixvotix.Frontend.Shared.Services;
+
+public record MediaItemTagging(IReadOnlyList<long> MediaItemIds, long TagId);

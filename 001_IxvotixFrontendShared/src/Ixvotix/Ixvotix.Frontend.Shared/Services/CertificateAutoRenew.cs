@@ -1,0 +1,3 @@
+namespace Ixvotix.Frontend.Shared.Services;
+
+public record CertificateAutoRenew(bool Enabled);

@@ -1,0 +1,3 @@
+namespace Ixvotix.Frontend.Shared.Services;
+
+public record CertificateDownload(string FileName, string Pem);

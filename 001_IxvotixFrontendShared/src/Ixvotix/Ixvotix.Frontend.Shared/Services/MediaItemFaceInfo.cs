@@ -1,0 +1,25 @@
+namespace Ixvotix.Frontend.Shared.Services;
+
+public record MediaItemFaceInfo(
+	int Index,
+	string Person,
+	double DetectionScore,
+	double? EyeBlink,
+	bool? EyesClosed,
+	double? Smile,
+	bool? Smiling,
+	double? MouthOpen,
+	double? Yaw,
+	double? Pitch,
+	double? Roll,
+	bool? LookingAway,
+	bool Cropped,
+	double Sharpness,
+	double Brightness,
+	long Id = 0,
+	double Left = 0,
+	double Top = 0,
+	double Width = 0,
+	double Height = 0,
+	long? PersonId = null,
+	int? Position = null);

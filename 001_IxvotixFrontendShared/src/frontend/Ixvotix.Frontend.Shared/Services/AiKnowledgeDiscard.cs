@@ -1,0 +1,3 @@
+namespace Ixvotix.Frontend.Shared.Services;
+
+public record AiKnowledgeDiscard(string Model, int? ExpectedAnswers = null, int? ExpectedDescriptions = null);

@@ -1,0 +1,54 @@
+using System.Security.Claims;
+using Microsoft.EntityFrameworkCore;
+using Ixvotix.Data;
+using Ixvotix.Data.Models;
+using Ixvotix.Frontend.Shared.Services;
+
+namespace Ixvotix.Frontend.Web.Services;
+
+internal sealed partial class TenantWorkspaceService
+{
+    public async Task<CatalogPage<TagItem>?> GetTagsAsync(ClaimsPrincipal principal, long tenant,
+        ListQuery query, CancellationToken ct)
+    {
+        await using var db = await dbContextFactory.CreateDbContextAsync(ct);
+        var access = await AccessForAsync(db, principal, tenant, ct);
+        if (access == null) return null;
+
+        var (offset, limit, search) = Paging(query);
+        var items = db.Tag.AsNoTracking().Where(x => x.IdTenant == tenant);
+        if (search != null)
+            items = items.WhereIgnoreCase(db.Provider, x => x.Name.Contains(search) ||
+                (x.Description != null && x.Description.Contains(search)));
+
+        var total = await items.CountAsync(ct);
+        var page = await items.OrderBy(x => x.Name).ThenBy(x => x.Id).Skip(offset).Take(limit)
+            .Select(x => new TagItem(x.Id, x.Name, x.Description, x.Color, x.MediaItemTag.Count, x.RuleSetTag.Count))
+            .ToListAsync(ct);
+        return new CatalogPage<TagItem>(access.Value.Item2.Create, CanDelete(access.Value.Item2), total, page);
+    }
+
+    /// <summary>
+    /// Thumbnail address per picture — inline JPEG data when enabled, otherwise a link. Empty when
+    /// there are no pictures or the tenant has thumbnails switched off.
+    /// </summary>
+    internal async Task<IReadOnlyDictionary<long, string>> ThumbnailUrlsAsync(IxvotixDbContext db, long tenant,
+        IReadOnlyCollection<long> pictures, CancellationToken ct)
+    {
+        if (pictures.Count == 0 || !await db.Config.AnyAsync(x => x.Id == tenant && x.Thumbnails, ct))
+            return new Dictionary<long, string>();
+
+        var thumbnails = db.MediaItemThumbnail.AsNoTracking()
+            .Where(x => x.IdTenant == tenant && pictures.Contains(x.IdMediaItem));
+        if (InlineThumbnails)
+        {
+            var images = await thumbnails.Select(x => new { x.IdMediaItem, x.Image }).ToListAsync(ct);
+            return images.ToDictionary(x => x.IdMediaItem,
+                x => "data:image/jpeg;base64," + Convert.ToBase64String(x.Image));
+        }
+
+        var dates = await thumbnails.Select(x => new { x.IdMediaItem, x.CreationDate }).ToListAsync(ct);
+        return dates.ToDictionary(x => x.IdMediaItem,
+            x => CreateThumbnailAddress(tenant, x.IdMediaItem, x.CreationDate));
+    }
+}

@@ -1,0 +1,42 @@
+using Microsoft.EntityFrameworkCore;
+using Ixvotix.Data;
+using Ixvotix.Data.Models;
+using Ixvotix.Frontend.Shared.Services;
+using System.Security.Claims;
+
+namespace Ixvotix.Frontend.Web.Services;
+
+internal sealed partial class TenantWorkspaceService
+{
+    public async Task<CatalogPage<MediaItemThumb>?> MediaItemsAsync(long tenant, string kind, long id, ListQuery query, ClaimsPrincipal principal, CancellationToken ct)
+    {
+        await using var db = await dbContextFactory.CreateDbContextAsync(ct);
+        var selected = await AccessForAsync(db, principal, tenant, ct);
+        if (selected is null)
+        {
+            return null;
+        }
+
+        var (skip, take, search) = Paging(query);
+        var q = db.MediaItem.AsNoTracking().Where(x => x.IdTenant == tenant);
+        q = kind switch
+        {
+            "events" => q.Where(x => x.IdEvent == id),
+            "tags" => q.Where(x => x.MediaItemTag.Any(t => t.IdTag == id)),
+            "persons" => q.Where(x => x.PersonMediaItem.Any(p => p.IdPerson == id)),
+            _ => q.Where(_ => false)
+        };
+
+        if (search is not null)
+        {
+            q = q.WhereIgnoreCase(db.Provider, x => x.Name != null && x.Name.Contains(search));
+        }
+
+        var total = await q.CountAsync(ct);
+        var rows = await q.OrderByDescending(x => x.CreationDate).ThenByDescending(x => x.Id).Skip(skip).Take(take)
+            .Select(x => new MediaItemRow<long, string, DateTime, string?>(x.Id, x.Name, x.CreationDate, x.IdEventNavigation == null ? null : x.IdEventNavigation.DisplayName)).ToListAsync(ct);
+        var thumbs = await ThumbnailsAsync(db, tenant, rows.Select(x => x.Id).ToArray(), ct);
+
+        return new(selected.Value.Item2.Create, TenantWorkspaceService.CanDelete(selected.Value.Item2), total, rows.Select(x => new MediaItemThumb(x.Id, x.Name, x.Event, thumbs.GetValueOrDefault(x.Id))).ToArray(), 0);
+    }
+}

@@ -1,0 +1,200 @@
+using System.Security.Cryptography;
+
+using Microsoft.EntityFrameworkCore;
+
+using Ixvotix.Data;
+using Ixvotix.Data.Models;
+
+using Ixvotix.Frontend.Shared.Services;
+
+using Ixvotix.Frontend.Web.Identity;
+
+using Ixvotix.Frontend.Web.Model;
+using Ixvotix.Metadata;
+
+namespace Ixvotix.Frontend.Web.Services;
+
+internal sealed partial class TenantWorkspaceService
+{
+    /// <summary>
+    /// Semantic search over a tenant's media items.
+    /// </summary>
+    public async Task<MediaItemSearchPage> SearchSemanticAsync(
+        IxvotixDbContext db,
+        long tenant,
+        string text,
+        bool gps,
+        int skip,
+        CancellationToken ct)
+    {
+        Dictionary < string , string > settings = await SearchSettings.LoadAsync(db, ct).ConfigureAwait(false);
+        if (!SearchSettings.IsOn(settings))
+        {
+            return new MediaItemSearchPage(
+                "SemanticOff",
+                gps,
+                [],
+                0,
+                0,
+                Track: "Semantic");
+        }
+
+        (string objects, string words) = SplitQuery(text);
+        (string Objects, string Words, IReadOnlyList<string> Missing) tokens = await ResolveNamesAsync(
+                db,
+                tenant,
+                objects,
+                words,
+                ct)
+            .ConfigureAwait(false);
+        (objects, words, _) = tokens;
+        if (words.Length == 0)
+        {
+            // There is no description to find something by. Saying so beats sending a lone "*".
+            return new MediaItemSearchPage(
+                "SemanticNeedsText",
+                gps,
+                [],
+                0,
+                0,
+                Track: "Semantic");
+        }
+
+        IQueryable<MediaItem> query = db.MediaItem.AsNoTracking().Where(x => x.IdTenant == tenant);
+        (IQueryable<MediaItem> Query , int Radius , string Diagnostic) filtered = ApplyFilters(
+            db,
+            query,
+            objects,
+            gps);
+        (query, int radius, string diagnostic) = filtered;
+        if (diagnostic is not null)
+        {
+            return new MediaItemSearchPage(diagnostic, diagnostic != "GpsDisabled" && gps, [], 0, 0, Track: "Semantic");
+        }
+
+        if (!semanticText.IsInstalled)
+        {
+            return new MediaItemSearchPage(
+                "SemanticUnavailable",
+                gps,
+                [],
+                0,
+                0,
+                Track: "Semantic");
+        }
+
+        string asked = words;
+        TranslationService? translation = SearchSettings.Translation(settings);
+        if (translation is not null)
+        {
+            string? english =
+                await SearchTranslator.ToEnglishAsync(translation, words, ct).ConfigureAwait(false);
+            // A failed translation degrades to the plain route, not to an error page.
+            words = english ?? words;
+        }
+
+        float[] queryVector = await semanticText.EmbedAsync(words, ct)
+                .ConfigureAwait(false);
+
+        // The filters run in SQL, and the vectors below are scored against exactly those rows.
+        HashSet<long>? allowed = objects.Length == 0
+            ? null
+            : (await query.Select(x => x.Id).ToListAsync(ct).ConfigureAwait(false)).ToHashSet();
+        Dictionary<long, int> faces = new();
+
+        SemanticIndex.Entry content = await semanticIndex.GetAsync(
+                tenant,
+                ct)
+            .ConfigureAwait(false);
+        List<(long ItemId, float Cosine)> reality = SemanticIndex.Rank(
+            content,
+            queryVector,
+            allowed,
+            faces,
+            float.MinValue);
+        SemanticIndex.Entry descriptions = await semanticIndex.GetDescriptionsAsync(
+                tenant,
+                ct)
+            .ConfigureAwait(false);
+        List<(long ItemId, float Cosine)> described = SemanticIndex.Rank(
+            descriptions,
+            queryVector,
+            allowed,
+            null,
+            float.MinValue);
+        List<(long ItemId, float Cosine)>? heard = null;
+        if (clapText.IsInstalled && clapText.Embed(ClapText.English(words)) is { } queryAudio)
+        {
+            SemanticIndex.Entry sounds = await semanticIndex.GetSoundsAsync(tenant, ct)
+                .ConfigureAwait(false);
+            heard =
+            [
+                .. SemanticIndex.Rank(sounds, queryAudio, allowed, faces, SoundMinimum).Take(200),
+            ];
+        }
+
+        List<(long ItemId, float? Distance)> ranked = SemanticKnowledge.Fuse(reality, described, heard);
+
+        // Named possessions are searched as names, on the wording as it was typed.
+        List<AiFinding> people = await db.AiFinding
+            .AsNoTracking()
+            .Where(x => x.IdTenant == tenant)
+            .ToListAsync(ct)
+            .ConfigureAwait(false);
+        (AiFinding Finding, string Name)? situation = await SemanticKnowledge.MatchAsync(
+                people,
+                asked,
+                queryVector,
+                tap => semanticText.EmbedAsync(tap, ct))
+            .ConfigureAwait(false);
+        Dictionary<long, string>? captions = null;
+        Dictionary<long, (string Source, DateTime Checked)>? capturedDates = null;
+        if (situation is { } memory)
+        {
+            Dictionary<long, SemanticKnowledge.Known> answers =
+                await SemanticKnowledge.AnswersAsync(db, tenant, memory.Finding.Id, ct).ConfigureAwait(false);
+            ranked = SemanticKnowledge.Apply(ranked, answers);
+            List<KeyValuePair<long, SemanticKnowledge.Known>> known = [.. answers.Where(x => x.Value.Answer)];
+            captions = known.ToDictionary(x => x.Key, x => memory.Name);
+            capturedDates = known.ToDictionary(x => x.Key, x => (x.Value.Source, x.Value.Checked));
+            if (skip == 0)
+            {
+                // Only when somebody names the thing do we consider them encountered. This runs once per
+                // search, not per candidate.
+                AiFinding? stored = await db.AiFinding.FindAsync([memory.Finding.Id], ct).ConfigureAwait(false);
+                if (stored is not null)
+                {
+                    AiFindingTrends.Record(stored, DateTime.UtcNow, asked);
+                    await db.SaveChangesAsync(ct).ConfigureAwait(false);
+                }
+            }
+        }
+
+        IReadOnlyList<(long ItemId, float? Distance)> page =
+        [
+            .. ranked.Skip(Math.Max(0, skip)).Take(radius),
+        ];
+        Dictionary<long, double> byScore = page.Where(x => x.Distance.HasValue)
+            .ToDictionary(x => x.ItemId, x => (double)x.Distance!.Value);
+
+        IReadOnlyList<MediaItemMatch> matches = await MatchesAsync(
+                db,
+                tenant,
+                [.. page.Select(x => x.ItemId)],
+                gps,
+                ct,
+                captions,
+                byScore,
+                capturedDates,
+                faces)
+            .ConfigureAwait(false);
+        return new MediaItemSearchPage(
+            "Ok",
+            gps,
+            matches,
+            ranked.Count,
+            radius,
+            "Semantic",
+            await CoverageAsync(db, tenant, ct).ConfigureAwait(false));
+    }
+}

@@ -1,0 +1,8 @@
+namespace Ixvotix.Frontend.Web.Components;
+
+public class _Imports
+{
+    protected void Execute()
+    {
+    }
+}

@@ -32,7 +32,7 @@ public class App : ComponentBase
         __builder.AddMarkupContent(14, "\r\n    ");
         __builder.OpenComponent<Ixvotix.Frontend.Web.Components.Layout.ReconnectModal>(15);
         __builder.CloseComponent();
-        __builder.AddMarkupContent(16, "\r\n    ");
+        __builder.AddMarkupContent(16, "\r\n    <script src=\"_content/Ixvotix.Frontend.Shared/navigation.js\"></script>\r\n    ");
         __builder.OpenElement(17, "script");
         __builder.AddAttribute(18, "src", Assets["_framework/blazor.web.js"]);
         __builder.CloseElement();

@@ -6,7 +6,7 @@ namespace Ixvotix.Frontend.Shared.Services;
 /// </summary>
 public sealed class SetupDraft
 {
-    public SetupAccount Account { get; set; } = new();
+    public SetupAccount? Account { get; set; }
     public string TenantName { get; set; } = "";
     public string Description { get; set; } = "";
     public int DetectionWidth { get; set; }

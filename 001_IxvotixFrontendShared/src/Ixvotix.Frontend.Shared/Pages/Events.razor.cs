@@ -11,7 +11,7 @@ public partial class Events
     [Inject] private WorkspaceNavigation Workspace { get; set; } = default!;
     [CascadingParameter] private Appearance Look { get; set; } = default!;
     [Inject] private IIxvotixClient Client { get; set; } = default!;
-    [CascadingParameter(Name = nameof(MainLayout.SelectedTenant))] private long? Tenant { get; set; }
+    [CascadingParameter(Name = "SelectedTenant")] private long? Tenant { get; set; }
 
     private CatalogPage<EventItem>? page;
     private long? loadedTenant;

@@ -1076,6 +1076,13 @@ public partial class MediaItems : ComponentBase, IAsyncDisposable
         }
     }
 
+    /// A handed-over query is taken when it fits the search field.
+    private static bool TryQuery(string text, out string query)
+    {
+        query = text.Trim();
+        return query.Length is > 0 and <= 1000;
+    }
+
     /// Remember how the selection should be presented; a map can then be shown without a second form request.
     private async Task SetViewAsync(string option)
     {

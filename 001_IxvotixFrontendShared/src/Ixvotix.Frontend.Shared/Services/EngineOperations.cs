@@ -38,4 +38,8 @@ public record EngineInfo(
     DateTime? DetectionSizeCheckedAt = null,
     string? SemanticState = null,
     string? SemanticReason = null,
-    double? SemanticSeconds = null);
+    double? SemanticSeconds = null)
+{
+    /// <summary>The engine detects on downsized images only, as its last check found.</summary>
+    public bool LimitsDetection => MaxDetectionSize is not null;
+}

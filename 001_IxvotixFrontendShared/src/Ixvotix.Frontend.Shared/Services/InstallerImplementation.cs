@@ -1,5 +1,4 @@
 using System.Collections.Immutable;
-using Ixvotix.Frontend.Shared.Models;
 
 namespace Ixvotix.Frontend.Shared.Services;
 

@@ -1,6 +1,5 @@
 using System.Net.Http.Json;
 using System.Text.Json.Serialization;
-using Ixvotix.Frontend.Shared.Constants;
 using Ixvotix.Frontend.Shared.Services;
 
 namespace Ixvotix.Frontend.Shared.Services;

@@ -1,4 +1,3 @@
-using Ixvotix.Frontend.Shared.Constants;
 using System.Text.Json;
 
 namespace Ixvotix.Frontend.Shared.Services;

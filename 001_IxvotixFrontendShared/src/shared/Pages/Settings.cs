@@ -744,10 +744,10 @@ public class Settings : ComponentBase
 		var value = await Client.LoadSettingsAsync(id);
 		if (request != version) return;
 		settings = value;
-		width = value?.Preferences?.Width ?? 640;
-		height = value?.Preferences?.Height ?? 640;
-		original = value?.Preferences?.OriginalImage ?? false;
-		gps = value?.Preferences?.EnableGps ?? false;
+		width = value?.Preferences?.DetectionWidth ?? 640;
+		height = value?.Preferences?.DetectionHeight ?? 640;
+		original = value?.Preferences?.OriginalSize ?? false;
+		gps = value?.Preferences?.ExtractGps ?? false;
 		nightly = value?.Preferences?.NightlyMaintenance ?? true;
 		thumbnails = value?.Preferences?.Thumbnails ?? false;
 		savedThumbnails = thumbnails;
@@ -757,8 +757,8 @@ public class Settings : ComponentBase
 		timeZone = value?.Preferences?.TimeZone ?? "";
 		aiBackground = value?.Preferences?.AiBackground ?? true;
 		aiWindow = value?.Preferences?.AiFrom != null;
-		aiFrom = value?.Preferences?.AiFrom is { } from ? TimeOnly.FromTimeSpan(from) : new TimeOnly(22, 0);
-		aiTo = value?.Preferences?.AiTo is { } to ? TimeOnly.FromTimeSpan(to) : new TimeOnly(6, 0);
+		aiFrom = value?.Preferences?.AiFrom is { } from ? from : new TimeOnly(22, 0);
+		aiTo = value?.Preferences?.AiTo is { } to ? to : new TimeOnly(6, 0);
 		soundAnalysis = value?.Preferences?.SoundAnalysis ?? false;
 		transcription = value?.Preferences?.Transcription ?? false;
 		profile = value?.Performance?.Profile ?? PerformanceAdjustment.Profiles[0];

@@ -19,7 +19,8 @@ namespace Ixvotix.Frontend.Shared.Services
         IReadOnlyList<PerformanceTrialInfo> Trials,
         string? RunState,
         long? RunRequestId,
-        string? Engine = null);
+        string? Engine = null,
+        long? PreferredEngine = null);
 
     public record SourceImageCount(
         int Number,

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using Ixvotix.Config.Core.Storages.Metadata;
 
 namespace Ixvotix.Frontend.Shared.Services;
 

@@ -13,3 +13,6 @@ public record RuleProblem(
 
 /// <summary>A field a widget can target, with the value kind it produces.</summary>
 public record RuleField(string Path, RuleValueKind Kind);
+
+/// <summary>How a criterion's value is entered and stored: no value, a string, an ISO date, a number, a flag, a list or raw JSON.</summary>
+public enum RuleValueKind { None, Text, Date, Number, Boolean, List, Json }

@@ -16,7 +16,7 @@ public enum LoginResult
 }
 
 /// <summary>Outcome of saving the setup wizard. The wizard closes on Success, AlreadyConfigured and SignedOut,
-/// the login page reports Created as a completed first setup; any other member is shown as the text "Setup" + name.</summary>
+/// the login page then reports Created or Success as a completed first setup; any other member is shown as the text "Setup" + name.</summary>
 public enum SetupResult
 {
     Success, Created, AlreadyConfigured, SignedOut, InvalidInput, Invalid, Blocked, Stored, Unavailable,

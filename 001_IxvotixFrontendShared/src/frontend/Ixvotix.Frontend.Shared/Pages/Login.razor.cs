@@ -93,7 +93,7 @@ public partial class Login : ComponentBase
     {
         CloseSetup();
         setupAvailability = SetupAvailability.Ready;
-        connectionMessage = response.Result == SetupResult.Created ? "SetupComplete" : "SetupAlreadyConfigured";
+        connectionMessage = response.Result is SetupResult.Created or SetupResult.Success ? "SetupComplete" : "SetupAlreadyConfigured";
     }
 
     async Task SubmitAsync()

@@ -79,7 +79,7 @@ namespace Ixvotix.Data
             {
                 entity.HasKey(e => e.Id).HasName("PRIMARY");
                 entity.HasIndex(e => new { e.IdTenant, e.ContentHash }).IsUnique();
-                entity.Property(e => e.ContentHash).HasColumnType("varbinary(64)");
+                entity.Property(e => e.ContentHash).HasMaxLength(64);
                 entity.Property(e => e.Name).HasMaxLength(500).IsRequired(false);
             });
 
@@ -118,7 +118,7 @@ namespace Ixvotix.Data
             {
                 entity.HasKey(e => e.Id).HasName("PRIMARY");
                 entity.HasIndex(e => new { e.IdTenant, e.ContentHash }).IsUnique();
-                entity.Property(e => e.ContentHash).HasColumnType("varbinary(64)");
+                entity.Property(e => e.ContentHash).HasMaxLength(64);
                 entity.Property(e => e.Name).HasMaxLength(500).IsRequired(false);
                 entity.Property(e => e.Reason).HasColumnType("text").IsRequired(false);
             });
@@ -238,7 +238,7 @@ namespace Ixvotix.Data
                 entity.HasIndex(e => e.TokenHash).IsUnique();
                 entity.HasIndex(e => e.IdTenant);
                 entity.Property(e => e.Role).HasMaxLength(50);
-                entity.Property(e => e.TokenHash).HasColumnType("varbinary(64)");
+                entity.Property(e => e.TokenHash).HasMaxLength(32);
             });
 
             modelBuilder.Entity<Job>(entity =>
@@ -301,7 +301,7 @@ namespace Ixvotix.Data
                 entity.Property(e => e.Name).HasMaxLength(255);
                 entity.Property(e => e.RelativeLocation).HasMaxLength(1024);
                 entity.Property(e => e.MediaType).HasMaxLength(20).HasDefaultValue("Image");
-                entity.Property(e => e.ContentHash).HasColumnType("varbinary(64)");
+                entity.Property(e => e.ContentHash).HasMaxLength(64);
                 entity.Property(e => e.TimeZoneName).HasMaxLength(64);
                 entity.Property(e => e.TimeSource).HasMaxLength(20);
                 entity.Property(e => e.DeviceMake).HasMaxLength(100);
@@ -512,7 +512,7 @@ namespace Ixvotix.Data
                 entity.HasKey(e => e.Id).HasName("PRIMARY");
                 entity.HasIndex(e => e.TokenHash).IsUnique();
                 entity.HasIndex(e => new { e.IdTenant, e.IdEvent });
-                entity.Property(e => e.TokenHash).HasColumnType("varbinary(64)");
+                entity.Property(e => e.TokenHash).HasMaxLength(32);
             });
 
             modelBuilder.Entity<StorageCredential>(entity =>

@@ -228,8 +228,6 @@ namespace Ixvotix.Data
                 entity.HasKey(e => e.Id).HasName("PRIMARY");
                 entity.HasIndex(e => e.IdTenant);
                 entity.Property(e => e.ExecutionType).HasMaxLength(50);
-                entity.Property(e => e.Weekdays).HasDefaultValue((byte)127);
-                entity.Property(e => e.IsEnabled).HasDefaultValue(true);
             });
 
             modelBuilder.Entity<Invitation>(entity =>

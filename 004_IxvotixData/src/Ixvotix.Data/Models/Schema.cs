@@ -48,7 +48,7 @@ public partial class IxvotixDbContext {
     if (sql is not null && DefaultValues.TryGetValue(sql, out var values))
       property.SetDefaultValueSql(postgreSql ? values.PostgreSql : values.SqlServer);
     var clr = Nullable.GetUnderlyingType(property.ClrType) ?? property.ClrType;
-    if (postgreSql && clr == typeof(DateTime) && property.GetColumnType() == "timestamp(0) without time zone")
+    if (postgreSql && clr == typeof(DateTime) && property.GetColumnType() == "timestamp(0) without time zone" && property.GetValueConverter() is null)
       property.SetValueConverter(PostgreSqlTimestamp);
     if (clr == typeof(sbyte) || clr == typeof(byte)) {
       property.SetColumnType("smallint");

@@ -611,7 +611,6 @@ namespace Ixvotix.Data
                         property.SetColumnType("time");
                         property.SetValueConverter(TimeOfDay);
                     }
-                    else if (clr == typeof(Guid)) property.SetColumnType("char(36)");
                 }
             }
 

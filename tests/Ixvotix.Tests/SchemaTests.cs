@@ -8,20 +8,18 @@ namespace Ixvotix.Tests;
 
 public class SchemaTests
 {
-    private static async Task ExecuteAsync(IxvotixDatabaseProvider provider, string connectionString, string sql)
+    // A fresh database after db-init, then changed by the provider's statement, if one is given.
+    private static async Task<string> InitializedAsync(IxvotixDatabaseProvider provider, string? postgreSql = null, string? mySql = null)
     {
+        var connectionString = await FreshDatabase.CreateAsync(provider);
+        await SchemaGuard.ValidateAsync(provider, connectionString, initialize: true);
+        if ((provider == IxvotixDatabaseProvider.PostgreSql ? postgreSql : mySql) is not { } sql) return connectionString;
         await using System.Data.Common.DbConnection connection = provider == IxvotixDatabaseProvider.PostgreSql
             ? new NpgsqlConnection(connectionString) : new MySqlConnection(connectionString);
         await connection.OpenAsync();
         await using var command = connection.CreateCommand();
         command.CommandText = sql;
         await command.ExecuteNonQueryAsync();
-    }
-
-    private static async Task<string> InitializedAsync(IxvotixDatabaseProvider provider)
-    {
-        var connectionString = await FreshDatabase.CreateAsync(provider);
-        await SchemaGuard.ValidateAsync(provider, connectionString, initialize: true);
         return connectionString;
     }
 
@@ -61,10 +59,8 @@ public class SchemaTests
     [InlineData(IxvotixDatabaseProvider.PostgreSql)]
     public async Task DbMigrateAddsTheMigrationTables(IxvotixDatabaseProvider provider)
     {
-        var connectionString = await InitializedAsync(provider);
-        await ExecuteAsync(provider, connectionString, provider == IxvotixDatabaseProvider.PostgreSql
-            ? "DROP TABLE \"SchemaVersion\", \"CoordinatorNode\", \"AiSearchJob\""
-            : "DROP TABLE SchemaVersion, CoordinatorNode, AiSearchJob");
+        var connectionString = await InitializedAsync(provider,
+            "DROP TABLE \"SchemaVersion\", \"CoordinatorNode\", \"AiSearchJob\"", "DROP TABLE SchemaVersion, CoordinatorNode, AiSearchJob");
         await Assert.ThrowsAsync<InvalidOperationException>(() => SchemaGuard.ValidateAsync(provider, connectionString));
 
         await SchemaGuard.MigrateAsync(provider, connectionString);
@@ -76,11 +72,8 @@ public class SchemaTests
     [InlineData(IxvotixDatabaseProvider.PostgreSql)]
     public async Task ChangedColumnIsReported(IxvotixDatabaseProvider provider)
     {
-        var connectionString = await InitializedAsync(provider);
-        await ExecuteAsync(provider, connectionString, provider == IxvotixDatabaseProvider.PostgreSql
-            ? "ALTER TABLE \"MediaItem\" ALTER COLUMN \"Name\" TYPE varchar(100)"
-            : "ALTER TABLE MediaItem MODIFY Name varchar(100) NOT NULL");
-
+        var connectionString = await InitializedAsync(provider,
+            "ALTER TABLE \"MediaItem\" ALTER COLUMN \"Name\" TYPE varchar(100)", "ALTER TABLE MediaItem MODIFY Name varchar(100) NOT NULL");
         var error = await Assert.ThrowsAsync<InvalidOperationException>(() => SchemaGuard.ValidateAsync(provider, connectionString));
         Assert.Contains("MediaItem", error.Message);
     }

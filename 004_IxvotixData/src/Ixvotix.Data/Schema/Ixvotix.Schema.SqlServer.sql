@@ -125,7 +125,7 @@ GO
 
 CREATE TABLE [ExecutionEngine] (
     [ID] bigint NOT NULL IDENTITY,
-    [InstanceKey] nchar(36) NOT NULL,
+    [InstanceKey] uniqueidentifier NOT NULL,
     [Name] nvarchar(200) NULL,
     [Host] nvarchar(255) NULL,
     [ID_Tenant] bigint NULL,
@@ -174,7 +174,7 @@ CREATE TABLE [ExecutionParticipant] (
     [ID_ExecutionEngine] bigint NULL,
     [Role] nvarchar(50) NOT NULL,
     [State] nvarchar(50) NOT NULL,
-    [Token] nchar(36) NOT NULL,
+    [Token] uniqueidentifier NOT NULL,
     [CreationDate] datetime2(0) NOT NULL,
     [JoinedAt] datetime2(0) NULL,
     [LastSeen] datetime2(0) NULL,

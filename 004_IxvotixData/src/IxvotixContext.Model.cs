@@ -475,7 +475,7 @@ namespace Ixvotix.Data
             modelBuilder.Entity<RuleSet>(entity =>
             {
                 entity.HasKey(e => e.Id).HasName("PRIMARY");
-                entity.Property(e => e.Name).HasMaxLength(100);
+                entity.Property(e => e.Name).HasMaxLength(255);
                 entity.Property(e => e.Rules).HasColumnType("json");
                 entity.HasOne(d => d.BaseOutputFolder).WithMany(p => p.RuleSet)
                     .HasForeignKey(d => d.IdBaseOutputFolder)
@@ -582,7 +582,7 @@ namespace Ixvotix.Data
                 entity.Property(e => e.SecurityStamp).HasMaxLength(64);
                 entity.Property(e => e.Firstname).HasMaxLength(50);
                 entity.Property(e => e.Lastname).HasMaxLength(100);
-                entity.Property(e => e.Email).HasMaxLength(254);
+                entity.Property(e => e.Email).HasMaxLength(254).IsRequired(false);
                 entity.Property(e => e.TotpSecret).HasMaxLength(255);
             });
 

@@ -55,7 +55,7 @@ internal static class AiEvaluation
             {
                 var found = await AiSearchService.NearestAsync(encoder,
                     item.New, [(1, "Is a bicycle visible?"), (2, item.Earlier), (3, "Is it night?")],
-                    ct, threshold: 0.5f);
+                    ct, minimum: 0.5f);
                 proposed = found.Contains(2);
                 sameTimes.Add(0);
             }
@@ -68,7 +68,7 @@ internal static class AiEvaluation
                     AiPrompts.RelateSchema(profile));
                 sameTimes.Add(seconds);
                 proposed = raw is not null &&
-                    AiSearchService.ReadRelations(raw, [1, 2, 3]).Earlier == 2;
+                    AiSearchService.ReadRelations(raw, [1, 2, 3]).Same == 2;
             }
             var accepted = proposed;
             if (proposed && (profile.Verify || encoder is { IsInstalled: true }))
@@ -106,7 +106,7 @@ internal static class AiEvaluation
                 AiPrompts.RelateSchema(profile));
             deriveTimes.Add(seconds);
             var relations = raw is not null
-                ? AiSearchService.ReadRelations(raw, [1]).Implied
+                ? AiSearchService.ReadRelations(raw, [1]).Checks
                 : Array.Empty<(long, bool, bool)>();
             foreach (var (condition, hit) in new[] { (true, item.WhenYes), (false, item.WhenNo) })
             {
@@ -217,7 +217,7 @@ internal static class AiEvaluation
             try
             {
                 var raw = await AiClient.ChatAsync(address, kind, model, key, system, user,
-                    picture, expectObject: true, timeout: TimeSpan.FromMinutes(5), ct: ct,
+                    picture, jsonMode: true, timeout: TimeSpan.FromMinutes(5), ct: ct,
                     schema: schema, think: profile.Think, sampling: profile.Sampling,
                     wholeUser: profile.Quick.HasFlag(step));
                 return (raw, stopwatch.Elapsed.TotalSeconds);

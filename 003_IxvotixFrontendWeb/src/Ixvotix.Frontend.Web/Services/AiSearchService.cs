@@ -124,7 +124,7 @@ sealed internal class AiSearchService(IDbContextFactory<IxvotixDbContext> contex
     /// The previously asked check for the same matter (if any) and derived consequences
     /// among the known open ones.
     /// </summary>
-    internal static (long? Same, IReadOnlyList<(long Id, bool Condition, bool Outcome)> Checks) ReadRelations(string answer, IReadOnlySet<long> known)
+    internal static (long? Same, IReadOnlyList<(long Id, bool Condition, bool Outcome)> Checks) ReadRelations(string answer, HashSet<long> known)
     {
         JsonObject? json = AiClient.JsonAnswer(answer);
         if (json == null)
@@ -305,7 +305,7 @@ sealed internal class AiSearchService(IDbContextFactory<IxvotixDbContext> contex
             {
                 float[] vector = await semantic.EmbedAsync(finding.Question, ct);
                 ranked.AddRange(SemanticIndex.Rank(await index.GetAsync(job.Tenant, ct), vector, allowedSet, null, float.MinValue)
-                    .Select(x => x.Id));
+                    .Select(x => x.IdMediaItem));
             }
 
             HashSet<long> ranks = ranked.ToHashSet();

@@ -4,6 +4,9 @@ using System.Text.RegularExpressions;
 using Microsoft.ML.OnnxRuntime;
 using Microsoft.ML.OnnxRuntime.Tensors;
 using Ixvotix.Frontend.Shared.Services;
+using Microsoft.EntityFrameworkCore;
+using Ixvotix.Data;
+using Ixvotix.Data.Models;
 
 namespace Ixvotix.Frontend.Web.Services;
 
@@ -29,10 +32,21 @@ internal sealed partial class ClapText : IDisposable
     private Dictionary<(string, string), int>? ranks;
     private bool failed;
 
-    public ClapText(IConfiguration configuration, ILogger<ClapText> logger)
+    public ClapText(IConfiguration configuration, ILogger<ClapText> logger, IDbContextFactory<IxvotixDbContext>? contexts = null)
     {
         config = configuration;
         this.logger = logger;
+        this.contexts = contexts;
+    }
+
+    private readonly IDbContextFactory<IxvotixDbContext>? contexts;
+
+    /// <summary>Whether a text can find this item by its sound: the model loads and the item has a sound vector.</summary>
+    public async Task<bool> ReadyAsync(long tenant, long item, CancellationToken ct)
+    {
+        if (contexts is null || !await Task.Run(Load, ct)) return false;
+        await using var db = await contexts.CreateDbContextAsync(ct);
+        return await db.Set<MediaItemEmbedding>().AnyAsync(x => x.IdTenant == tenant && x.IdMediaItem == item && x.Model == ModelName, ct);
     }
 
     // Splits the text into the pre-tokens the merge loop runs over.
@@ -103,7 +117,7 @@ internal sealed partial class ClapText : IDisposable
                 }
             }
 
-            using var options = new SessionOptions { IntraOpNumThreads = 2 };
+            using var options = new Microsoft.ML.OnnxRuntime.SessionOptions { IntraOpNumThreads = 2 };
             session = new InferenceSession(Path.Combine(Folder, "clap_text_model_quantized.onnx"), options);
             return true;
         }

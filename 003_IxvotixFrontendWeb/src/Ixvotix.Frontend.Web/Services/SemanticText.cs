@@ -67,7 +67,7 @@ internal sealed partial class SemanticText : IDisposable
         {
             if (model is null)
             {
-                var options = new SessionOptions { IntraOpNumThreads = 2, InterOpNumThreads = 1 };
+                var options = new Microsoft.ML.OnnxRuntime.SessionOptions { IntraOpNumThreads = 2, InterOpNumThreads = 1 };
                 var session = new InferenceSession(Path.Combine(Folder, Files[0]), options);
                 var vocabulary = new Dictionary<string, int>(StringComparer.Ordinal);
                 var index = 0;

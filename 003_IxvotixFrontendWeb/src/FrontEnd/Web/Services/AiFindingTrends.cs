@@ -28,12 +28,19 @@ internal static class AiFindingTrends
 
     public static void Record(AiFinding finding, DateTime now, string label)
     {
+        if (finding.Id != 0) LastSearched[finding.Id] = now;
         finding.Score = Current(finding, now) + 1;
         finding.ScoreAt = now;
         finding.Searches++;
         if (string.IsNullOrWhiteSpace(finding.Label) && !string.IsNullOrWhiteSpace(label))
             finding.Label = label.Trim().Length > 200 ? label.Trim()[..200] : label.Trim();
     }
+
+    private static readonly System.Collections.Concurrent.ConcurrentDictionary<long, DateTime> LastSearched = new();
+
+    /// <summary>Searched within the last day (in this process).</summary>
+    public static bool Recent(long finding, DateTime now) =>
+        LastSearched.TryGetValue(finding, out var at) && now - at < TimeSpan.FromDays(1);
 
     private static int Tier(AiFinding finding, DateTime now)
     {

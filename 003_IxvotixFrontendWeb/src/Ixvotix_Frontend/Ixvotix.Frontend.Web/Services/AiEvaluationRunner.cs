@@ -43,7 +43,7 @@ internal sealed class AiEvaluationRunner
                 var profile = AiPrompts.Find(server.Profile);
                 var result = await AiEvaluation.RunAsync(
                     server.Address, server.Interface, server.Model, server.ApiKey,
-                    profile, line => running[server.Id] = line,
+                    profile, line => running[server.Id] = line, CancellationToken.None,
                     encoder: encoder);
                 var summary = AiEvaluation.Summary(result);
                 await using var db = await contexts.CreateDbContextAsync();

@@ -20,6 +20,14 @@ internal sealed class SemanticIndex(IDbContextFactory<IxvotixDbContext> contexts
 
     private readonly ConcurrentDictionary<long, Entry> sounds = new();
 
+    // Pictures of the tenant still without an image vector; the caller has checked the user's access.
+    public async Task<int> PendingCountAsync(long tenant, CancellationToken ct, long user)
+    {
+        await using var db = await contexts.CreateDbContextAsync(ct);
+        return await db.MediaItem.AsNoTracking().CountAsync(x => x.IdTenant == tenant && x.MediaType == "Image"
+            && !x.MediaItemEmbedding.Any(e => e.Model == "clip-vit-b32"), ct);
+    }
+
     // The audio space (CLAP).
     public Task<Entry> GetSoundsAsync(long tenant, CancellationToken ct) =>
         this.LoadAsync(this.sounds, tenant, "clap-htsat-unfused", ct);
@@ -38,7 +46,7 @@ internal sealed class SemanticIndex(IDbContextFactory<IxvotixDbContext> contexts
         var count = await rows.CountAsync(ct);
         var latest = count == 0
             ? null
-            : await rows.MaxAsync(x => x.CreationDate, ct);
+            : await rows.MaxAsync(x => (DateTime?)x.CreationDate, ct);
 
         // The cache is keyed by tenant only: a changed count or timestamp
         // means new embedding rows, which is the only thing that can change

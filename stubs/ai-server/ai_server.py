@@ -83,7 +83,7 @@ def answer(fields, system, user, images):
         new = words(re.search(r"New check: (.*)", user).group(1))
         earlier = [(int(i), words(t)) for i, t in re.findall(r"^(\d+): (.*)$", user, re.M)]
         same = next((i for i, w in earlier if w == new), None)
-        derive = "when_yes" in system and "Return an empty checks list" not in system
+        derive = "when_yes =" in system + user
         checks = [{"id": i, "when_yes": "yes" if w > new else "unknown", "when_no": "unknown"}
                   for i, w in earlier if derive and i != same]
         return {"same": same, "checks": checks}

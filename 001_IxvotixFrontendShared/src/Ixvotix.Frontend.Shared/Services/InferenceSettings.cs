@@ -32,13 +32,6 @@ public static class InferenceSettings
     public static string? ValidateDetection(int width, int height) =>
         ValidSize(width) && ValidSize(height) ? null : "DetectionSizeInvalid";
 
-    /// <summary>The named providers without repeats, or a message key when one is not offered.</summary>
-    public static (string[] Providers, string? Error) ValidateProviders(IEnumerable<string>? providers)
-    {
-        var named = (providers ?? []).Distinct().ToArray();
-        return named.All(id => Providers.Any(x => x.Id == id)) ? (named, null) : ([], "ProviderUnknown");
-    }
-
     private static bool ValidSize(int value) =>
         value is >= MinimumDetectionSize and <= MaximumDetectionSize && value % DetectionSizeStep == 0;
 

@@ -33,6 +33,23 @@ internal sealed class AiSearchQueue(IDbContextFactory<IxvotixDbContext> contexts
             Volatile.Read(ref job.Derived), Volatile.Read(ref job.Looked), job.Gps, [..job.Matches.Values]));
     }
 
+    // How long a started run has worked: from its start (a request: from its request) to now, or to its
+    // last sign of life when that is older than the coordinator's lease.
+    internal static TimeSpan? Active(bool request, string? status, DateTime now, DateTime? seen, DateTime? started,
+        DateTime? requested, int? activity, int? average)
+    {
+        var from = started ?? (request ? requested : null);
+        if (status != "Started" || from is null) return null;
+        var until = seen is { } last && now - last > TimeSpan.FromSeconds(20) ? last : now;
+        return until > from.Value ? until - from.Value : TimeSpan.Zero;
+    }
+
+    // A started run that has been going for over a minute is slow without a sign of life for longer than
+    // the coordinator's lease, or with less than half the progress that runs of its kind usually make.
+    internal static bool Slow(TimeSpan? active, int? activity, int? average, TimeSpan? elapsed, DateTime? seen) =>
+        active is not null && (elapsed ?? active) >= TimeSpan.FromMinutes(1)
+        && (seen is { } last && DateTime.UtcNow - last > TimeSpan.FromSeconds(20) || average is > 0 && (activity ?? 0) < average / 2.0);
+
     internal async Task<AiSearchJob> StartAsync(long user, long tenant, string query, string language,
         bool recheck, CancellationToken ct)
     {

@@ -22,7 +22,7 @@ internal static class AiClient
 
     internal sealed record TestResult(bool Ok, string Code, string? Detail = null);
 
-    /// <summary>Whether the server answers and offers the model. Codes: Ok, Unauthorized, ModelMissing, Http, Timeout, Unreachable, InvalidAnswer.</summary>
+    /// <summary>Whether the server answers and offers the model. Codes: Ok, Unauthorized, ModelMissing, Timeout, Unreachable, Failed.</summary>
     public static async Task<TestResult> TestAsync(string address, string kind, string model, string? apiKey, CancellationToken ct)
     {
         using var timeout = CancellationTokenSource.CreateLinkedTokenSource(ct);
@@ -49,30 +49,30 @@ internal static class AiClient
             using var response = await Http.SendAsync(request, timeout.Token);
             var text = await response.Content.ReadAsStringAsync(timeout.Token);
             if (response.StatusCode is HttpStatusCode.Unauthorized or HttpStatusCode.Forbidden)
-                return new(false, "Unauthorized", ((int)response.StatusCode).ToString());
+                return new(false, "Unauthorized", $"(HTTP {(int)response.StatusCode})");
             if (response.StatusCode == HttpStatusCode.NotFound && kind is AiInterfaces.Ollama or AiInterfaces.Whisper)
                 return new(false, "ModelMissing", model);
             if (!response.IsSuccessStatusCode)
-                return new(false, "Http", ((int)response.StatusCode).ToString());
+                return new(false, "Failed", $"HTTP {(int)response.StatusCode}");
             var json = JsonNode.Parse(text);
             if (kind is AiInterfaces.Ollama or AiInterfaces.Whisper)
-                return json is JsonObject ? new(true, "Ok") : new(false, "InvalidAnswer");
+                return json is JsonObject ? new(true, "Ok") : new(false, "Failed", "no JSON object");
             var models = (json?["data"] as JsonArray)?.Select(x => x?["id"]?.GetValue<string>()).ToList();
-            return models is null ? new(false, "InvalidAnswer")
+            return models is null ? new(false, "Failed", "no model list")
                 : models.Contains(model) ? new(true, "Ok")
                 : new(false, "ModelMissing", model);
         }
         catch (OperationCanceledException) when (!ct.IsCancellationRequested)
         {
-            return new(false, "Timeout", ((int)TestLimit.TotalSeconds).ToString());
+            return new(false, "Timeout", $"({TestLimit.TotalSeconds:0} s)");
         }
         catch (HttpRequestException exception)
         {
-            return new(false, "Unreachable", exception.Message);
+            return new(false, "Unreachable", $"({exception.Message})");
         }
         catch (Exception exception) when (exception is JsonException or InvalidOperationException or UriFormatException)
         {
-            return new(false, "InvalidAnswer", exception.GetType().Name);
+            return new(false, "Failed", exception.GetType().Name);
         }
     }
 

@@ -96,7 +96,7 @@ internal sealed class SearchAdminService(
         await using var db = await OpenAsync(principal, ct);
         if (db is null) return new WorkspaceAction("Forbidden");
         if (enabled && (await SearchSettings.LoadAsync(db, ct)).GetValueOrDefault("Semantic.WebState") != "Supported")
-            return new WorkspaceAction("SemanticNotReady");
+            return new WorkspaceAction("Invalid");
         await SearchSettings.SetAsync(db, "Semantic.Enabled", enabled ? "1" : "0", ct);
         await db.SaveChangesAsync(ct);
         return new WorkspaceAction("Saved");
@@ -128,7 +128,7 @@ internal sealed class SearchAdminService(
         await using var transaction = await db.Database.BeginTransactionAsync(ct);
         if (discard.ExpectedAnswers is { } expectedAnswers && await answers.CountAsync(ct) != expectedAnswers
             || discard.ExpectedDescriptions is { } expectedDescriptions && await descriptions.CountAsync(ct) != expectedDescriptions)
-            return new WorkspaceAction("Changed");
+            return new WorkspaceAction("Conflict");
         var removed = await answers.ExecuteDeleteAsync(ct) + await descriptions.ExecuteDeleteAsync(ct);
         await transaction.CommitAsync(ct);
         return new WorkspaceAction("Discarded", removed);
@@ -228,7 +228,7 @@ internal sealed class SearchAdminService(
         var server = await db.AiServer.AsNoTracking().SingleOrDefaultAsync(x => x.Id == id, ct);
         if (server is null) return new WorkspaceAction("NotFound");
         if (!AiInterfaces.Sees(server.Interface)) return new WorkspaceAction("Invalid");
-        return new WorkspaceAction(evaluations.Start(server) ? "Started" : "Running", id);
+        return new WorkspaceAction(evaluations.Start(server) ? "Started" : "InUse", id);
     }
 
     private static bool Web(string address) =>

@@ -36,11 +36,11 @@ internal sealed class SearchAdminService(
         await using var db = await OpenAsync(principal, ct);
         if (db is null) return null;
         var settings = await SearchSettings.LoadAsync(db, ct);
-        var webState = settings.GetValueOrDefault("Semantic.WebState") is { Length: > 0 } state ? state : "Unknown";
+        var webState = settings.GetValueOrDefault("Semantic.WebState") is { Length: > 0 } state ? state : "None";
         var engines = (await db.ExecutionEngine.AsNoTracking().OrderBy(x => x.Name).ToListAsync(ct))
             .Select(x => x.SemanticModel == SemanticText.ModelName || x.SemanticState == "Checking"
-                ? new SemanticEngineState(x.Name, x.IsEnabled, x.SemanticState ?? "Unknown", x.SemanticReason ?? "", x.SemanticSeconds)
-                : new SemanticEngineState(x.Name, x.IsEnabled, "Unknown", "", null))
+                ? new SemanticEngineState(x.Name, x.IsEnabled, x.SemanticState ?? "None", x.SemanticReason ?? "", x.SemanticSeconds)
+                : new SemanticEngineState(x.Name, x.IsEnabled, "None", "", null))
             .ToList();
         var answers = await db.AiFindingMediaItem.AsNoTracking().Where(x => x.Model != null)
             .GroupBy(x => x.Model).Select(x => new { Model = x.Key, Count = x.Count() }).ToListAsync(ct);

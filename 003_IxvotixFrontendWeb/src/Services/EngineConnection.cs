@@ -237,6 +237,57 @@ internal sealed class EngineConnection(IDbContextFactory<IxvotixDbContext> conte
             return new SourceImageCheck(false, "EngineUnreachable", []);
         }
     }
+    /// <summary>The original file of a media item, read through the tenant's engine; display asks for
+    /// a browser-viewable form, size for a picture no larger than that many pixels.</summary>
+    public async Task<(byte[]? data, string? type, string? code)> OriginalAsync(long tenantId, long mediaItemId, long userId, CancellationToken cancellation, bool display = false, int? size = null)
+    {
+        var (item, _, code) = await MediaItemAsync(tenantId, "/media/original", new { timestamp = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() / 1000.0, tenantId, userId, mediaItemId, display, size }, cancellation);
+        return (item?.Content, item?.ContentType, code);
+    }
+
+    /// <summary>A part of a media item's file from start on, with the file's total length and the
+    /// offset the engine answered from.</summary>
+    public async Task<(byte[]? data, string? type, long total, long offset, string signal)> RangeAsync(long tenantId, long mediaItemId, long userId, long start, int length, CancellationToken cancellation)
+    {
+        var (item, headers, code) = await MediaItemAsync(tenantId, "/media/range", new { timestamp = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() / 1000.0, tenantId, userId, mediaItemId, start, length }, cancellation);
+        long Header(string name) => headers != null && headers.TryGetValues(name, out var values) && long.TryParse(values.FirstOrDefault(), out var value) ? value : 0;
+        return (item?.Content, item?.ContentType, Header("X-Ixvotix-Total"), Header("X-Ixvotix-Offset"), code);
+    }
+
+    /// <summary>Sends an encrypted media item request to the tenant's engine and opens the binary reply.</summary>
+    private async Task<((byte[] Content, string ContentType)? Item, System.Net.Http.Headers.HttpResponseHeaders? Headers, string Code)> MediaItemAsync(long tenantId, string path, object request, CancellationToken cancellation)
+    {
+        if ((await OnlineAsync(tenantId, cancellation)).FirstOrDefault() is not { } engine)
+        {
+            return (null, null, "EngineUnknown");
+        }
+
+        try
+        {
+            using var content = new ByteArrayContent(JsonSerializer.SerializeToUtf8Bytes(Encrypt(engine.Key, JsonSerializer.SerializeToUtf8Bytes(request))));
+            content.Headers.ContentType = new System.Net.Http.Headers.MediaTypeHeaderValue("application/json");
+            using var response = await Http.PostAsync(new Uri($"http://{Host(engine.Address)}:{engine.Port}{path}"), content, cancellation);
+            if (!response.IsSuccessStatusCode)
+            {
+                return (null, null, response.StatusCode switch
+                {
+                    HttpStatusCode.NotFound => "NotFound",
+                    HttpStatusCode.Forbidden => "Forbidden",
+                    HttpStatusCode.Unauthorized => "EngineRejected",
+                    _ => "EngineUnavailable",
+                });
+            }
+
+            var item = DecryptMediaItem(engine.Key, await response.Content.ReadAsByteArrayAsync(cancellation));
+            return (item, response.Headers, item is null ? "EngineUnavailable" : "Ok");
+        }
+        catch (Exception exception) when (exception is HttpRequestException || exception is TaskCanceledException && !cancellation.IsCancellationRequested)
+        {
+            logger.LogWarning("Engine {Engine}: media item request failed ({ErrorType}).", engine.Id, exception.GetType().Name);
+            return (null, null, "EngineUnavailable");
+        }
+    }
+
     /// <summary>An online engine as the front end addresses it; the address is parsed client side
     /// from the registered host.</summary>
     private sealed record Endpoint(long Id, IPAddress Address, int Port, string Key, long? TenantId, bool Draining, IReadOnlySet<string> Adapters);

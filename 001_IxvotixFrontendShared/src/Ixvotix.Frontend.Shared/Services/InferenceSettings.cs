@@ -35,6 +35,13 @@ public static class InferenceSettings
     private static bool ValidSize(int value) =>
         value is >= MinimumDetectionSize and <= MaximumDetectionSize && value % DetectionSizeStep == 0;
 
+    /// <summary>The requested providers without repeats, or a message key when one of them is not offered.</summary>
+    public static (string[] Providers, string? Error) ValidateProviders(IEnumerable<string>? names)
+    {
+        var chosen = (names ?? []).Distinct(StringComparer.Ordinal).ToArray();
+        return chosen.All(name => Providers.Any(x => x.Id == name)) ? (chosen, null) : ([], "ProviderUnknown");
+    }
+
     /// <summary>Offered in this order, most powerful ecosystems first. Backends without an
     /// ONNX Runtime package (MetaCoreEx, XCM, InspireFace) cannot ever apply a provider, so
     /// they are absent by design rather than left to the engine to ignore.</summary>

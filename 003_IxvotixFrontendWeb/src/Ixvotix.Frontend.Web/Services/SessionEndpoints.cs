@@ -113,7 +113,7 @@ internal static class SessionEndpoints
     };
 
     /// <summary>Whether a cookie session still falls inside its absolute lifetime.</summary>
-    internal static bool IsCurrent(ClaimsPrincipal principal)
+    internal static bool IsCurrent(this ClaimsPrincipal principal)
     {
         if (principal.Identity?.IsAuthenticated != true)
         {
@@ -759,7 +759,7 @@ internal static class SessionEndpoints
 
             return principal is null
                 ? Results.Unauthorized()
-                : Results.SignIn(principal, scheme: MobileScheme);
+                : Results.SignIn(principal, authenticationScheme: MobileScheme);
         }
         catch (DbException exception)
         {
@@ -789,7 +789,7 @@ internal static class SessionEndpoints
                 await queries.CompleteAsync(pending, answer.Code ?? "", twoFactor, MobileScheme, context.RequestAborted);
             if (principal is not null)
             {
-                return Results.SignIn(principal, scheme: MobileScheme);
+                return Results.SignIn(principal, authenticationScheme: MobileScheme);
             }
 
             return locked
@@ -823,7 +823,7 @@ internal static class SessionEndpoints
         {
             return await queries.RenewAsync(ticket.Principal, MobileScheme, context.RequestAborted)
                 is { } renewed
-                    ? Results.SignIn(renewed, scheme: MobileScheme)
+                    ? Results.SignIn(renewed, authenticationScheme: MobileScheme)
                     : Results.Unauthorized();
         }
         catch (DbException exception)
@@ -870,7 +870,7 @@ internal static class SessionEndpoints
             var response = await setup.SaveAsync(draft, firstRun, context.User, context.RequestAborted);
             var status = response.Result switch
             {
-                SetupResult.Stored => StatusCodes.Status200OK,
+                SetupResult.Success => StatusCodes.Status200OK,
                 SetupResult.Invalid => StatusCodes.Status400BadRequest,
                 SetupResult.Unavailable or SetupResult.AlreadyConfigured => StatusCodes.Status409Conflict,
                 SetupResult.Unauthenticated => StatusCodes.Status401Unauthorized,

@@ -67,7 +67,7 @@ internal sealed class TwoFactorService(
         var required = await RequiredAsync(db, account.IsIxvotixAdmin, user, ct);
         var codes = account.TotpEnabledTime is not null
             ? await db.UserRecoveryCode.CountAsync(x => x.IdUser == user && x.UsedTime == null, ct) : 0;
-        return new(account.TotpEnabledTime is not null, codes, required);
+        return new(account.TotpEnabledTime is not null, required, required && account.TotpEnabledTime is null, codes, account.TotpEnabledTime);
     }
 
     /// <summary>Starts enrollment: creates a secret, stores it protected (not yet enabled) and
@@ -103,7 +103,7 @@ internal sealed class TwoFactorService(
         account.TotpEnabledTime = clock.GetUtcNow().UtcDateTime;
         account.TotpLastStep = step;
         var codes = ReplaceRecoveryCodes(db, user);
-        Audit(db, "{account} hat die Zwei-Faktor-Anmeldung eingeschaltet", account.Username);
+        Audit(db, "{account} hat die Zwei-Faktor-Anmeldung eingeschaltet", new { account = account.Username });
         await db.SaveChangesAsync(ct);
         AccountRoles.Forget(user);
         return new("Saved", codes);
@@ -122,7 +122,7 @@ internal sealed class TwoFactorService(
         if (await RequiredAsync(db, account.IsIxvotixAdmin, user, ct))
             return new("TwoFactorRequired");
         Clear(db, account);
-        Audit(db, "{account} hat die Zwei-Faktor-Anmeldung ausgeschaltet", account.Username);
+        Audit(db, "{account} hat die Zwei-Faktor-Anmeldung ausgeschaltet", new { account = account.Username });
         await db.SaveChangesAsync(ct);
         return new("Saved");
     }
@@ -140,7 +140,7 @@ internal sealed class TwoFactorService(
         if (!PasswordMatches(account, input.Password))
             return new("WrongPassword");
         var codes = ReplaceRecoveryCodes(db, user);
-        Audit(db, "{account} hat neue Wiederherstellungscodes erzeugt", account.Username);
+        Audit(db, "{account} hat neue Wiederherstellungscodes erzeugt", new { account = account.Username });
         await db.SaveChangesAsync(ct);
         return new("Saved", codes);
     }
@@ -161,7 +161,7 @@ internal sealed class TwoFactorService(
         // A fresh stamp invalidates the target's own sessions on their next request.
         account.SecurityStamp = Guid.NewGuid().ToString();
         Audit(db, "Zwei-Faktor-Anmeldung von {account} zurückgesetzt von {actor}",
-            account.Username, await db.User.Where(x => x.Id == user).Select(x => x.Username).SingleAsync(ct));
+            new { account = account.Username, actor = await db.User.Where(x => x.Id == user).Select(x => x.Username).SingleAsync(ct) });
         await db.SaveChangesAsync(ct);
         AccountRoles.Forget(accountId);
         return new("Saved");
@@ -203,8 +203,8 @@ internal sealed class TwoFactorService(
                 db.SystemSetting.Add(new() { Name = name, Value = value ? "1" : "0" });
         }
         Audit(db, "Pflicht zur Zwei-Faktor-Anmeldung geändert von {actor}: Ixvotix-Admins {admins}, Mandanten-Admins {tenantAdmins}",
-            await db.User.Where(x => x.Id == user).Select(x => x.Username).SingleAsync(ct),
-            policy.IxvotixAdmins ? "ja" : "nein", policy.TenantAdmins ? "ja" : "nein");
+            new { actor = await db.User.Where(x => x.Id == user).Select(x => x.Username).SingleAsync(ct),
+            admins = policy.IxvotixAdmins ? "ja" : "nein", tenantAdmins = policy.TenantAdmins ? "ja" : "nein" });
         await db.SaveChangesAsync(ct);
         AccountRoles.Forget(null);              // the roles the login sees changed
         return new("Saved");
@@ -225,7 +225,7 @@ internal sealed class TwoFactorService(
                 is not { } recovery)
                 return false;
             recovery.UsedTime = clock.GetUtcNow().UtcDateTime;
-            Audit(db, "{account} hat sich mit einem Wiederherstellungscode angemeldet", account.Username);
+            Audit(db, "{account} hat sich mit einem Wiederherstellungscode angemeldet", new { account = account.Username });
             await db.SaveChangesAsync(ct);
             return true;
         }

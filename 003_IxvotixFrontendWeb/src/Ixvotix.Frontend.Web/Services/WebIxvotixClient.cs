@@ -27,24 +27,24 @@ internal sealed class WebIxvotixClient(
     ILogger<WebIxvotixClient> logger) : IIxvotixClient
 {
 	public Task<SchedulePage?> LoadSchedulesAsync(long tenantId) => WorkspaceAsync(
-		user => admin.SchedulesAsync(user, tenantId));
+		user => admin.SchedulesAsync(user, tenantId, CancellationToken.None));
 
 	public async Task<WorkspaceAction> SaveScheduleAsync(long tenantId, long? scheduleId, ScheduleInput input) =>
 		await WorkspaceAsync(async user => await admin.SaveScheduleAsync(
-			user, tenantId, scheduleId, input)) ?? Unavailable;
+			user, tenantId, scheduleId, input, CancellationToken.None)) ?? Unavailable;
 
 	public async Task<WorkspaceAction> DeleteScheduleAsync(long tenantId, long scheduleId) =>
 		await WorkspaceAsync(async user => await admin.DeleteScheduleAsync(
-			user, tenantId, scheduleId)) ?? Unavailable;
+			user, tenantId, scheduleId, CancellationToken.None)) ?? Unavailable;
 
 	public Task<SystemSettingsPage?> LoadSystemAsync() => WorkspaceAsync(
 		async user => await search.CompleteAsync(
-			user, await admin.SystemAsync(user)));
+			user, await admin.SystemAsync(user, CancellationToken.None)));
 
 	public async Task<WorkspaceAction> SaveSystemAsync(SystemSettingsInput input) =>
 		await WorkspaceAsync(async user =>
 		{
-			var result = await admin.SaveSystemAsync(user, input.Backup, input.Mail);
+			var result = await admin.SaveSystemAsync(user, input.Backup, input.Mail, CancellationToken.None);
 			// Search settings are only saved after the maintenance and mail settings were saved.
 			return result.Code == "Saved"
 				? await search.SaveAsync(user, input.Translation, input.MaxCandidates)
@@ -74,118 +74,118 @@ internal sealed class WebIxvotixClient(
 			?? new(false, "Unavailable", null);
 
 	public async Task<WorkspaceAction> RequestTestMailAsync() =>
-		await WorkspaceAsync(async user => await admin.RequestTestMailAsync(user)) ?? Unavailable;
+		await WorkspaceAsync(async user => await admin.RequestTestMailAsync(user, CancellationToken.None)) ?? Unavailable;
 
 	public Task<IReadOnlyList<InvitationItem>?> LoadInvitationsAsync(long tenantId) => WorkspaceAsync(
-		user => admin.InvitationsAsync(user, tenantId));
+		user => admin.InvitationsAsync(user, tenantId, CancellationToken.None));
 
 	public async Task<LinkCreated> CreateInvitationAsync(long tenantId, InvitationRequest request) =>
-		await WorkspaceAsync(async user => await admin.CreateInvitationAsync(user, tenantId, request.Role, request.Days))
+		await WorkspaceAsync(async user => await admin.CreateInvitationAsync(user, tenantId, request.Role, request.Days, CancellationToken.None))
 			?? new("Unavailable");
 
 	public async Task<WorkspaceAction> RevokeInvitationAsync(long tenantId, long invitationId) =>
-		await WorkspaceAsync(async user => await admin.RevokeInvitationAsync(user, tenantId, invitationId)) ?? Unavailable;
+		await WorkspaceAsync(async user => await admin.RevokeInvitationAsync(user, tenantId, invitationId, CancellationToken.None)) ?? Unavailable;
 
 	public Task<InvitationInfo?> LoadInvitationAsync(string token) => WorkspaceAsync(
-		async user => await admin.InvitationInfoAsync(user.Identity?.IsAuthenticated == true ? user : null, token));
+		async user => await admin.InvitationInfoAsync(user.Identity?.IsAuthenticated == true ? user : null, token, CancellationToken.None));
 
 	public async Task<WorkspaceAction> AcceptInvitationAsync(string token, InvitationAccept input) =>
 		await WorkspaceAsync(async user => await admin.AcceptInvitationAsync(
-			user.Identity?.IsAuthenticated == true ? user : null, token, input)) ?? Unavailable;
+			user.Identity?.IsAuthenticated == true ? user : null, token, input, CancellationToken.None)) ?? Unavailable;
 
 	public Task<IReadOnlyList<ShareLinkItem>?> LoadShareLinksAsync(long tenantId, long eventId) => WorkspaceAsync(
-		user => admin.ShareLinksAsync(user, tenantId, eventId));
+		user => admin.ShareLinksAsync(user, tenantId, eventId, CancellationToken.None));
 
 	public async Task<LinkCreated> CreateShareLinkAsync(long tenantId, long eventId, ShareRequest request) =>
 		await WorkspaceAsync(async user => await admin.CreateShareLinkAsync(
-			user, tenantId, eventId, request.Days)) ?? new("Unavailable");
+			user, tenantId, eventId, request.Days, CancellationToken.None)) ?? new("Unavailable");
 
 	public async Task<WorkspaceAction> RevokeShareLinkAsync(long tenantId, long linkId) =>
-		await WorkspaceAsync(async user => await admin.RevokeShareLinkAsync(user, tenantId, linkId)) ?? Unavailable;
+		await WorkspaceAsync(async user => await admin.RevokeShareLinkAsync(user, tenantId, linkId, CancellationToken.None)) ?? Unavailable;
 
 	public Task<SharedEvent?> LoadSharedEventAsync(string token) => WorkspaceAsync(
-		_ => admin.SharedEventAsync(token));
+		_ => admin.SharedEventAsync(token, CancellationToken.None));
 
 	public bool IsMobile => false;
 
 	public Task<AccountsPage?> LoadAccountsAsync(long? tenantId) => WorkspaceAsync(
-		user => accounts.PageAsync(user, tenantId));
+		user => accounts.PageAsync(user, tenantId, CancellationToken.None));
 
 	public async Task<WorkspaceAction> SaveMemberAsync(long tenantId, MemberInput input) =>
-		await WorkspaceAsync(async user => await accounts.SaveMemberAsync(user, tenantId, input)) ?? Unavailable;
+		await WorkspaceAsync(async user => await accounts.SaveMemberAsync(user, tenantId, input, CancellationToken.None)) ?? Unavailable;
 
 	public async Task<WorkspaceAction> RemoveMemberAsync(long tenantId, long userId) =>
-		await WorkspaceAsync(async user => await accounts.RemoveMemberAsync(user, tenantId, userId)) ?? Unavailable;
+		await WorkspaceAsync(async user => await accounts.RemoveMemberAsync(user, tenantId, userId, CancellationToken.None)) ?? Unavailable;
 
 	public async Task<WorkspaceAction> SaveAccountAsync(long? accountId, AccountInput input) =>
-		await WorkspaceAsync(async user => await accounts.SaveAccountAsync(user, accountId, input)) ?? Unavailable;
+		await WorkspaceAsync(async user => await accounts.SaveAccountAsync(user, accountId, input, CancellationToken.None)) ?? Unavailable;
 
 	public async Task<WorkspaceAction> DeleteAccountAsync(long accountId) =>
-		await WorkspaceAsync(async user => await accounts.DeleteAccountAsync(user, accountId)) ?? Unavailable;
+		await WorkspaceAsync(async user => await accounts.DeleteAccountAsync(user, accountId, CancellationToken.None)) ?? Unavailable;
 
 	public async Task<WorkspaceAction> SaveProfileAsync(ProfileInput input) =>
-		await WorkspaceAsync(async user => await accounts.SaveProfileAsync(user, input)) ?? Unavailable;
+		await WorkspaceAsync(async user => await accounts.SaveProfileAsync(user, input, CancellationToken.None)) ?? Unavailable;
 
 	public async Task<WorkspaceAction> ChangePasswordAsync(PasswordChange change) =>
-		await WorkspaceAsync(async user => await accounts.ChangePasswordAsync(user, change)) ?? Unavailable;
+		await WorkspaceAsync(async user => await accounts.ChangePasswordAsync(user, change, CancellationToken.None)) ?? Unavailable;
 
 	// A login challenge is bound to the HttpContext that issued it; the Blazor circuit is
 	// not that context, so the web client never completes it here.
-	public Task<LoginResult> SubmitCodeAsync(string code) => Task.FromResult(LoginResult.Invalid);
+	public Task<LoginResult> SubmitCodeAsync(string code) => Task.FromResult(LoginResult.Unavailable);
 
 	public Task<TwoFactorStatus?> LoadTwoFactorAsync() => WorkspaceAsync(
-		user => twoFactor.StatusAsync(user));
+		user => twoFactor.StatusAsync(user, CancellationToken.None));
 
 	public Task<TwoFactorSetup?> BeginTwoFactorAsync() => WorkspaceAsync(
-		user => twoFactor.BeginAsync(user));
+		user => twoFactor.BeginAsync(user, CancellationToken.None));
 
 	public async Task<TwoFactorCodes> ConfirmTwoFactorAsync(TwoFactorConfirm input) =>
-		await WorkspaceAsync(async user => await twoFactor.ConfirmAsync(user, input))
+		await WorkspaceAsync(async user => await twoFactor.ConfirmAsync(user, input, CancellationToken.None))
 		?? new("Unavailable");
 
 	public async Task<WorkspaceAction> DisableTwoFactorAsync(TwoFactorPassword input) =>
-		await WorkspaceAsync(async user => await twoFactor.DisableAsync(user, input)) ?? Unavailable;
+		await WorkspaceAsync(async user => await twoFactor.DisableAsync(user, input, CancellationToken.None)) ?? Unavailable;
 
 	public async Task<TwoFactorCodes> RenewRecoveryCodesAsync(TwoFactorPassword input) =>
-		await WorkspaceAsync(async user => await twoFactor.RenewCodesAsync(user, input))
+		await WorkspaceAsync(async user => await twoFactor.RenewCodesAsync(user, input, CancellationToken.None))
 		?? new("Unavailable");
 
 	public async Task<WorkspaceAction> ResetTwoFactorAsync(long accountId) =>
-		await WorkspaceAsync(async user => await twoFactor.ResetAsync(user, accountId)) ?? Unavailable;
+		await WorkspaceAsync(async user => await twoFactor.ResetAsync(user, accountId, CancellationToken.None)) ?? Unavailable;
 
 	public Task<CertificatesPage?> LoadCertificatesAsync() => WorkspaceAsync(
-		user => certificates.PageAsync(user));
+		user => certificates.PageAsync(user, CancellationToken.None));
 
 	public async Task<WorkspaceAction> RequestCertificateAsync(CertificateRequestInput input) =>
-		await WorkspaceAsync(async user => await certificates.RequestAsync(user, input)) ?? Unavailable;
+		await WorkspaceAsync(async user => await certificates.RequestAsync(user, input, CancellationToken.None)) ?? Unavailable;
 
 	public Task<CertificateCheck?> CheckCertificateAsync(string domains) => WorkspaceAsync(
-		user => certificates.CheckAsync(user, domains));
+		user => certificates.CheckAsync(user, domains, CancellationToken.None));
 
 	public async Task<WorkspaceAction> UploadCertificateAsync(CertificateUpload upload) =>
-		await WorkspaceAsync(async user => await certificates.UploadAsync(user, upload)) ?? Unavailable;
+		await WorkspaceAsync(async user => await certificates.UploadAsync(user, upload, CancellationToken.None)) ?? Unavailable;
 
 	public async Task<WorkspaceAction> RenewCertificateAsync(long id) =>
-		await WorkspaceAsync(async user => await certificates.RenewAsync(user, id)) ?? Unavailable;
+		await WorkspaceAsync(async user => await certificates.RenewAsync(user, id, CancellationToken.None)) ?? Unavailable;
 
 	public async Task<WorkspaceAction> SetCertificateAutoRenewAsync(long id, bool enabled) =>
-		await WorkspaceAsync(async user => await certificates.SetAutoRenewAsync(user, id, enabled))
+		await WorkspaceAsync(async user => await certificates.SetAutoRenewAsync(user, id, enabled, CancellationToken.None))
 		?? Unavailable;
 
 	public async Task<WorkspaceAction> ActivateCertificateAsync(long? id) =>
-		await WorkspaceAsync(async user => await certificates.ActivateAsync(user, id)) ?? Unavailable;
+		await WorkspaceAsync(async user => await certificates.ActivateAsync(user, id, CancellationToken.None)) ?? Unavailable;
 
 	public async Task<WorkspaceAction> DeleteCertificateAsync(long id) =>
-		await WorkspaceAsync(async user => await certificates.DeleteAsync(user, id)) ?? Unavailable;
+		await WorkspaceAsync(async user => await certificates.DeleteAsync(user, id, CancellationToken.None)) ?? Unavailable;
 
 	public Task<CertificateDownload?> DownloadCertificateAsync(long id) => WorkspaceAsync(
-		user => certificates.DownloadAsync(user, id));
+		user => certificates.DownloadAsync(user, id, CancellationToken.None));
 
 	public Task<TwoFactorPolicy?> LoadTwoFactorPolicyAsync() => WorkspaceAsync(
-		user => twoFactor.LoadPolicyAsync(user));
+		user => twoFactor.LoadPolicyAsync(user, CancellationToken.None));
 
 	public async Task<WorkspaceAction> SaveTwoFactorPolicyAsync(TwoFactorPolicy policy) =>
-		await WorkspaceAsync(async user => await twoFactor.SavePolicyAsync(user, policy))
+		await WorkspaceAsync(async user => await twoFactor.SavePolicyAsync(user, policy, CancellationToken.None))
 		?? Unavailable;
 
 	/// <summary>Build the protected path for a tenant-scoped original on the shared web root.</summary>
@@ -217,23 +217,23 @@ internal sealed class WebIxvotixClient(
 		user => workspace.SelectionAsync(user, tenantId));
 
 	public Task<EnginePage?> LoadEnginesAsync() => WorkspaceAsync(
-		user => engines.PageAsync(user));
+		user => engines.PageAsync(user, CancellationToken.None));
 
 	public Task<EngineDetails?> LoadEngineAsync(long engineId) => WorkspaceAsync(
-		user => engines.DetailsAsync(user, engineId));
+		user => engines.DetailsAsync(user, engineId, CancellationToken.None));
 
 	public async Task<WorkspaceAction> SaveEngineAsync(long engineId, EngineChange change) =>
-		await WorkspaceAsync(async user => await engines.SaveAsync(user, engineId, change)) ?? Unavailable;
+		await WorkspaceAsync(async user => await engines.SaveAsync(user, engineId, change, CancellationToken.None)) ?? Unavailable;
 
 	public async Task<WorkspaceAction> DeleteEngineAsync(long engineId) =>
-		await WorkspaceAsync(async user => await engines.DeleteAsync(user, engineId)) ?? Unavailable;
+		await WorkspaceAsync(async user => await engines.DeleteAsync(user, engineId, CancellationToken.None)) ?? Unavailable;
 
 	public async Task<EngineSupport> LoadEngineSupportAsync(long? tenantId)
 	{
 		try
 		{
 			var user = (await auth.GetAuthenticationStateAsync()).User;
-			return await engines.SupportAsync(user.Identity?.IsAuthenticated == true ? user : null, tenantId);
+			return await engines.SupportAsync(user.Identity?.IsAuthenticated == true ? user : null, tenantId, CancellationToken.None);
 		}
 		catch (Exception exception) when (exception is DbException or DbUpdateException)
 		{
@@ -385,17 +385,17 @@ internal sealed class WebIxvotixClient(
 		var state = await auth.GetAuthenticationStateAsync();
 		if (!state.User.IsCurrent())
 		{
-			return new(DashboardStatus.NotFound);
+			return new(DashboardStatus.SignedOut);
 		}
 		try
 		{
 			var selected = await queries.DashboardAsync(state.User, tenantId);
-			return selected is null ? new(DashboardStatus.NotFound) : new(DashboardStatus.Available, selected);
+			return selected is null ? new(DashboardStatus.SignedOut) : new(DashboardStatus.Ready, selected);
 		}
 		catch (DbException exception)
 		{
 			logger.LogError(exception, "Ixvotix dashboard query failed.");
-			return new(DashboardStatus.Failed);
+			return new(DashboardStatus.Unavailable);
 		}
 	}
 
@@ -413,12 +413,12 @@ internal sealed class WebIxvotixClient(
 		{
 			return await setup.IsRequiredAsync()
 				? SetupAvailability.Required
-				: SetupAvailability.Completed;
+				: SetupAvailability.Ready;
 		}
 		catch (DbException exception)
 		{
 			logger.LogError(exception, "Ixvotix setup status query failed.");
-			return SetupAvailability.StorageUnavailable;
+			return SetupAvailability.Unavailable;
 		}
 	}
 

@@ -106,7 +106,7 @@ internal sealed class CertificateWorker(
             {
                 try
                 {
-                    using var current = CertificateStore.Load(CertificateService.Unprotect(protection, ownPfx), null).Certificate;
+                    using var current = CertificateStore.Load(CertificateService.Unprotect(protection, ownPfx), null).leaf;
                     replaces = AcmeIssuer.CertificateId(current);
                 }
                 catch (System.Security.Cryptography.CryptographicException) { replaces = null; }
@@ -170,7 +170,7 @@ internal sealed class CertificateWorker(
             windowChecked[row.Id] = DateTime.UtcNow;
             try
             {
-                using var current = CertificateStore.Load(CertificateService.Unprotect(protection, row.Pfx!), null).Certificate;
+                using var current = CertificateStore.Load(CertificateService.Unprotect(protection, row.Pfx!), null).leaf;
                 var when = await issuer.RenewalWindowAsync(current, row.Provider == "LetsEncryptStaging", ct);
                 if (when is { } value && (row.RenewAfter is null || value < row.RenewAfter)) row.RenewAfter = value;
             }

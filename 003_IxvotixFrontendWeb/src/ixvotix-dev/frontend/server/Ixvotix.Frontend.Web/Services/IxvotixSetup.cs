@@ -49,7 +49,7 @@ internal sealed class IxvotixSetup(IDbContextFactory<IxvotixDbContext> contexts,
         await db.Database.OpenConnectionAsync(cancellation);
         var connection = db.Database.GetDbConnection();
         var database = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes("Ixvotix setup " + connection.Database)));
-        if (!await db.Provider.AcquireAsync(connection, database, TimeSpan.FromSeconds(10), cancellation))
+        if (!await NamedLock.AcquireAsync(db.Provider, connection, database, TimeSpan.FromSeconds(10), cancellation))
             return new(SetupResult.AnotherRunning);
         try
         {
@@ -57,7 +57,7 @@ internal sealed class IxvotixSetup(IDbContextFactory<IxvotixDbContext> contexts,
             User? admin;
             if (firstRun)
             {
-                if (await db.User.AnyAsync(cancellation)) return new(SetupResult.AlreadyCompleted);
+                if (await db.User.AnyAsync(cancellation)) return new(SetupResult.AlreadyConfigured);
                 admin = new User
                 {
                     Username = account!.Username.Trim(), Firstname = account.Firstname.Trim(),
@@ -165,7 +165,7 @@ internal sealed class IxvotixSetup(IDbContextFactory<IxvotixDbContext> contexts,
         finally
         {
             if (connection.State == ConnectionState.Open)
-                await db.Provider.ReleaseAsync(connection, database);
+                await NamedLock.ReleaseAsync(db.Provider, connection, database);
         }
     }
 

@@ -36,7 +36,7 @@ internal sealed class AccountService(
         var account = await db.User.SingleAsync(x => x.Id == user, ct);
         account.Firstname = input.Firstname.Trim();
         account.Lastname = input.Lastname.Trim();
-        account.Email = email ?? "";
+        account.Email = email;
         await db.SaveChangesAsync(ct);
         return new("Saved", user);
     }
@@ -117,7 +117,7 @@ internal sealed class AccountService(
             account = new User
             {
                 Username = username, Firstname = input.Firstname.Trim(),
-                Lastname = input.Lastname.Trim(), Email = "",
+                Lastname = input.Lastname.Trim(),
                 SecurityStamp = Guid.NewGuid().ToString()
             };
             account.Password = hasher.HashPassword(account, input.Password);
@@ -218,7 +218,7 @@ internal sealed class AccountService(
         account.Firstname = input.Firstname.Trim();
         account.Lastname = input.Lastname.Trim();
         account.IsIxvotixAdmin = input.IsIxvotixAdmin;
-        account.Email = email ?? "";
+        account.Email = email;
         var wasAdmin = id is not null && db.Entry(account).Property(x => x.IsIxvotixAdmin).OriginalValue;
         if (newPassword is not null)
         {

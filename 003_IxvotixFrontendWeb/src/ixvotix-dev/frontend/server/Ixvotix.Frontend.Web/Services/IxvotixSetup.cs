@@ -61,7 +61,7 @@ internal sealed class IxvotixSetup(IDbContextFactory<IxvotixDbContext> contexts,
                 admin = new User
                 {
                     Username = account!.Username.Trim(), Firstname = account.Firstname.Trim(),
-                    Lastname = account.Lastname.Trim(), Email = "", SecurityStamp = Guid.NewGuid().ToString()
+                    Lastname = account.Lastname.Trim(), SecurityStamp = Guid.NewGuid().ToString()
                 };
                 admin.Password = hasher.HashPassword(admin, account.Password);
                 admin.IsIxvotixAdmin = true;

@@ -10,7 +10,7 @@ namespace Ixvotix.Frontend.Web.Services;
 // user's access; every lookup repeats the tenant restriction.
 internal sealed partial class TenantWorkspaceService
 {
-    public async Task<RuleSetEditorData?> LoadEditorAsync(ClaimsPrincipal? principal, long tenant, long? id, CancellationToken ct)
+    public async Task<RuleSetEditorData?> RuleSetAsync(ClaimsPrincipal? principal, long tenant, long? id, CancellationToken ct = default)
     {
         await using IxvotixDbContext dbContext = await dbContextFactory.CreateDbContextAsync(ct);
         if (await AccessForAsync(dbContext, principal, tenant, ct) is not { } resolved)

@@ -12,8 +12,8 @@ namespace Ixvotix.Frontend.Web.Services;
 /// </summary>
 internal sealed partial class TenantWorkspaceService
 {
-    public async Task<WorkspaceAction> SaveTagAsync(long tenant, long? id, TagInput input,
-        ClaimsPrincipal principal, CancellationToken ct)
+    public async Task<WorkspaceAction> SaveTagAsync(ClaimsPrincipal principal, long tenant, long? id, TagInput input,
+        CancellationToken ct = default)
     {
         var name = input.Name?.Trim() ?? "";
         var description = string.IsNullOrWhiteSpace(input.Description) ? null : input.Description.Trim();
@@ -47,8 +47,8 @@ internal sealed partial class TenantWorkspaceService
         return new WorkspaceAction("Saved", tag.Id);
     }
 
-    public async Task<WorkspaceSelection?> WorkspaceAsync(ClaimsPrincipal principal, long? selected,
-        CancellationToken ct)
+    public async Task<WorkspaceSelection?> SelectionAsync(ClaimsPrincipal principal, long? selected,
+        CancellationToken ct = default)
     {
         var sub = await UserAsync(principal, ct);
         if (sub is null) return null;

@@ -11,10 +11,10 @@ namespace Ixvotix.Frontend.Web.Services;
 internal sealed partial class TenantWorkspaceService
 {
     public async Task<WorkspaceAction> LearnPersonAsync(
-        long tenant,
         ClaimsPrincipal principal,
+        long tenant,
         PersonLearn learn,
-        CancellationToken ct)
+        CancellationToken ct = default)
     {
         await using var ixvotix = await dbContextFactory.CreateDbContextAsync(ct);
         var access = await AccessForAsync(ixvotix, principal, tenant, ct);

@@ -8,7 +8,7 @@ namespace Ixvotix.Frontend.Web.Services;
 
 internal sealed partial class TenantWorkspaceService
 {
-    public async Task<WorkspaceAction> CreateRuleAsync(System.Security.Claims.ClaimsPrincipal principal, long finding, long tenant, long picture, AiFindingCorrection correction, CancellationToken ct)
+    public async Task<WorkspaceAction> CorrectAiFindingAsync(System.Security.Claims.ClaimsPrincipal principal, long tenant, long finding, long picture, AiFindingCorrection correction, CancellationToken ct = default)
     {
         var maybeUser = await UserAsync(principal, ct);
         if (maybeUser is not { } user) return new("Forbidden");

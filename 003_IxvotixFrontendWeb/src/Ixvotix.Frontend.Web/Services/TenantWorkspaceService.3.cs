@@ -8,7 +8,7 @@ namespace Ixvotix.Frontend.Web.Services;
 
 internal sealed partial class TenantWorkspaceService
 {
-    public async Task<CatalogPage<EventItem>?> EventsAsync(ClaimsPrincipal principal, long tenant, ListQuery query, CancellationToken ct)
+    public async Task<CatalogPage<EventItem>?> EventsAsync(ClaimsPrincipal principal, long tenant, ListQuery query, CancellationToken ct = default)
     {
         await using IxvotixDbContext db = await dbContextFactory.CreateDbContextAsync(ct);
         (long AccountId, TenantAccess Access)? access = await AccessForAsync(db, principal, tenant, ct);
@@ -33,7 +33,7 @@ internal sealed partial class TenantWorkspaceService
     }
 
     // Media items of the tenant that were produced by the jobs of one execution.
-    private static async Task<List<CapturedMediaItem>> ReadCapturedMediaItemsAsync(
+    private static async Task<List<CapturedMediaItem>> ExecutionMediaItemsAsync(
         IxvotixDbContext db,
         long tenant,
         long execution,

@@ -6,7 +6,7 @@ using Ixvotix.Frontend.Shared.Services;
 namespace Ixvotix.Frontend.Web.Services;
 internal sealed partial class TenantWorkspaceService
 {
-    public async Task<IReadOnlyList<FaceGroup>?> FaceGroups(long tenant, ClaimsPrincipal principal, CancellationToken ct)
+    public async Task<IReadOnlyList<FaceGroup>?> FaceGroupsAsync(ClaimsPrincipal principal, long tenant, CancellationToken ct = default)
     {
         var mapper = new FaceGroupMapper();
         await using IxvotixDbContext db = await dbContextFactory.CreateDbContextAsync(ct);

@@ -8,7 +8,7 @@ namespace Ixvotix.Frontend.Web.Services;
 
 internal sealed partial class TenantWorkspaceService
 {
-    public async Task<CatalogPage<MediaItemThumb>?> MediaItemsAsync(long tenant, string kind, long id, ListQuery query, ClaimsPrincipal principal, CancellationToken ct)
+    public async Task<CatalogPage<MediaItemThumb>?> LinkedMediaItemsAsync(ClaimsPrincipal principal, long tenant, string kind, long id, ListQuery query, CancellationToken ct = default)
     {
         await using var db = await dbContextFactory.CreateDbContextAsync(ct);
         var selected = await AccessForAsync(db, principal, tenant, ct);

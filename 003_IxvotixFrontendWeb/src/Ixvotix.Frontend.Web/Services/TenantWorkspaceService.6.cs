@@ -8,7 +8,7 @@ namespace Ixvotix.Frontend.Web.Services;
 
 internal sealed partial class TenantWorkspaceService
 {
-    public async Task<CatalogPage<PersonItem>> PersonCatalogAsync(long tenant, ClaimsPrincipal principal, ListQuery query,
+    public async Task<CatalogPage<PersonItem>> PersonsAsync(ClaimsPrincipal principal, long tenant, ListQuery query,
         CancellationToken ct = default)
     {
         await using var db = await dbContextFactory.CreateDbContextAsync(ct);

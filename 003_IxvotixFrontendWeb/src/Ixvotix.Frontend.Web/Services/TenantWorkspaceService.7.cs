@@ -9,7 +9,7 @@ namespace Ixvotix.Frontend.Web.Services;
 internal sealed partial class TenantWorkspaceService
 {
     public async Task<WorkspaceAction> SaveEventAsync(
-        ClaimsPrincipal principal, long tenant, long? id, EventInput input, CancellationToken ct)
+        ClaimsPrincipal principal, long tenant, long? id, EventInput input, CancellationToken ct = default)
     {
         var name = input.Name?.Trim() ?? "";
         var displayName = string.IsNullOrWhiteSpace(input.DisplayName) ? name : input.DisplayName.Trim();

@@ -8,7 +8,7 @@ namespace Ixvotix.Frontend.Web.Services;
 
 internal sealed partial class TenantWorkspaceService
 {
-    public async Task<WorkspaceAction> SavePersonAsync(long tenant, long id, PersonInput input, ClaimsPrincipal principal, CancellationToken ct)
+    public async Task<WorkspaceAction> SavePersonAsync(ClaimsPrincipal principal, long tenant, long id, PersonInput input, CancellationToken ct = default)
     {
         var name = input.Name?.Trim() ?? "";
         var displayName = string.IsNullOrWhiteSpace(input.DisplayName) ? name : input.DisplayName.Trim();

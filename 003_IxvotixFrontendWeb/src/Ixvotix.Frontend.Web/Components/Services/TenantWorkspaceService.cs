@@ -8,8 +8,8 @@ namespace Ixvotix.Frontend.Web.Services;
 
 internal sealed partial class TenantWorkspaceService
 {
-    public async Task<CatalogPage<TagItem>?> GetTagsAsync(ClaimsPrincipal principal, long tenant,
-        ListQuery query, CancellationToken ct)
+    public async Task<CatalogPage<TagItem>?> TagsAsync(ClaimsPrincipal principal, long tenant,
+        ListQuery query, CancellationToken ct = default)
     {
         await using var db = await dbContextFactory.CreateDbContextAsync(ct);
         var access = await AccessForAsync(db, principal, tenant, ct);
@@ -32,7 +32,7 @@ internal sealed partial class TenantWorkspaceService
     /// Thumbnail address per picture — inline JPEG data when enabled, otherwise a link. Empty when
     /// there are no pictures or the tenant has thumbnails switched off.
     /// </summary>
-    internal async Task<IReadOnlyDictionary<long, string>> ThumbnailUrlsAsync(IxvotixDbContext db, long tenant,
+    internal async Task<IReadOnlyDictionary<long, string>> ThumbnailsAsync(IxvotixDbContext db, long tenant,
         IReadOnlyCollection<long> pictures, CancellationToken ct)
     {
         if (pictures.Count == 0 || !await db.Config.AnyAsync(x => x.Id == tenant && x.Thumbnails, ct))
@@ -49,6 +49,6 @@ internal sealed partial class TenantWorkspaceService
 
         var dates = await thumbnails.Select(x => new { x.IdMediaItem, x.CreationDate }).ToListAsync(ct);
         return dates.ToDictionary(x => x.IdMediaItem,
-            x => CreateThumbnailAddress(tenant, x.IdMediaItem, x.CreationDate));
+            x => ThumbnailAddress(tenant, x.IdMediaItem, x.CreationDate));
     }
 }

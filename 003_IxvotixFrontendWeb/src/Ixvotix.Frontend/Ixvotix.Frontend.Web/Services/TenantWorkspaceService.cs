@@ -7,10 +7,7 @@ using Ixvotix.Data.Models;
 
 using Ixvotix.Frontend.Shared.Services;
 
-using Ixvotix.Frontend.Web.Identity;
 
-using Ixvotix.Frontend.Web.Model;
-using Ixvotix.Metadata;
 
 namespace Ixvotix.Frontend.Web.Services;
 
@@ -19,7 +16,7 @@ internal sealed partial class TenantWorkspaceService
     /// <summary>
     /// Semantic search over a tenant's media items.
     /// </summary>
-    public async Task<MediaItemSearchPage> SearchSemanticAsync(
+    public async Task<MediaItemSearchPage> SemanticSearchAsync(
         IxvotixDbContext db,
         long tenant,
         string text,

@@ -1,7 +1,6 @@
 using Microsoft.EntityFrameworkCore;
 using Ixvotix.Data;
 using Ixvotix.Data.Models;
-using Ixvotix.Frontend.Shared.Models;
 
 using Ixvotix.Frontend.Shared.Services;
 
@@ -9,17 +8,19 @@ namespace Ixvotix.Frontend.Web.Services;
 
 internal sealed partial class TenantWorkspaceService
 {
-  public async Task<IReadOnlyList<MediaItemMatch>> LoadMatchesAsync(
+  public async Task<IReadOnlyList<MediaItemMatch>> MatchesAsync(
     IxvotixDbContext db,
     long tenant,
     IReadOnlyList<long> ids,
     bool gps,
-    IReadOnlyDictionary<long, string> reasons,
-    IReadOnlyDictionary<long, double> scores,
-    IReadOnlyDictionary<long, (string Method, DateTime At)> origins,
-    IReadOnlyDictionary<long, int> positions,
-    CancellationToken ct)
+    CancellationToken ct,
+    IReadOnlyDictionary<long, string> reasons = null,
+    IReadOnlyDictionary<long, double> scores = null,
+    IReadOnlyDictionary<long, (string Method, DateTime At)> origins = null,
+    IReadOnlyDictionary<long, int> positions = null)
   {
+    (reasons, scores) = (reasons ?? new Dictionary<long, string>(), scores ?? new Dictionary<long, double>());
+    (origins, positions) = (origins ?? new Dictionary<long, (string, DateTime)>(), positions ?? new Dictionary<long, int>());
     if (ids.Count == 0)
       return Array.Empty<MediaItemMatch>();
 

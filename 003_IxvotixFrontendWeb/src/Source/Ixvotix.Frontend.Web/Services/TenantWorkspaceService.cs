@@ -10,7 +10,7 @@ internal sealed partial class TenantWorkspaceService
     // Builds the complete run snapshot in one pass.
     // The arguments stay explicit so the caller can reuse one shared
     // overview view and one selected-job detail address without special cases.
-    public async Task<ActivityRun> GetRun(EngineContext db, long tenant, long id, long? jobId, CancellationToken ct)
+    public async Task<ActivityRun> RunAsync(IxvotixDbContext db, long tenant, long id, long? jobId, CancellationToken ct)
     {
         var run = await db.Execution.AsNoTracking().SingleOrDefaultAsync(x => x.IdTenant == tenant && x.Id == id, ct);
         if (run == null) return null;

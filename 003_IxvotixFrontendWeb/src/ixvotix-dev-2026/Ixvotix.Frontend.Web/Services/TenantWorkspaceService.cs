@@ -23,8 +23,8 @@ namespace Ixvotix.Frontend.Web.Services
     /// <param name="item">Id of the video item to load the data for.</param>
     /// <param name="db">Database context.</param>
     /// <param name="ct">Cancellation.</param>
-    public async Task<MediaItemVideoInfo?> VideoData(
-      long tenant, long user, long item, IxvotixDbContext db, CancellationToken ct)
+    public async Task<MediaItemVideoInfo?> VideoAsync(
+      IxvotixDbContext db, long tenant, long item, long user, CancellationToken ct)
     {
       var it = await db.MediaItem.AsNoTracking()
         .Where(x => x.IdTenant == tenant && x.Id == item)

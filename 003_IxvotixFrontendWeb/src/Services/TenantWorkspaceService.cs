@@ -38,4 +38,54 @@ internal sealed partial class TenantWorkspaceService
         return set is null ? null : new RuleSetEditorData(access.Create, CanDelete(access), set.Id, set.Name, set.IsActive,
             set.IdBaseOutputFolder, set.Tags, set.Rules, outputs, tags, persons, events);
     }
+
+    public async Task<WorkspaceAction> SaveRuleSetAsync(ClaimsPrincipal? principal, long tenant, long? id, RuleSetInput input, CancellationToken ct = default)
+    {
+        string name = input.Name?.Trim() ?? "";
+        long[] tagIds = input.TagIds?.Distinct().ToArray() ?? [];
+        if (name.Length is 0 or > 100)
+        {
+            return new WorkspaceAction("Invalid");
+        }
+        List<RuleDraft>? rules = RuleFormat.Parse(input.Rules ?? "", out string? problem);
+        IReadOnlyList<RuleProblem> problems = rules is null ? [new RuleProblem(0, null, problem ?? "JsonInvalid")] : RuleFormat.Validate(rules);
+        if (rules is null || problems.Any(x => !x.Warning))
+        {
+            return new WorkspaceAction("Invalid", Problems: problems);
+        }
+        await using IxvotixDbContext dbContext = await dbContextFactory.CreateDbContextAsync(ct);
+        if (await AccessForAsync(dbContext, principal, tenant, ct) is not (_, { Create: true }))
+        {
+            return new WorkspaceAction("Forbidden");
+        }
+        if (!await dbContext.BaseOutputFolder.AnyAsync(x => x.IdConfig == tenant && x.Id == input.OutputFolderId, ct)
+            || await dbContext.Tag.CountAsync(x => x.IdTenant == tenant && tagIds.Contains(x.Id), ct) != tagIds.Length)
+        {
+            return new WorkspaceAction("Invalid");
+        }
+        if (await IxvotixText.WhereIgnoreCase(dbContext.RuleSet, dbContext.Provider, x => x.IdTenant == tenant && x.Name == name && x.Id != (id ?? 0)).AnyAsync(ct))
+        {
+            return new WorkspaceAction("NameExists");
+        }
+        RuleSet? entity = id is { } key
+            ? await dbContext.RuleSet.Include(x => x.RuleSetTag).SingleOrDefaultAsync(x => x.IdTenant == tenant && x.Id == key, ct)
+            : new RuleSet { IdTenant = tenant };
+        if (entity is null)
+        {
+            return new WorkspaceAction("Invalid");
+        }
+        (entity.Name, entity.IsActive, entity.IdBaseOutputFolder, entity.Rules) = (name, input.IsActive, input.OutputFolderId, RuleFormat.Serialize(rules));
+        dbContext.RuleSetTag.RemoveRange(entity.RuleSetTag.Where(x => !tagIds.Contains(x.IdTag)));
+        foreach (long tag in tagIds.Where(tag => entity.RuleSetTag.All(x => x.IdTag != tag)))
+        {
+            entity.RuleSetTag.Add(new RuleSetTag { IdTenant = tenant, IdTag = tag });
+        }
+        if (id is null)
+        {
+            dbContext.RuleSet.Add(entity);
+        }
+        await dbContext.SaveChangesAsync(ct);
+        return new WorkspaceAction("Saved", entity.Id);
+    }
+
 }

@@ -25,9 +25,7 @@ sealed partial class TenantWorkspaceService
             return null;
 
         List<CapturedMediaItem> media = (await ExecutionMediaItemsAsync(db, tenant, execution, ct))
-            .Where(x => x.TypeId == input.MediaTypeId && x.MimeType == input.MimeType
-                && x.Local >= (input.WindowStart ?? DateTime.MinValue)
-                && x.Local <= (input.WindowEnd ?? DateTime.MaxValue)).ToList();
+            .Where(x => Corrects(x, input)).ToList();
         var events = await db.Event.AsNoTracking()
             .Where(x => x.IdTenant == tenant)
             .Select(x => new { x.Id, x.DisplayName, x.StartTime, x.EndTime })
@@ -42,7 +40,7 @@ sealed partial class TenantWorkspaceService
             return (item, shifted, target);
         }).ToList();
         return new TimeCorrectionPreview(rows.Count, rows.Count(x => x.EventId != x.Item.EventId), rows.Count(x => x.Shifted.Date != x.Item.Local.Date),
-            rows.OrderBy(x => x.Item.Local).Take(5).Select(x => new TimeCorrectionSample(x.Item.Local, x.Shifted, events.FirstOrDefault(e => e.Id == x.Item.EventId)?.DisplayName, events.FirstOrDefault(e => e.Id == x.EventId)?.DisplayName)).ToArray());
+            rows.OrderBy(x => x.Item.Local).Take(5).Select(x => new TimeCorrectionSample(x.Item.Id, x.Item.Name, x.Item.Local, x.Shifted, events.FirstOrDefault(e => e.Id == x.Item.EventId)?.DisplayName, events.FirstOrDefault(e => e.Id == x.EventId)?.DisplayName)).ToArray());
     }
 
     // Tenant-scoped time correction: an ExecutionRequest carrying the camera's signature, handed to the Engine.

@@ -21,4 +21,6 @@ internal sealed partial class TenantWorkspaceService
         mapper.previews = previews;
         return groups.Select(mapper.CreateFaceGroup).ToList();
     }
+
+    private sealed record ClusterFaceRow(long Id, int Cluster, long IdMediaItem, double BoxLeft, double BoxTop, double BoxWidth, double BoxHeight);
 }

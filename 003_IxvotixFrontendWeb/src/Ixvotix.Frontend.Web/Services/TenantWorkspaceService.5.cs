@@ -34,9 +34,9 @@ internal sealed partial class TenantWorkspaceService
 
         var total = await q.CountAsync(ct);
         var rows = await q.OrderByDescending(x => x.CreationDate).ThenByDescending(x => x.Id).Skip(skip).Take(take)
-            .Select(x => new MediaItemRow<long, string, DateTime, string?>(x.Id, x.Name, x.CreationDate, x.IdEventNavigation == null ? null : x.IdEventNavigation.DisplayName)).ToListAsync(ct);
+            .Select(x => new { x.Id, x.Name, x.CreationDate, Event = x.IdEventNavigation == null ? null : x.IdEventNavigation.DisplayName }).ToListAsync(ct);
         var thumbs = await ThumbnailsAsync(db, tenant, rows.Select(x => x.Id).ToArray(), ct);
 
-        return new(selected.Value.Item2.Create, TenantWorkspaceService.CanDelete(selected.Value.Item2), total, rows.Select(x => new MediaItemThumb(x.Id, x.Name, x.Event, thumbs.GetValueOrDefault(x.Id))).ToArray(), 0);
+        return new(selected.Value.Item2.Create, TenantWorkspaceService.CanDelete(selected.Value.Item2), total, rows.Select(x => new MediaItemThumb(x.Id, x.Name, x.CreationDate, x.Event, thumbs.GetValueOrDefault(x.Id))).ToArray(), 0);
     }
 }

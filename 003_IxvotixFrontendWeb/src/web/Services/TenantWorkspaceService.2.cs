@@ -24,7 +24,7 @@ internal sealed partial class TenantWorkspaceService
         if (InferenceSettings.ValidateDetection(values.DetectionWidth, values.DetectionHeight) is not null) return new WorkspaceAction("Invalid");
         if (values.AiFrom.HasValue != values.AiTo.HasValue || (values.AiFrom is { } from && (TimeOnly?)from == values.AiTo)) return new WorkspaceAction("Invalid");
 
-        var config = await db.Config.SingleOrDefaultAsync(x => x.IdTenant == tenant, ct);
+        var config = await db.Config.SingleOrDefaultAsync(x => x.Id == tenant, ct);
         if (config is null) return new WorkspaceAction("Invalid");
         config.DetectionWidth = values.DetectionWidth;
         config.DetectionHeight = values.DetectionHeight;
@@ -67,7 +67,7 @@ internal sealed partial class TenantWorkspaceService
             {
                 IxvotixDatabaseProvider.PostgreSql =>
                     $"SELECT * FROM \"ExecutionRequest\" WHERE \"ID\" = {requestId} AND \"ID_Tenant\" = {tenant} FOR UPDATE",
-                IxvotixDatabaseProvider.MsSql =>
+                IxvotixDatabaseProvider.SqlServer =>
                     $"SELECT * FROM [ExecutionRequest] WITH (UPDLOCK, ROWLOCK) WHERE [ID] = {requestId} AND [ID_Tenant] = {tenant}",
                 _ =>
                     $"SELECT * FROM ExecutionRequest WHERE ID = {requestId} AND ID_Tenant = {tenant} FOR UPDATE"

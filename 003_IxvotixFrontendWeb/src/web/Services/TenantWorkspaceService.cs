@@ -22,37 +22,37 @@ internal sealed partial class TenantWorkspaceService
 
         bool extractGps = await db.Config.AnyAsync(x => x.Id == tenant && x.ExtractGps, ct);
 
-        MediaItemRecord<long, string, DateTime, double?, double?, string, string, List<string>, List<string>, List<LabelRow<string, bool>>>? media = await db.MediaItem
+        var media = await db.MediaItem
             .AsNoTracking()
             .Where(x => x.IdTenant == tenant && x.Id == picture)
-            .Select(x => new MediaItemRecord<long, string, DateTime, double?, double?, string, string, List<string>, List<string>, List<LabelRow<string, bool>>>(
+            .Select(x => new {
                 x.Id,
                 x.Name,
                 x.CreationDate,
                 x.Latitude,
                 x.Longitude,
                 x.MediaType,
-                x.IdEventNavigation == null ? null : x.IdEventNavigation.DisplayName,
-                x.MediaItemTag
+                Event = x.IdEventNavigation == null ? null : x.IdEventNavigation.DisplayName,
+                Tags = x.MediaItemTag
                     .OrderBy(t => t.Tag.Name)
                     .Select(t => t.Tag.Name)
                     .ToList(),
-                x.PersonMediaItem
+                People = x.PersonMediaItem
                     .Select(p => p.Person.DisplayName ?? p.Person.Name ?? "")
                     .ToList(),
-                x.MediaItemBaseOutputFolder
+                Locations = x.MediaItemBaseOutputFolder
                     .OrderBy(l => l.IdBaseOutputFolder)
-                    .Select(l => new LabelRow<string, bool>(l.BaseOutputFolder.Name + ": " + (l.RelativeLocation ?? x.RelativeLocation), l.Present == false))
-                    .ToList()))
+                    .Select(l => new { Text = l.BaseOutputFolder.Name + ": " + (l.RelativeLocation ?? x.RelativeLocation), Missing = l.Present == false })
+                    .ToList() })
             .SingleOrDefaultAsync(ct);
 
         if (media == null)
             return null;
 
-        MediaItemFeatureRecord<int, int, string, double, double, double, double, double, double, string, bool, bool, int, bool>? feature = await db.MediaItemFeature
+        var feature = await db.MediaItemFeature
             .AsNoTracking()
             .Where(x => x.IdTenant == tenant && x.IdMediaItem == picture)
-            .Select(x => new MediaItemFeatureRecord<int, int, string, double, double, double, double, double, double, string, bool, bool, int, bool>(
+            .Select(x => new {
                 x.Width,
                 x.Height,
                 x.Orientation,
@@ -66,22 +66,22 @@ internal sealed partial class TenantWorkspaceService
                 x.Uniform,
                 x.Grayscale,
                 x.FaceCount,
-                x.FaceDetectionSkipped))
+                x.FaceDetectionSkipped })
             .SingleOrDefaultAsync(ct);
 
-        IReadOnlyDictionary<long, string> thumbnails = await ThumbnailsAsync(db, tenant, new IdBox<long>(picture), ct);
+        IReadOnlyDictionary<long, string> thumbnails = await ThumbnailsAsync(db, tenant, new[] { picture }, ct);
         string? thumbnail = thumbnails.GetValueOrDefault(picture);
 
-        List<FaceRow<MediaItemFace, string>> faces = await db.MediaItemFace
+        var faces = await db.MediaItemFace
             .AsNoTracking()
             .Where(x => x.IdTenant == tenant && x.IdMediaItem == picture)
             .OrderBy(x => x.FaceIndex)
-            .Select(x => new FaceRow<MediaItemFace, string>(
-                x,
-                db.Person
+            .Select(x => new {
+                Face = x,
+                Person = db.Person
                     .Where(p => (long?)p.Id == x.IdPerson)
                     .Select(p => p.DisplayName ?? p.Name)
-                    .FirstOrDefault()))
+                    .FirstOrDefault() })
             .ToListAsync(ct);
 
         List<MediaItemProblemInfo> problems = await db.MediaItemProblem

@@ -134,36 +134,55 @@ internal sealed partial class TenantWorkspaceService
     private static async Task<List<RuleUsage>> UsagesAsync(
         IxvotixDbContext db, long tenant, string kind, long id, CancellationToken ct)
     {
-        var elements = await db.RuleSetElement
+        string[] fields = kind switch { "events" => ["Event.ID"], "tags" => ["Tags.ID"], "persons" => ["Persons.ID", "Faces.ID_Person"], _ => [] };
+        var elements = await db.RuleSet
             .AsNoTracking()
-            .Include(x => x.Rule)
-            .Where(x => x.Rule.IdRuleSetNavigation.IdTenant == tenant && x.Rule.IdRuleSetNavigation.State == "EN"
-                && (x.Kind == kind || (x.Kind == "Person" && kind == "Identified"))
-                && x.CatalogRule != null)
-            .OrderBy(x => x.Rule.IdRuleSet).ThenBy(x => x.SortOrder).ThenBy(x => x.Id)
-            .Select(x => new { x.Rule.IdRuleSet, Name = x.Rule.IdRuleSetNavigation.Name, x.CatalogRule })
+            .Where(x => x.IdTenant == tenant && x.IsActive)
+            .OrderBy(x => x.Id)
+            .Select(x => new { x.Name, x.Rules, Tagged = kind == "tags" && x.RuleSetTag.Any(t => t.IdTag == id) })
             .ToArrayAsync(ct);
 
-        var sets = new Dictionary<long, (string Name, List<int> Positions)>();
+        var sets = new List<RuleUsage>();
         foreach (var element in elements)
         {
-            foreach (var value in JsonValues(element.CatalogRule!))
+            if (element.Tagged)
+                sets.Add(new RuleUsage(element.Name, "", "Tags"));
+            foreach (var rule in JsonRules(element.Rules))
             {
-                if (long.TryParse(value, out var target) && target == id)
+                foreach (var (field, value) in rule.Criteria)
                 {
-                    if (!sets.TryGetValue(element.IdRuleSet, out var entry))
+                    if (fields.Contains(field) && JsonValues(value).Any(x => long.TryParse(x, out var target) && target == id))
                     {
-                        sets[element.IdRuleSet] = entry = (element.Name, []);
+                        sets.Add(new RuleUsage(element.Name, rule.Name, field));
                     }
-
-                    var position = entry.Positions.Count == 0 ? 1 : entry.Positions[^1] + 1;
-                    entry.Positions.Add(position);
-                    break;
                 }
             }
         }
 
-        return sets.Select(x => new RuleUsage(x.Key, x.Value.Name, x.Value.Positions)).ToList();
+        return sets;
+    }
+
+    private static IEnumerable<(string Name, List<(string Field, string Value)> Criteria)> JsonRules(string json)
+    {
+        try
+        {
+            using var document = JsonDocument.Parse(json);
+            var root = document.RootElement;
+            if (root.ValueKind == JsonValueKind.Object && root.TryGetProperty("Rules", out var rules))
+                root = rules;
+            return root.ValueKind != JsonValueKind.Array ? [] : root.EnumerateArray()
+                .Where(x => x.ValueKind == JsonValueKind.Object)
+                .Select(x => (x.TryGetProperty("Name", out var name) ? name.ToString() : "",
+                    x.TryGetProperty("Criteria", out var criteria) && criteria.ValueKind == JsonValueKind.Array
+                        ? criteria.EnumerateArray().Where(c => c.ValueKind == JsonValueKind.Object && c.TryGetProperty("Field", out _) && c.TryGetProperty("Value", out _))
+                            .Select(c => (c.GetProperty("Field").ToString(), c.GetProperty("Value").GetRawText())).ToList()
+                        : []))
+                .ToList();
+        }
+        catch (JsonException)
+        {
+            return [];
+        }
     }
 
     private static IEnumerable<string> JsonValues(string json)
@@ -373,6 +392,47 @@ internal sealed partial class TenantWorkspaceService
         }
 
         return (query, limit, null);
+    }
+
+    private static Expression<Func<MediaItem, bool>>? SearchCondition(string key, string value)
+    {
+        var number = double.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out var parsed) ? parsed : (double?)null;
+        var area = value.Split(',').Select(x => double.TryParse(x, NumberStyles.Float, CultureInfo.InvariantCulture, out var v) ? v : double.NaN).ToArray();
+        if (key is "datum" or "date" && value.Split("..") is var range && range.Length <= 2
+            && DateTime.TryParse(range[0], CultureInfo.InvariantCulture, DateTimeStyles.None, out var from)
+            && DateTime.TryParse(range[^1], CultureInfo.InvariantCulture, DateTimeStyles.None, out var to))
+        {
+            var until = to.AddDays(1);
+            return x => x.CreationDate >= from && x.CreationDate < until;
+        }
+        return key switch
+        {
+            "person" or "personen" or "people" => x => x.PersonMediaItem.Any(p => p.Person.Name == value || p.Person.DisplayName == value),
+            "tag" or "tags" or "schlagwort" => x => x.MediaItemTag.Any(t => t.Tag.Name == value),
+            "ereignis" or "event" => x => x.IdEventNavigation != null && (x.IdEventNavigation.Name == value || x.IdEventNavigation.DisplayName == value),
+            "name" or "datei" or "file" => x => x.Name.Contains(value),
+            "typ" or "type" => x => x.MediaType == value,
+            "jahr" or "year" when number is { } year => x => x.CreationDate.Year == (int)year,
+            "dauer" or "duration" => DurationCondition(value),
+            "gebiet" or "area" when area.Length == 4 && !area.Any(double.IsNaN) =>
+                x => x.Latitude >= Math.Min(area[0], area[2]) && x.Latitude <= Math.Max(area[0], area[2])
+                    && x.Longitude >= Math.Min(area[1], area[3]) && x.Longitude <= Math.Max(area[1], area[3]),
+            _ => null
+        };
+    }
+
+    private static Expression<Func<MediaItem, bool>>? FeatureCondition(IxvotixDbContext db, string key, string value)
+    {
+        var count = int.TryParse(value, NumberStyles.None, CultureInfo.InvariantCulture, out var parsed) ? parsed : -1;
+        return key switch
+        {
+            "problem" or "probleme" or "problems" when ProblemCodes.TryGetValue(value, out var code) =>
+                x => db.MediaItemProblem.Any(p => p.IdMediaItem == x.Id && p.Code == code && !p.Acknowledged),
+            "gesichter" or "faces" when count >= 0 => x => db.MediaItemFeature.Any(f => f.IdMediaItem == x.Id && f.FaceCount == count),
+            "ausrichtung" or "orientation" => x => db.MediaItemFeature.Any(f => f.IdMediaItem == x.Id && f.Orientation == value),
+            "graustufen" or "grayscale" => x => db.MediaItemFeature.Any(f => f.IdMediaItem == x.Id && f.Grayscale == (value != "0" && value != "nein" && value != "no")),
+            _ => null
+        };
     }
 
     internal static (string Filters, string Free) SplitQuery(string text)

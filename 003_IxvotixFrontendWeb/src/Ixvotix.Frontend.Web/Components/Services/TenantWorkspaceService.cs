@@ -28,6 +28,27 @@ internal sealed partial class TenantWorkspaceService
         return new CatalogPage<TagItem>(access.Value.Item2.Create, CanDelete(access.Value.Item2), total, page);
     }
 
+    public async Task<WorkspaceAction> TagMediaItemsAsync(ClaimsPrincipal principal, long tenant,
+        MediaItemTagging input, CancellationToken ct = default)
+    {
+        var ids = input.MediaItemIds?.Distinct().ToArray() ?? [];
+        if (ids.Length is 0 or > MaxSelection) return new WorkspaceAction("Invalid");
+
+        await using var db = await dbContextFactory.CreateDbContextAsync(ct);
+        if (await AccessForAsync(db, principal, tenant, ct) is not (_, { Create: true }))
+            return new WorkspaceAction("Forbidden");
+        if (!await db.Tag.AnyAsync(x => x.IdTenant == tenant && x.Id == input.TagId, ct)
+            || await db.MediaItem.CountAsync(x => x.IdTenant == tenant && ids.Contains(x.Id), ct) != ids.Length)
+            return new WorkspaceAction("Invalid");
+
+        var pictures = await db.MediaItemTag.Where(x => x.IdTenant == tenant && x.IdTag == input.TagId && ids.Contains(x.IdMediaItem))
+            .Select(x => x.IdMediaItem).ToListAsync(ct);
+        db.MediaItemTag.AddRange(ids.Except(pictures)
+            .Select(x => new MediaItemTag { IdTenant = tenant, IdMediaItem = x, IdTag = input.TagId }));
+        await db.SaveChangesAsync(ct);
+        return new WorkspaceAction("Saved", ids.Length - pictures.Count);
+    }
+
     /// <summary>
     /// Thumbnail address per picture — inline JPEG data when enabled, otherwise a link. Empty when
     /// there are no pictures or the tenant has thumbnails switched off.

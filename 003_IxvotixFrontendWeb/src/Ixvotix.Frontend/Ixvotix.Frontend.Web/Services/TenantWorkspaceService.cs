@@ -33,7 +33,7 @@ internal sealed partial class TenantWorkspaceService
                 [],
                 0,
                 0,
-                Track: "Semantic");
+                Mode: "Semantic");
         }
 
         (string objects, string words) = SplitQuery(text);
@@ -54,7 +54,7 @@ internal sealed partial class TenantWorkspaceService
                 [],
                 0,
                 0,
-                Track: "Semantic");
+                Mode: "Semantic");
         }
 
         IQueryable<MediaItem> query = db.MediaItem.AsNoTracking().Where(x => x.IdTenant == tenant);
@@ -66,7 +66,7 @@ internal sealed partial class TenantWorkspaceService
         (query, int radius, string diagnostic) = filtered;
         if (diagnostic is not null)
         {
-            return new MediaItemSearchPage(diagnostic, diagnostic != "GpsDisabled" && gps, [], 0, 0, Track: "Semantic");
+            return new MediaItemSearchPage(diagnostic, diagnostic != "GpsDisabled" && gps, [], 0, 0, Mode: "Semantic");
         }
 
         if (!semanticText.IsInstalled)
@@ -77,7 +77,7 @@ internal sealed partial class TenantWorkspaceService
                 [],
                 0,
                 0,
-                Track: "Semantic");
+                Mode: "Semantic");
         }
 
         string asked = words;

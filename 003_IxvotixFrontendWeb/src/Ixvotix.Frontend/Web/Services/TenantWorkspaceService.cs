@@ -51,19 +51,19 @@ internal sealed partial class TenantWorkspaceService
       x.Id,
       x.Name,
       x.CreationDate,
-      x.RelativeLocation,
       x.Event,
+      x.RelativeLocation,
       tagsByMediaItem[x.Id].ToArray(),
       peopleByMediaItem[x.Id].ToArray(),
       x.Latitude,
       x.Longitude,
-      x.MediaType,
-      x.Duration,
       thumbs.TryGetValue(x.Id, out var path) ? path : null,
       reasons.GetValueOrDefault(x.Id),
-      scores.TryGetValue(x.Id, out var score) ? score : default,
-      positions.TryGetValue(x.Id, out var at) ? at : default,
+      scores.TryGetValue(x.Id, out var score) ? score : null,
       origins.TryGetValue(x.Id, out var origin) ? origin.Method : null,
-      origins.TryGetValue(x.Id, out origin) ? origin.At : default)).ToArray();
+      origins.TryGetValue(x.Id, out origin) ? origin.At : null,
+      x.MediaType,
+      x.Duration,
+      positions.TryGetValue(x.Id, out var at) ? at : null)).ToArray();
   }
 }

@@ -67,9 +67,8 @@ internal sealed partial class TenantWorkspaceService
 
             participants = engineItems.Select(x =>
             {
-                engineRows.TryGetValue(x.Id, out var counts);
-                return new ActivityParticipant(x.Id, x.Name, x.Role, x.Status, counts?.Done ?? 0, counts?.Failed ?? 0,
-                    x.Status == "Unhealthy" || x.Status == "Offline", x.LastSeen, x.StartTime, x.Version, x.SubjectLocation, x.ICount, x.ExceptionMessage);
+                engineRows.TryGetValue(x.IdExecutionEngine ?? 0, out var counts);
+                return new ActivityParticipant(ResolveEngineName(x.IdExecutionEngine) ?? "–", x.Role, x.State, counts?.Done ?? x.JobsDone, counts?.Failed ?? x.JobsFailed);
             }).ToArray();
         }
 

@@ -112,7 +112,10 @@ internal sealed partial class TenantWorkspaceService
 
     internal static async Task<AiFirstCheckProgress> FirstCheckProgressAsync
     (IxvotixDbContext db, long tenant, CancellationToken ct) {
-        var progress = await AiFirstCheck.ProgressAsync(db, tenant, ct);
+        var images = db.MediaItem.Where(x => x.IdTenant == tenant && x.MediaType == "Image");
+        var checks = db.MediaItemDescription.Where(x => x.IdTenant == tenant && images.Any(m => m.Id == x.IdMediaItem));
+        var progress = new { MediaItems = await images.CountAsync(ct), Done = await checks.CountAsync(x => x.OverviewState == null, ct),
+            Failed = await checks.CountAsync(x => x.OverviewState != null, ct) };
         var enabled = await db
             .Config
             .AsNoTracking()
@@ -125,11 +128,11 @@ internal sealed partial class TenantWorkspaceService
         var ranked = AiFindingTrends.Ranked(findings, now);
         var result = ranked
             .Select
-            (finding => Trend
+            ((finding, index) => Trend
                 (
                     finding,
                     counts.GetValueOrDefault(finding.Id),
-                    true,
+                    index + 1,
                     AiFindingTrends.Recent(finding.Id, now)))
             .ToList();
         result.AddRange
@@ -137,9 +140,15 @@ internal sealed partial class TenantWorkspaceService
                 .Where(x => x.Hidden)
                 .OrderBy(x => x.Position ?? int.MaxValue)
                 .ThenBy(x => x.Id)
-                .Select(finding => Trend(finding, counts.GetValueOrDefault(finding.Id), false, false)));
+                .Select(finding => Trend(finding, counts.GetValueOrDefault(finding.Id), 0, false)));
         return result;
     }
+
+    static AiFindingTrend Trend(AiFinding finding, (int Yes, int All) counts, int rank, bool recent) =>
+        new(finding.Id, AiFindingTrends.Name(finding, "de"), AiFindingTrends.Name(finding, "en"), finding.Question, rank,
+            AiFindingTrends.TierName(finding, DateTime.UtcNow), AiFindingTrends.Current(finding, DateTime.UtcNow), finding.Searches,
+            recent || finding.Searches > 0 ? finding.LastUsed : null, finding.Pinned, finding.Hidden,
+            rank is > 0 and <= AiFindingTrends.TopCount, counts.Yes, counts.All);
 
     public async Task<AiSearchStatus?> StartAiSearchAsync
     (ClaimsPrincipal principal, long tenant, AiSearchRequest request, CancellationToken ct) {
@@ -151,10 +160,10 @@ internal sealed partial class TenantWorkspaceService
             return null;
         var query = request.Query?.Trim() ?? "";
         if (query.Length > 1000 || query.Length == 0)
-            return new("", "Failed", "Invalid", 0, 0, []);
+            return new("", "Failed", "Invalid", 0, 0, [], false);
         var available = await aiServerPool.UsableAsync(db, tenant, ct);
         if (available.Count == 0)
-            return new("", "Failed", "AiServerUnavailable", 0, 0, []);
+            return new("", "Failed", "AiServerUnavailable", 0, 0, [], false);
         var job = await aiSearchJobQueue.StartAsync(user, tenant, query, request.Language, request.Recheck, ct);
         return await StatusAsync(job, ct);
     }
@@ -253,16 +262,8 @@ internal sealed partial class TenantWorkspaceService
         var mediaDevices = pictures
             .Where(x => x is { Make: not null } || x is { Model: not null } || x is { Serial: not null })
             .GroupBy(x => (Make: x.Make ?? "", Model: x.Model ?? "", Serial: x.Serial ?? ""))
-            .Select
-                (group => CaptureDevice
-                    (group.Key.Make,
-                        group.Key.Model,
-                        group.Key.Serial,
-                        group.ToList(),
-                        apps,
-                        group.First().Tenant,
-                        ApplicationRoles(group.Select(x => x.IdMediaItem), access)))
-            .OrderBy(x => x.Unknown)
+            .Select(new CaptureDeviceMapper { apps = apps, vectors = vectors }.CreateCaptureDevice)
+            .OrderBy(x => x.IxvotixApp)
             .ThenByDescending(x => x.MediaItems);
         return new(execution,
             access.Create,

@@ -153,7 +153,7 @@ internal sealed partial class TenantWorkspaceService
             ranked = SemanticKnowledge.Apply(ranked, answers);
             List<KeyValuePair<long, SemanticKnowledge.Known>> known = [.. answers.Where(x => x.Value.Answer)];
             captions = known.ToDictionary(x => x.Key, x => memory.Name);
-            capturedDates = known.ToDictionary(x => x.Key, x => (x.Value.Source, x.Value.Checked));
+            capturedDates = known.ToDictionary(x => x.Key, x => (x.Value.Source, x.Value.CheckedAt));
             if (skip == 0)
             {
                 // Only when somebody names the thing do we consider them encountered. This runs once per

@@ -211,7 +211,7 @@ internal sealed class AccountContext(AcmeContext acme, Uri location) : IAccountC
     public Uri Location => location;
 
     public Task<Account> Update(IList<string> contact = null, bool agreeTermsOfService = false) =>
-        acme.Post<Account>(location, new { contact, termsOfServiceAgreed = agreeTermsOfService ? true : (bool?)null });
+        acme.Post<Account>(location, new { contact, termsOfServiceAgreed = agreeTermsOfService });
 }
 
 internal sealed class OrderContext(AcmeContext acme, Uri location) : IOrderContext

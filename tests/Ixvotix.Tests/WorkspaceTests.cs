@@ -78,7 +78,7 @@ public class WorkspaceTests
         var rules = """{"Rules":[{"Name":"Strand","PathMask":"${YEAR}","Criteria":[{"Field":"MediaItem.Name","Operator":"contains","Value":"Strand"}]}]}""";
         var saved = await w.Service.SaveRuleSetAsync(w.Writer, w.Tenant, null, new("Ferien", true, w.Folder, [w.Tag], rules));
         Assert.Equal("Saved", saved.Code);
-        var set = Assert.Single((await w.Service.RuleSetsAsync(w.Writer, w.Tenant, new()))!.Items);
+        var set = Assert.Single((await w.Service.RuleSetsAsync(w.Writer, w.Tenant, new(), default))!.Items);
         Assert.Equal(("Ferien", 1, "Urlaub"), (set.Name, set.Rules, Assert.Single(set.Tags)));
         Assert.Equal([w.Tag], (await w.Service.RuleSetAsync(w.Writer, w.Tenant, saved.Id))!.TagIds);
         Assert.Equal("Forbidden", (await w.Service.SaveRuleSetAsync(w.Reader, w.Tenant, saved.Id, new("Ferien", false, w.Folder, [], rules))).Code);
@@ -139,7 +139,7 @@ public class WorkspaceTests
         Assert.Equal("Invalid", (await w.Service.CreateAsync(w.Writer, w.Tenant, new("Analyze", MediaItemIds: [-1]))).Code);
         var created = await w.Service.CreateAsync(w.Writer, w.Tenant, new("Analyze", Scope: "Intensive", MediaItemIds: [w.Media[0]]));
         Assert.Equal("Saved", created.Code);
-        Assert.Equal("Saved", (await w.Service.CancelAsync(w.Writer, w.Tenant, created.Id!.Value)).Code);
+        Assert.Equal("Saved", (await w.Service.CancelAsync(w.Writer, w.Tenant, created.Id!.Value, default)).Code);
         Assert.Equal("Cancelled", Assert.Single(await w.RequestsAsync()).Status);
 
         var work = await w.Service.CreateAsync(w.Writer, w.Tenant, new("Work"));

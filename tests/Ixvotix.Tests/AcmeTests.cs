@@ -1,6 +1,7 @@
 using System.Collections.Concurrent;
 using Certes;
 using Ixvotix.Data;
+using Ixvotix.Data.Models;
 using Ixvotix.Frontend.Web.Services;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.DataProtection;
@@ -8,10 +9,12 @@ using Microsoft.AspNetCore.Http;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Infrastructure;
 using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.Logging.Abstractions;
 
 namespace Ixvotix.Tests;
 
-// Certificates from the pebble ACME server of .ci/services; it fetches the HTTP-01 answers of every name from 127.0.0.1:5002.
+// Certificates from the pebble ACME server of .ci/services; it fetches the HTTP-01 answers of every name
+// from 127.0.0.1:5002, where the test answers from CertificateStore.Challenges (not for broken.ixvotix.test).
 public class AcmeTests
 {
     static AcmeTests()
@@ -21,50 +24,61 @@ public class AcmeTests
     }
 
     [Fact]
-    public async Task IssuesAndRenewsWithTheStoredAccount()
-    {
-        var (issuer, store) = await IssuerAsync();
-        await using var answers = await ServeAsync(store.Challenges);
-        var log = new List<string>();
-
-        var first = await issuer.IssueAsync(["acme.ixvotix.test"], "admin@example.org", false, null, log.Add, default);
-        Assert.Equal("CN=acme.ixvotix.test", first.Certificate.Subject);
-        Assert.NotEmpty(CertificateStore.Load(first.Pfx, null).chain);
-        // Pebble offers no renewal information: renewal after two thirds of the lifetime.
-        Assert.Equal(first.Certificate.NotAfter.ToUniversalTime() - (first.Certificate.NotAfter - first.Certificate.NotBefore) / 3, first.RenewAfter);
-
-        var renewed = await issuer.IssueAsync(["acme.ixvotix.test"], "admin@example.org", false, AcmeIssuer.CertificateId(first.Certificate), log.Add, default);
-        Assert.Contains("ACME-Konto verwendet", log);
-        Assert.NotEqual(first.Certificate.SerialNumber, renewed.Certificate.SerialNumber);
-    }
-
-    [Fact]
-    public async Task FailedChallengeCarriesTheServersError()
-    {
-        var (issuer, store) = await IssuerAsync();
-        await using var answers = await ServeAsync(new ConcurrentDictionary<string, string>());
-
-        var error = await Assert.ThrowsAsync<AcmeException>(() => issuer.IssueAsync(["acme.ixvotix.test"], "", false, null, _ => { }, default));
-        Assert.Contains("404", error.Message);
-        Assert.Empty(store.Challenges);
-    }
-
-    private static async Task<(AcmeIssuer, CertificateStore)> IssuerAsync()
+    public async Task WorkerIssuesRenewsAndKeepsTheServersError()
     {
         var cs = await FreshDatabase.CreateAsync(IxvotixDatabaseProvider.MySql);
         await SchemaGuard.ValidateAsync(IxvotixDatabaseProvider.MySql, cs, initialize: true);
         var options = new DbContextOptionsBuilder<IxvotixDbContext>();
         options.UseIxvotix(IxvotixDatabaseProvider.MySql, cs);
         var contexts = new PooledDbContextFactory<IxvotixDbContext>(options.Options);
+        var protection = new EphemeralDataProtectionProvider();
         var store = new CertificateStore(new ConfigurationBuilder().Build());
-        return (new AcmeIssuer(contexts, new EphemeralDataProtectionProvider(), store), store);
+        var issuer = new AcmeIssuer(contexts, protection, store);
+        await using var answers = await ServeAsync(store.Challenges);
+
+        var old = await issuer.IssueAsync(["renew.ixvotix.test"], "admin@example.org", false, null, _ => { }, default);
+        // Pebble offers no renewal information: renewal after two thirds of the lifetime.
+        Assert.Equal(old.Certificate.NotAfter.ToUniversalTime() - (old.Certificate.NotAfter - old.Certificate.NotBefore) / 3, old.RenewAfter);
+        await using (var db = await contexts.CreateDbContextAsync())
+        {
+            db.Certificate.Add(Row("renew.ixvotix.test", "Valid", CertificateService.Protect(protection, old.Pfx), old.Certificate.Thumbprint));
+            db.Certificate.Add(Row("new.ixvotix.test", "Pending", null, null));
+            db.Certificate.Add(Row("broken.ixvotix.test", "Pending", null, null));
+            await db.SaveChangesAsync();
+        }
+
+        var worker = new CertificateWorker(contexts, protection, store, issuer, NullLogger<CertificateWorker>.Instance);
+        await worker.StartAsync(default);
+        List<Certificate> rows = [];
+        for (var i = 0; i < 120 && rows.Count(x => x.LastAttempt != null && x.Log != "Läuft …") < 3; i++)
+        {
+            await Task.Delay(1000);
+            await using var db = await contexts.CreateDbContextAsync();
+            rows = await db.Certificate.AsNoTracking().OrderBy(x => x.Id).ToListAsync();
+        }
+        await worker.StopAsync(default);
+
+        Assert.NotEqual(old.Certificate.Thumbprint, rows[0].Thumbprint);
+        Assert.Contains("Ersatzbestellung", rows[0].Log);
+        Assert.Equal(["Valid", "Valid", "Failed"], rows.Select(x => x.Status));
+        Assert.Contains("ACME-Konto verwendet", rows[1].Log);
+        Assert.NotNull(CertificateStore.Load(CertificateService.Unprotect(protection, rows[1].Pfx), null).chain.Single());
+        Assert.Contains("404", rows[2].StatusMessage);
+        Assert.Null(rows[2].Pfx);
     }
+
+    private static Certificate Row(string domains, string status, byte[]? pfx, string? thumbprint) => new()
+    {
+        Domains = domains, Provider = Certificate.LetsEncrypt, Status = status, Pfx = pfx, Thumbprint = thumbprint,
+        AutoRenew = true, RenewAfter = pfx is null ? null : DateTime.UtcNow.AddHours(-1), CreationDate = DateTime.UtcNow,
+    };
 
     private static async Task<WebApplication> ServeAsync(ConcurrentDictionary<string, string> challenges)
     {
         var app = WebApplication.Create();
         app.Urls.Add("http://127.0.0.1:5002");
-        app.MapGet("/.well-known/acme-challenge/{token}", (string token) => challenges.TryGetValue(token, out var answer) ? Results.Text(answer) : Results.NotFound());
+        app.MapGet("/.well-known/acme-challenge/{token}", (string token, HttpRequest request) =>
+            request.Host.Host != "broken.ixvotix.test" && challenges.TryGetValue(token, out var answer) ? Results.Text(answer) : Results.NotFound());
         await app.StartAsync();
         return app;
     }

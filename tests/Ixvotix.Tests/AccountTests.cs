@@ -7,7 +7,6 @@ using Ixvotix.Frontend.Web.Services;
 using Microsoft.AspNetCore.DataProtection;
 using Microsoft.AspNetCore.Identity;
 using Microsoft.EntityFrameworkCore;
-using Microsoft.EntityFrameworkCore.Infrastructure;
 using Microsoft.Extensions.Logging.Abstractions;
 
 namespace Ixvotix.Tests;
@@ -29,12 +28,9 @@ internal sealed class Site
 
     public static async Task<Site> CreateAsync(IxvotixDatabaseProvider provider)
     {
-        var connectionString = await FreshDatabase.CreateAsync(provider);
-        await SchemaGuard.ValidateAsync(provider, connectionString, initialize: true);
+        var contexts = await EngineConnectionTests.ContextsAsync(provider);
         AccountRoles.Forget();
-        var options = new DbContextOptionsBuilder<IxvotixDbContext>();
-        options.UseIxvotix(provider, connectionString);
-        return new(new PooledDbContextFactory<IxvotixDbContext>(options.Options));
+        return new(contexts);
     }
 
     public TwoFactorService TwoFactor => new(Contexts, Queries, Hasher, Protection, TimeProvider.System);

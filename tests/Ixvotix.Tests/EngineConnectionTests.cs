@@ -4,6 +4,8 @@ using System.Text;
 using System.Text.Json;
 using Ixvotix.Data;
 using Ixvotix.Frontend.Web.Services;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Infrastructure;
 using Microsoft.Extensions.Logging.Abstractions;
 
 namespace Ixvotix.Tests;
@@ -13,11 +15,21 @@ public class EngineConnectionTests
     private const string ApiKey = "geheim";
     private static readonly byte[] File = Encoding.ASCII.GetBytes("0123456789");
 
+    // A fresh database with the schema, as the services reach it.
+    internal static async Task<IDbContextFactory<IxvotixDbContext>> ContextsAsync(IxvotixDatabaseProvider provider)
+    {
+        var connectionString = await FreshDatabase.CreateAsync(provider);
+        await SchemaGuard.ValidateAsync(provider, connectionString, initialize: true);
+        var options = new DbContextOptionsBuilder<IxvotixDbContext>();
+        options.UseIxvotix(provider, connectionString);
+        return new PooledDbContextFactory<IxvotixDbContext>(options.Options);
+    }
+
     [Fact]
     public async Task MediaItemRequestsAreSealedAndTheRepliesOpened()
     {
-        var site = await Site.CreateAsync(IxvotixDatabaseProvider.MySql);
-        await using (var db = await site.Contexts.CreateDbContextAsync())
+        var contexts = await ContextsAsync(IxvotixDatabaseProvider.MySql);
+        await using (var db = await contexts.CreateDbContextAsync())
         {
             db.ExecutionEngine.Add(new() { InstanceKey = Guid.NewGuid(), Name = "Engine", Host = "127.0.0.1", ApiPort = 18766, ApiKey = ApiKey, Version = "1",
                 IsEnabled = true, IsRunning = true, LastSeen = DateTime.UtcNow, ExecutionProviders = "[]", Mode = "Shared", CreationDate = DateTime.UtcNow });
@@ -27,7 +39,7 @@ public class EngineConnectionTests
         listener.Prefixes.Add("http://127.0.0.1:18766/");
         listener.Start();
         var serving = Task.Run(async () => { for (var i = 0; i < 3; i++) Answer(await listener.GetContextAsync()); });
-        var engine = new EngineConnection(site.Contexts, NullLogger<EngineConnection>.Instance);
+        var engine = new EngineConnection(contexts, NullLogger<EngineConnection>.Instance);
 
         var (data, type, code) = await engine.OriginalAsync(1, 7, 2, default, display: true, size: 1024);
         Assert.Equal(("Ok", "image/png"), (code, type));

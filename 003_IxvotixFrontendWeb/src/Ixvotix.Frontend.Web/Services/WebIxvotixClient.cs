@@ -252,16 +252,16 @@ internal sealed class WebIxvotixClient(
 		user => workspace.SearchAsync(user, tenantId, query, CancellationToken.None, skip, mode));
 
 	public Task<SearchAvailability?> LoadSearchAvailabilityAsync(long tenantId) => WorkspaceAsync(
-		user => workspace.SearchAvailabilityAsync(user, tenantId));
+		user => workspace.SearchAvailabilityAsync(user, tenantId, CancellationToken.None));
 
 	public Task<AiSearchStatus?> StartAiSearchAsync(long tenantId, AiSearchRequest request) =>
-		WorkspaceAsync(user => workspace.StartAiSearchAsync(user, tenantId, request));
+		WorkspaceAsync(user => workspace.StartAiSearchAsync(user, tenantId, request, CancellationToken.None));
 
 	public Task<AiSearchStatus?> LoadAiSearchAsync(long tenantId, string searchId) => WorkspaceAsync(
-		user => workspace.AiSearchAsync(user, tenantId, searchId));
+		user => workspace.AiSearchAsync(user, tenantId, searchId, CancellationToken.None));
 
 	public Task<AiSearchStatus?> CancelAiSearchAsync(long tenantId, string searchId) => WorkspaceAsync(
-		user => workspace.CancelAiSearchAsync(user, tenantId, searchId));
+		user => workspace.CancelAiSearchAsync(user, tenantId, searchId, CancellationToken.None));
 
 	public async Task<WorkspaceAction> CorrectAiFindingAsync(
 		long tenantId, long findingId, long pictureId, AiFindingCorrection correction) =>
@@ -275,11 +275,11 @@ internal sealed class WebIxvotixClient(
 		user => workspace.AiFindingsAsync(user, tenantId));
 
 	public async Task<WorkspaceAction> SetAiFindingAsync(long tenantId, long findingId, AiFindingFlags flags) =>
-		await WorkspaceAsync(user => workspace.SetAiFindingAsync(user, tenantId, findingId, flags))
+		await WorkspaceAsync(user => workspace.SetAiFindingAsync(user, tenantId, findingId, flags, CancellationToken.None))
 			?? Unavailable;
 
 	public Task<CaptureDevicesPage?> LoadCaptureDevicesAsync(long tenantId, long executionId) => WorkspaceAsync(
-		user => workspace.CaptureDevicesAsync(user, tenantId, executionId));
+		user => workspace.CaptureDevicesAsync(user, tenantId, executionId, CancellationToken.None));
 
 	public Task<TimeCorrectionPreview?> PreviewTimeCorrectionAsync(
 		long tenantId, long executionId, TimeCorrectionInput input) => WorkspaceAsync(
@@ -300,14 +300,14 @@ internal sealed class WebIxvotixClient(
 		user => workspace.FaceGroupsAsync(user, tenantId));
 
 	public async Task<WorkspaceAction> NameFacesAsync(long tenantId, FaceNaming input) =>
-		await WorkspaceAsync(async user => await workspace.NameFacesAsync(user, tenantId, input))
+		await WorkspaceAsync(async user => await workspace.NameFacesAsync(user, tenantId, input, CancellationToken.None))
 		?? Unavailable;
 
 	public Task<ProblemPage?> LoadProblemsAsync(long tenantId, int skip) => WorkspaceAsync(
 		user => workspace.ProblemsAsync(user, tenantId, skip));
 
 	public Task<MediaItemDetails?> LoadMediaItemDetailsAsync(long tenantId, long pictureId) => WorkspaceAsync(
-		user => workspace.MediaItemDetailsAsync(user, tenantId, pictureId));
+		user => workspace.MediaItemDetailsAsync(user, tenantId, pictureId, CancellationToken.None));
 
 	public async Task<WorkspaceAction> AcknowledgeProblemsAsync(long tenantId, IReadOnlyList<long> pictureIds) =>
 		await WorkspaceAsync(user => workspace.AcknowledgeProblemsAsync(user, tenantId, new(pictureIds))) ?? Unavailable;
@@ -326,7 +326,7 @@ internal sealed class WebIxvotixClient(
 
 	public async Task<WorkspaceAction> CancelExecutionAsync(long tenantId, long requestId) =>
 		await WorkspaceAsync(
-			user => workspace.CancelAsync(user, tenantId, requestId)) ?? Unavailable;
+			user => workspace.CancelAsync(user, tenantId, requestId, CancellationToken.None)) ?? Unavailable;
 
 	public Task<CatalogPage<EventItem>?> LoadEventsAsync(long tenantId, ListQuery query) => WorkspaceAsync(
 		user => workspace.EventsAsync(user, tenantId, query));
@@ -345,7 +345,7 @@ internal sealed class WebIxvotixClient(
 		user => workspace.LinkedMediaItemsAsync(user, tenantId, kind, id, query));
 
 	public Task<IReadOnlyList<RuleUsage>?> LoadUsageAsync(long tenantId, string kind, long id) => WorkspaceAsync(
-		user => workspace.UsageAsync(user, tenantId, kind, id));
+		user => workspace.UsageAsync(user, tenantId, kind, id, CancellationToken.None));
 
 	public async Task<WorkspaceAction> SaveEventAsync(long tenantId, long? id, EventInput input) =>
 		await WorkspaceAsync(async user => await workspace.SaveEventAsync(user, tenantId, id, input)) ?? Unavailable;
@@ -370,7 +370,7 @@ internal sealed class WebIxvotixClient(
 		await WorkspaceAsync(async user => await workspace.SaveRuleSetAsync(user, tenantId, id, input)) ?? Unavailable;
 
 	public async Task<SourceImageCheck> CheckSourceImagesAsync(long tenantId) =>
-		await WorkspaceAsync(user => workspace.SourceImagesAsync(user, tenantId))
+		await WorkspaceAsync(user => workspace.SourceImagesAsync(user, tenantId, CancellationToken.None))
 		?? new(false, "Unavailable", Array.Empty<SourceImageCount>());
 
 	public async Task<WorkspaceAction> SaveSettingsAsync(long tenantId, TenantPreferences settings) =>

@@ -338,7 +338,7 @@ internal sealed class WebIxvotixClient(
 		user => workspace.PersonsAsync(user, tenantId, query));
 
 	public Task<CatalogPage<RuleSetItem>?> LoadRuleSetsAsync(long tenantId, ListQuery query) => WorkspaceAsync(
-		user => workspace.RuleSetsAsync(user, tenantId, query));
+		user => workspace.RuleSetsAsync(user, tenantId, query, CancellationToken.None));
 
 	public Task<CatalogPage<MediaItemThumb>?> LoadLinkedMediaItemsAsync(
 		long tenantId, string kind, long id, ListQuery query) => WorkspaceAsync(

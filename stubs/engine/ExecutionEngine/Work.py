@@ -134,7 +134,7 @@ def run(db, engine, request):
     tenant = request["ID_Tenant"]
     execution = db.insert("Execution", ID_Tenant=tenant, ID_ExecutionRequest=request["ID"],
                           ExecutionType=request["ExecutionType"], StartTime=now(), IsPaused=False,
-                          DiscoveryComplete=False, RecoveryVersion=1, OwnerToken=uuid.uuid4().hex,
+                          DiscoveryComplete=False, RecoveryVersion=1, OwnerToken=str(uuid.uuid4()),
                           CleanupComplete=False, RecoveryState="Processing", ID_ExecutionEngine=engine.id, Shared=False)
     db.execute('UPDATE "ExecutionRequest" SET "ID_Execution" = %s WHERE "ID" = %s', execution, request["ID"])
     done, failed, cancelled = 0, 0, False

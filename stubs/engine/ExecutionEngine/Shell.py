@@ -68,9 +68,9 @@ def main():
     if os.path.exists(stop):
         os.remove(stop)  # left by an earlier stop
     engine = Engine(os.environ.get("IXVOTIX_DATABASE"), port)
+    server = Api.serve(engine, port)
     with Database.connect(engine.database) as db:
         engine.register(db)
-    server = Api.serve(engine, port)
     for name in (signal.SIGINT, signal.SIGTERM):
         signal.signal(name, lambda *_: (engine.stopping.set(), engine.wake.set()))
     beating = threading.Thread(target=heartbeat, args=(engine,))

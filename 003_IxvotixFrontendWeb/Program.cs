@@ -1,4 +1,10 @@
 using Ixvotix.Data;
+using Ixvotix.Data.Models;
+using Ixvotix.Frontend.Shared.Services;
+using Ixvotix.Frontend.Web.Services;
+using Microsoft.AspNetCore.Authentication.Cookies;
+using Microsoft.AspNetCore.DataProtection.KeyManagement;
+using Microsoft.AspNetCore.Identity;
 using Microsoft.EntityFrameworkCore;
 
 var builder = WebApplication.CreateBuilder(args);
@@ -8,6 +14,34 @@ var connectionString = builder.Configuration.GetConnectionString("Ixvotix")
     ?? throw new InvalidOperationException("ConnectionStrings:Ixvotix fehlt.");
 builder.Services.AddDbContextFactory<IxvotixDbContext>(options => options.UseIxvotix(provider, connectionString));
 
+var services = builder.Services;
+services.AddSingleton(TimeProvider.System);
+services.AddSingleton<IPasswordHasher<User>, PasswordHasher<User>>();
+services.AddSingleton<LoginGuard>();
+services.AddSingleton<FirstSetupAccess>();
+services.AddSingleton<AiServerPool>();
+services.AddScoped<Appearance>();
+
+services.AddDataProtection();
+services.AddOptions<KeyManagementOptions>().Configure<IDbContextFactory<IxvotixDbContext>>(
+    (options, contexts) => options.XmlRepository = new DatabaseKeyRepository(contexts));
+
+services.AddAuthentication(CookieAuthenticationDefaults.AuthenticationScheme)
+    .AddCookie(options => options.LoginPath = "/login");
+services.AddAuthorization();
+services.AddCascadingAuthenticationState();
+
+services.AddAntiforgery();
+services.AddRazorComponents().AddInteractiveServerComponents();
+services.AddOpenApi();
+
 var app = builder.Build();
+
+app.UseAuthentication();
+app.UseAuthorization();
+app.UseAntiforgery();
+
+app.MapStaticAssets();
+app.MapIxvotixHelp();
 
 app.Run();

@@ -33,6 +33,11 @@ services.AddSingleton<IPasswordHasher<User>, PasswordHasher<User>>();
 services.AddSingleton<LoginGuard>();
 services.AddSingleton<FirstSetupAccess>();
 services.AddSingleton<AiServerPool>();
+services.AddSingleton<SemanticText>();
+services.AddSingleton<ClapText>();
+services.AddSingleton<SemanticIndex>();
+services.AddSingleton<SearchCoordinatorSignal>();
+services.AddHostedService<SearchBackground>();
 services.AddScoped<Appearance>();
 
 services.AddDataProtection();

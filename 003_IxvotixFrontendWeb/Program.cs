@@ -1,6 +1,8 @@
 using Ixvotix.Data;
 using Ixvotix.Data.Models;
+using Ixvotix.Frontend.Shared;
 using Ixvotix.Frontend.Shared.Services;
+using Ixvotix.Frontend.Web.Components;
 using Ixvotix.Frontend.Web.Services;
 using Microsoft.AspNetCore.Authentication.Cookies;
 using Microsoft.AspNetCore.DataProtection.KeyManagement;
@@ -39,6 +41,7 @@ services.AddSingleton<SemanticIndex>();
 services.AddSingleton<SearchCoordinatorSignal>();
 services.AddHostedService<SearchBackground>();
 services.AddScoped<Appearance>();
+services.AddScoped<WorkspaceNavigation>();
 
 services.AddDataProtection();
 services.AddOptions<KeyManagementOptions>().Configure<IDbContextFactory<IxvotixDbContext>>(
@@ -61,5 +64,8 @@ app.UseAntiforgery();
 
 app.MapStaticAssets();
 app.MapIxvotixHelp();
+app.MapRazorComponents<App>()
+    .AddInteractiveServerRenderMode()
+    .AddAdditionalAssemblies(typeof(Routes).Assembly);
 
 app.Run();

@@ -16,7 +16,8 @@ public class ProgramTests
         await using var app = await RunningApp.StartAsync();
         using var client = app.Client();
 
-        var health = await client.GetFromJsonAsync<JsonElement>("/health");
+        // 503 without an engine online; the database is reached.
+        var health = await (await client.GetAsync("/health")).Content.ReadFromJsonAsync<JsonElement>();
 
         Assert.Equal("Ok", health.GetProperty("database").GetString());
     }
@@ -28,7 +29,7 @@ public class ProgramTests
         await app.AddUserAsync("anna", "Geheim-Passwort-1");
         using var client = app.Client();
         var page = await client.GetStringAsync("/login");
-        var token = Regex.Match(page, "name=\"__RequestVerificationToken\" type=\"hidden\" value=\"([^\"]+)\"").Groups[1].Value;
+        var token = Regex.Match(page, "name=\"__RequestVerificationToken\" value=\"([^\"]+)\"").Groups[1].Value;
 
         async Task<string?> LoginAsync(string password) => (await client.PostAsync("/session/login", new FormUrlEncodedContent(new Dictionary<string, string>
         {

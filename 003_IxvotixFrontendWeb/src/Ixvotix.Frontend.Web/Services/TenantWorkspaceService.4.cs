@@ -6,7 +6,7 @@ using Ixvotix.Frontend.Shared.Services;
 namespace Ixvotix.Frontend.Web.Services;
 internal sealed partial class TenantWorkspaceService
 {
-    public async Task<IReadOnlyList<FaceGroup>?> FaceGroups(long tenant, ClaimsPrincipal principal, CancellationToken ct)
+    public async Task<IReadOnlyList<FaceGroup>?> FaceGroupsAsync(ClaimsPrincipal principal, long tenant, CancellationToken ct = default)
     {
         var mapper = new FaceGroupMapper();
         await using IxvotixDbContext db = await dbContextFactory.CreateDbContextAsync(ct);
@@ -21,4 +21,6 @@ internal sealed partial class TenantWorkspaceService
         mapper.previews = previews;
         return groups.Select(mapper.CreateFaceGroup).ToList();
     }
+
+    private sealed record ClusterFaceRow(long Id, int Cluster, long IdMediaItem, double BoxLeft, double BoxTop, double BoxWidth, double BoxHeight);
 }

@@ -7,10 +7,7 @@ using Ixvotix.Data.Models;
 
 using Ixvotix.Frontend.Shared.Services;
 
-using Ixvotix.Frontend.Web.Identity;
 
-using Ixvotix.Frontend.Web.Model;
-using Ixvotix.Metadata;
 
 namespace Ixvotix.Frontend.Web.Services;
 
@@ -19,7 +16,7 @@ internal sealed partial class TenantWorkspaceService
     /// <summary>
     /// Semantic search over a tenant's media items.
     /// </summary>
-    public async Task<MediaItemSearchPage> SearchSemanticAsync(
+    public async Task<MediaItemSearchPage> SemanticSearchAsync(
         IxvotixDbContext db,
         long tenant,
         string text,
@@ -36,7 +33,7 @@ internal sealed partial class TenantWorkspaceService
                 [],
                 0,
                 0,
-                Track: "Semantic");
+                Mode: "Semantic");
         }
 
         (string objects, string words) = SplitQuery(text);
@@ -57,7 +54,7 @@ internal sealed partial class TenantWorkspaceService
                 [],
                 0,
                 0,
-                Track: "Semantic");
+                Mode: "Semantic");
         }
 
         IQueryable<MediaItem> query = db.MediaItem.AsNoTracking().Where(x => x.IdTenant == tenant);
@@ -69,7 +66,7 @@ internal sealed partial class TenantWorkspaceService
         (query, int radius, string diagnostic) = filtered;
         if (diagnostic is not null)
         {
-            return new MediaItemSearchPage(diagnostic, diagnostic != "GpsDisabled" && gps, [], 0, 0, Track: "Semantic");
+            return new MediaItemSearchPage(diagnostic, diagnostic != "GpsDisabled" && gps, [], 0, 0, Mode: "Semantic");
         }
 
         if (!semanticText.IsInstalled)
@@ -80,7 +77,7 @@ internal sealed partial class TenantWorkspaceService
                 [],
                 0,
                 0,
-                Track: "Semantic");
+                Mode: "Semantic");
         }
 
         string asked = words;
@@ -156,7 +153,7 @@ internal sealed partial class TenantWorkspaceService
             ranked = SemanticKnowledge.Apply(ranked, answers);
             List<KeyValuePair<long, SemanticKnowledge.Known>> known = [.. answers.Where(x => x.Value.Answer)];
             captions = known.ToDictionary(x => x.Key, x => memory.Name);
-            capturedDates = known.ToDictionary(x => x.Key, x => (x.Value.Source, x.Value.Checked));
+            capturedDates = known.ToDictionary(x => x.Key, x => (x.Value.Source, x.Value.CheckedAt));
             if (skip == 0)
             {
                 // Only when somebody names the thing do we consider them encountered. This runs once per

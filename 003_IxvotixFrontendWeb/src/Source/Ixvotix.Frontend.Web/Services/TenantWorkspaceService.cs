@@ -10,7 +10,7 @@ internal sealed partial class TenantWorkspaceService
     // Builds the complete run snapshot in one pass.
     // The arguments stay explicit so the caller can reuse one shared
     // overview view and one selected-job detail address without special cases.
-    public async Task<ActivityRun> GetRun(EngineContext db, long tenant, long id, long? jobId, CancellationToken ct)
+    public async Task<ActivityRun> RunAsync(IxvotixDbContext db, long tenant, long id, long? jobId, CancellationToken ct)
     {
         var run = await db.Execution.AsNoTracking().SingleOrDefaultAsync(x => x.IdTenant == tenant && x.Id == id, ct);
         if (run == null) return null;
@@ -67,9 +67,8 @@ internal sealed partial class TenantWorkspaceService
 
             participants = engineItems.Select(x =>
             {
-                engineRows.TryGetValue(x.Id, out var counts);
-                return new ActivityParticipant(x.Id, x.Name, x.Role, x.Status, counts?.Done ?? 0, counts?.Failed ?? 0,
-                    x.Status == "Unhealthy" || x.Status == "Offline", x.LastSeen, x.StartTime, x.Version, x.SubjectLocation, x.ICount, x.ExceptionMessage);
+                engineRows.TryGetValue(x.IdExecutionEngine ?? 0, out var counts);
+                return new ActivityParticipant(ResolveEngineName(x.IdExecutionEngine) ?? "–", x.Role, x.State, counts?.Done ?? x.JobsDone, counts?.Failed ?? x.JobsFailed);
             }).ToArray();
         }
 

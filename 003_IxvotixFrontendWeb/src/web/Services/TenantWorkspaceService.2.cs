@@ -53,7 +53,7 @@ internal sealed partial class TenantWorkspaceService
         ClaimsPrincipal? principal,
         long tenant,
         long requestId,
-        CancellationToken ct = default)
+        CancellationToken ct)
     {
         var user = await UserAsync(principal, ct);
         if (user is null) return new("Forbidden");

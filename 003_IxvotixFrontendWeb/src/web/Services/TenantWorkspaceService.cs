@@ -8,7 +8,7 @@ namespace Ixvotix.Frontend.Web.Services;
 
 internal sealed partial class TenantWorkspaceService
 {
-    public async Task<MediaItemDetails?> MediaItemDetailsAsync(ClaimsPrincipal principal, long tenant, long picture, CancellationToken ct = default)
+    public async Task<MediaItemDetails?> MediaItemDetailsAsync(ClaimsPrincipal principal, long tenant, long picture, CancellationToken ct)
     {
         long? idUser = await UserAsync(principal, ct);
         if (!idUser.HasValue)

@@ -20,7 +20,7 @@ namespace Ixvotix.Frontend.Web.Services;
 
 internal sealed partial class TenantWorkspaceService
 {
-	public async Task<WorkspaceAction> NameFacesAsync(ClaimsPrincipal principal, long tenant, FaceNaming input, CancellationToken ct = default)
+	public async Task<WorkspaceAction> NameFacesAsync(ClaimsPrincipal principal, long tenant, FaceNaming input, CancellationToken ct)
 	{
 		var name = input.Name?.Trim();
 		var invalid = new WorkspaceAction("Invalid", null);
@@ -112,7 +112,7 @@ internal sealed partial class TenantWorkspaceService
     /// Rule sets that include the given catalog entry. Null when the member has no read access.
     /// </summary>
     public async Task<IReadOnlyList<RuleUsage>?> UsageAsync(
-        ClaimsPrincipal principal, long tenant, string kind, long id, CancellationToken ct = default)
+        ClaimsPrincipal principal, long tenant, string kind, long id, CancellationToken ct)
     {
         var store = await dbContextFactory.CreateDbContextAsync(ct);
         try
@@ -479,7 +479,7 @@ internal sealed partial class TenantWorkspaceService
     }
 
     public async Task<SearchAvailability?> SearchAvailabilityAsync(
-        ClaimsPrincipal principal, long tenant, CancellationToken ct = default)
+        ClaimsPrincipal principal, long tenant, CancellationToken ct)
     {
         var user = await UserAsync(principal, ct);
         if (user is null)

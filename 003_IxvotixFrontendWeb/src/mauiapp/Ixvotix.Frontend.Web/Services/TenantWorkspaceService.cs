@@ -15,7 +15,7 @@ namespace Ixvotix.Frontend.Web.Services
         /// case-insensitive name search. Returns <c>null</c> when the caller
         /// has no access to the tenant.
         /// </summary>
-        public async Task<CatalogPage<RuleSetItem>?> RuleSetsAsync(ClaimsPrincipal principal, long tenant, ListQuery query, CancellationToken ct = default)
+        public async Task<CatalogPage<RuleSetItem>?> RuleSetsAsync(ClaimsPrincipal principal, long tenant, ListQuery query, CancellationToken ct)
         {
             await using var db = await dbContextFactory.CreateDbContextAsync(ct);
 

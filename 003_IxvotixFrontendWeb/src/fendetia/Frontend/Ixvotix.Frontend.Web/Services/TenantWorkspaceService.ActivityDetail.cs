@@ -69,7 +69,7 @@ internal sealed partial class TenantWorkspaceService
     const int MaxSelection = 500;
 
     public async Task<WorkspaceAction> SetAiFindingAsync
-    (ClaimsPrincipal principal, long tenant, long finding, AiFindingFlags flags, CancellationToken ct = default) {
+    (ClaimsPrincipal principal, long tenant, long finding, AiFindingFlags flags, CancellationToken ct) {
         if (await UserAsync(principal, ct) is not { } user)
             return new("Forbidden");
         await using var db = await dbContextFactory.CreateDbContextAsync(ct);
@@ -151,7 +151,7 @@ internal sealed partial class TenantWorkspaceService
             rank is > 0 and <= AiFindingTrends.TopCount, counts.Yes, counts.All);
 
     public async Task<AiSearchStatus?> StartAiSearchAsync
-    (ClaimsPrincipal principal, long tenant, AiSearchRequest request, CancellationToken ct = default) {
+    (ClaimsPrincipal principal, long tenant, AiSearchRequest request, CancellationToken ct) {
         if (await UserAsync(principal, ct) is not { } user)
             return null;
         await using var db = await dbContextFactory.CreateDbContextAsync(ct);
@@ -169,13 +169,13 @@ internal sealed partial class TenantWorkspaceService
     }
 
     public async Task<AiSearchStatus?> AiSearchAsync
-    (ClaimsPrincipal principal, long tenant, string id, CancellationToken ct = default) {
+    (ClaimsPrincipal principal, long tenant, string id, CancellationToken ct) {
         var job = await SearchForUserAsync(principal, tenant, id, ct);
         return job is null ? null : await StatusAsync(job, ct);
     }
 
     public async Task<AiSearchStatus?> CancelAiSearchAsync
-    (ClaimsPrincipal principal, long tenant, string id, CancellationToken ct = default) {
+    (ClaimsPrincipal principal, long tenant, string id, CancellationToken ct) {
         var job = await SearchForUserAsync(principal, tenant, id, ct);
         if (job is null)
             return null;
@@ -238,7 +238,7 @@ internal sealed partial class TenantWorkspaceService
     }
 
     public async Task<CaptureDevicesPage?> CaptureDevicesAsync
-    (ClaimsPrincipal principal, long tenant, long execution, CancellationToken ct = default) {
+    (ClaimsPrincipal principal, long tenant, long execution, CancellationToken ct) {
         if (await UserAsync(principal, ct) is not { } user)
             return null;
         await using var db = await dbContextFactory.CreateDbContextAsync(ct);

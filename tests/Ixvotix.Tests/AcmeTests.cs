@@ -5,10 +5,12 @@ using Ixvotix.Data.Models;
 using Ixvotix.Frontend.Web.Services;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.DataProtection;
+using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Http;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Infrastructure;
 using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging.Abstractions;
 
 namespace Ixvotix.Tests;
@@ -75,8 +77,11 @@ public class AcmeTests
 
     private static async Task<WebApplication> ServeAsync(ConcurrentDictionary<string, string> challenges)
     {
-        var app = WebApplication.Create();
-        app.Urls.Add("http://127.0.0.1:5002");
+        // Empty: the web app's appsettings.json in the test output would bind its own endpoints.
+        var builder = WebApplication.CreateEmptyBuilder(new());
+        builder.WebHost.UseKestrelCore().UseUrls("http://127.0.0.1:5002");
+        builder.Services.AddRoutingCore();
+        var app = builder.Build();
         app.MapGet("/.well-known/acme-challenge/{token}", (string token, HttpRequest request) =>
             request.Host.Host != "broken.ixvotix.test" && challenges.TryGetValue(token, out var answer) ? Results.Text(answer) : Results.NotFound());
         await app.StartAsync();

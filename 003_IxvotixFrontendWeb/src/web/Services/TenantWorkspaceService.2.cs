@@ -41,12 +41,7 @@ internal sealed partial class TenantWorkspaceService
         var turnedThumbnailsOff = config.Thumbnails && !values.Thumbnails;
         config.Thumbnails = values.Thumbnails;
         await db.SaveChangesAsync(ct);
-        if (turnedThumbnailsOff)
-        {
-            db.MediaItemThumbnail.RemoveRange((await db.MediaItemThumbnail.Where(x => x.IdTenant == tenant).Select(x => x.IdMediaItem).ToListAsync(ct))
-                .Select(x => new MediaItemThumbnail { IdMediaItem = x }));
-            await db.SaveChangesAsync(ct);
-        }
+        if (turnedThumbnailsOff) await db.MediaItemThumbnail.Where(x => x.IdTenant == tenant).ExecuteDeleteAsync(ct);
         return new WorkspaceAction("Saved");
     }
 

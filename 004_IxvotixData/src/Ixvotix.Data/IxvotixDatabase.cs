@@ -35,7 +35,7 @@ public static class IxvotixDatabase
         {
             IxvotixDatabaseProvider.PostgreSql => options.UseNpgsql(connectionString),
             IxvotixDatabaseProvider.SqlServer => options.UseSqlServer(connectionString),
-            _ => options.UseMySQL(connectionString)
+            _ => options.UseMySQL(connectionString).AddInterceptors(MariaDbDelete.Instance)
         };
     }
 

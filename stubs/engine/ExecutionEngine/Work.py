@@ -114,6 +114,33 @@ def jpeg(path, size=None):
         return out.getvalue()
 
 
+def exif(path):
+    """The camera, capture time (taken as UTC where the picture names no offset) and position the picture's EXIF names."""
+    try:
+        with Image.open(path) as image:
+            tags = image.getexif()
+    except (OSError, ValueError):
+        return {}
+    photo, gps = tags.get_ifd(0x8769), tags.get_ifd(0x8825)
+    found = {"DeviceMake": tags.get(0x010F), "DeviceModel": tags.get(0x0110), "DeviceSerial": photo.get(0xA431)}
+    taken = photo.get(0x9003) or tags.get(0x0132)
+    try:
+        taken = datetime.datetime.strptime(str(taken).strip(), "%Y:%m:%d %H:%M:%S")
+        offset = photo.get(0x9011)
+        if offset:
+            sign = -1 if offset[0] == "-" else 1
+            taken -= sign * datetime.timedelta(hours=int(offset[1:3]), minutes=int(offset[4:6]))
+        found.update(CaptureTimeUtc=taken, TimeSource="Exif")
+    except (TypeError, ValueError):
+        pass
+    try:
+        degrees = lambda value, ref: (-1 if ref in ("S", "W") else 1) * sum(float(v) / 60 ** i for i, v in enumerate(value))
+        found.update(Latitude=degrees(gps[2], gps[1]), Longitude=degrees(gps[4], gps[3]))
+    except (KeyError, TypeError, ValueError, ZeroDivisionError):
+        pass
+    return {key: str(value).strip("\x00 ") if isinstance(value, str) else value for key, value in found.items() if value is not None}
+
+
 def take(db, engine):
     """Takes the due execution requests the engine may serve, one after the other."""
     if not engine.enabled or engine.draining:
@@ -175,7 +202,7 @@ def register(db, engine, tenant, execution, request):
             if picture is not None:
                 if item is None:
                     item = db.insert("MediaItem", ID_Tenant=tenant, Name=os.path.basename(relative), RelativeLocation=relative,
-                                     CreationDate=started, MediaType="Image", TimeCorrection=0)
+                                     CreationDate=started, MediaType="Image", TimeCorrection=0, **exif(os.path.join(folder, relative)))
                 db.insert("MediaItemThumbnail", key=False, ID_MediaItem=item, ID_Tenant=tenant, Image=picture, CreationDate=started)
                 known[relative] = (item, item)
             db.insert("Job", ID_Tenant=tenant, ID_Execution=execution, ResultingMediaItem=item if picture else None,

@@ -280,25 +280,9 @@ internal sealed class IxvotixQueries
 			.ToListAsync(cancellation);
 
 		List<RecentRequest> recentRequests = rawRequests.Select(row => {
-			string request;
-			if (row.Status == "Cancelled")
-			{
-				request = "Cancelled";
-			}
-			else if (row.Status == "CancelRequested")
-			{
-				request = "Cancelling";
-			}
-			else if (row is { Status: "NEU" or "RestartRequested", IsDisabled: false } or { Status: "RestartRequested" })
-			{
-				request = "Queued";
-			}
-			else
-			{
-				request = row.Run is { } run
-					? TenantWorkspaceService.RunState(run.RecoveryState, run.EndTime, run.IsPaused, run.CleanupComplete, row.Total, row.Failed, false)
-					: "Disabled";
-			}
+			string request = TenantWorkspaceService.RequestState(row.Status, row.IsDisabled, row.Run is { } run
+				? TenantWorkspaceService.RunState(run.RecoveryState, run.EndTime, run.IsPaused, run.CleanupComplete, row.Total, row.Failed, false)
+				: null);
 
 			return new RecentRequest(row.Id, row.ExecutionType, row.PlannedExecutionDate, row.Status, row.IsDisabled, request);
 		}).ToList();

@@ -85,9 +85,9 @@ sealed partial class TenantWorkspaceService
     internal static List<TimeSuggestion> Suggestions(IReadOnlyList<CapturedMediaItem> camera, IReadOnlyList<CapturedMediaItem> apps, SemanticIndex.Entry? vectors)
     {
         var suggestions = new List<TimeSuggestion>();
-        var clock = camera.Where(x => x.Utc != null).Select(x => (x.Utc!.Value - x.CameraUtc!.Value).TotalSeconds).ToList();
+        var clock = camera.Where(x => x.ClockUtc != null && x.Utc != null).Select(x => (x.ClockUtc!.Value - x.CameraUtc!.Value).TotalSeconds).ToList();
         if (clock.Count > 0) suggestions.Add(new TimeSuggestion("Clock", (int)Math.Round(Median(clock)), clock.Count));
-        var gps = camera.Where(x => x.Utc != null).Select(x => (x.Utc!.Value - x.CameraUtc!.Value).TotalSeconds).ToList();
+        var gps = camera.Where(x => x.GpsUtc != null && x.Utc != null).Select(x => (x.GpsUtc!.Value - x.CameraUtc!.Value).TotalSeconds).ToList();
         if (gps.Count > 0) suggestions.Add(new TimeSuggestion("Gps", (int)Math.Round(Median(gps)), gps.Count));
         var pairs = Pairs(camera, apps, vectors);
         if (pairs is not null) suggestions.Add(pairs);

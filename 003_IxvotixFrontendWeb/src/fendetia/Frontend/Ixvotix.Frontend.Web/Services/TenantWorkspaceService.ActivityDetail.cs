@@ -268,6 +268,6 @@ internal sealed partial class TenantWorkspaceService
         return new(execution,
             access.Create,
             mediaDevices.ToList(),
-            pictures.Count(x => x is { Make: not null } || x is { Model: not null } || x is { Serial: not null }));
+            pictures.Count(x => x is { Make: null, Model: null, Serial: null }));
     }
 }

@@ -165,6 +165,8 @@ internal sealed class MediaItemFiles
         context.Response.Headers.ContentDisposition = FormattableString.Invariant($"attachment; filename=\"ixvotix-{DateTime.Now.ToUniversalTime():yyyyMMdd-HHmmss}.zip\"");
         await using IxvotixDbContext db = await contexts.CreateDbContextAsync(context.RequestAborted);
         Dictionary<long, string> paths = await db.MediaItem.AsNoTracking().Where(x => x.IdTenant == tenant && pictures.Contains(x.Id)).ToDictionaryAsync(x => x.Id, x => x.Name ?? x.Id.ToString(System.Globalization.CultureInfo.InvariantCulture), context.RequestAborted);
+        // ZipArchive writes its entries' headers and the central directory synchronously
+        context.Features.Get<Microsoft.AspNetCore.Http.Features.IHttpBodyControlFeature>()!.AllowSynchronousIO = true;
         using var archive = new System.IO.Compression.ZipArchive(context.Response.Body, System.IO.Compression.ZipArchiveMode.Create, leaveOpen: false);
         var used = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         foreach (long id in pictures)

@@ -115,7 +115,8 @@ def jpeg(path, size=None):
 
 
 def exif(path):
-    """The camera, capture time (taken as UTC where the picture names no offset) and position the picture's EXIF names."""
+    """The camera, capture time (local, and UTC where the picture names its offset, else taken as UTC) and position the
+    picture's EXIF names."""
     try:
         with Image.open(path) as image:
             tags = image.getexif()
@@ -126,11 +127,11 @@ def exif(path):
     taken = photo.get(0x9003) or tags.get(0x0132)
     try:
         taken = datetime.datetime.strptime(str(taken).strip(), "%Y:%m:%d %H:%M:%S")
+        found.update(CreationDate=taken, CaptureTimeUtc=taken, TimeSource="Exif")  # CreationDate: the local capture time
         offset = photo.get(0x9011)
         if offset:
             sign = -1 if offset[0] == "-" else 1
-            taken -= sign * datetime.timedelta(hours=int(offset[1:3]), minutes=int(offset[4:6]))
-        found.update(CaptureTimeUtc=taken, TimeSource="Exif")
+            found.update(CaptureTimeUtc=taken - sign * datetime.timedelta(hours=int(offset[1:3]), minutes=int(offset[4:6])))
     except (TypeError, ValueError):
         pass
     try:
@@ -202,7 +203,7 @@ def register(db, engine, tenant, execution, request):
             if picture is not None:
                 if item is None:
                     item = db.insert("MediaItem", ID_Tenant=tenant, Name=os.path.basename(relative), RelativeLocation=relative,
-                                     CreationDate=started, MediaType="Image", TimeCorrection=0, **exif(os.path.join(folder, relative)))
+                                     **{"CreationDate": started, "MediaType": "Image", "TimeCorrection": 0, **exif(os.path.join(folder, relative))})
                 db.insert("MediaItemThumbnail", key=False, ID_MediaItem=item, ID_Tenant=tenant, Image=picture, CreationDate=started)
                 known[relative] = (item, item)
             db.insert("Job", ID_Tenant=tenant, ID_Execution=execution, ResultingMediaItem=item if picture else None,

@@ -168,12 +168,28 @@ def run(db, engine, request):
     done, failed, cancelled = 0, 0, False
     if request["ExecutionType"] in REGISTERING:
         done, failed, cancelled = register(db, engine, tenant, execution, request["ID"])
+    elif request["ExecutionType"] == "DeleteMediaItems":
+        done = delete(db, tenant, request["ID"])
     db.insert("ExecutionLog", ID_Execution=execution, CreationDate=now(), MessageData=None,
               Message="%d Medien registriert, %d fehlgeschlagen%s." % (done, failed, ", abgebrochen" if cancelled else ""))
     db.execute('UPDATE "Execution" SET "EndTime" = %s, "DiscoveryComplete" = %s, "CleanupComplete" = %s, "RecoveryState" = %s '
                'WHERE "ID" = %s', now(), True, True, "Failed" if cancelled else "Completed", execution)
     if cancelled:
         db.execute('UPDATE "ExecutionRequest" SET "Status" = %s WHERE "ID" = %s', "Cancelled", request["ID"])
+
+
+def delete(db, tenant, request):
+    """Removes the media items the request names, with their rows in the tables that point at them (the files in
+    the outputs are not touched: the stand-in copies none there); gives their count."""
+    parameters = db.row('SELECT "ExecutionParameters" FROM "ExecutionRequest" WHERE "ID" = %s', request)["ExecutionParameters"]
+    ids = [int(x) for x in json.loads(parameters or "{}").get("MediaItemIDs", [])]
+    for item in ids:
+        for table in ("MediaItemThumbnail", "MediaItemEmbedding", "MediaItemFeature", "MediaItemDescription", "PersonMediaItem",
+                      "MediaItemTranscript", "MediaItemSound", "MediaItemBaseOutputFolder", "MediaItemProblem", "MediaItemFace",
+                      "AiFindingMediaItem", "MediaItemTag"):
+            db.execute('DELETE FROM "%s" WHERE "ID_MediaItem" = %%s' % table, item)
+        db.execute('UPDATE "Job" SET "ResultingMediaItem" = NULL WHERE "ResultingMediaItem" = %s', item)
+    return sum(db.execute('DELETE FROM "MediaItem" WHERE "ID" = %s AND "ID_Tenant" = %s', item, tenant) for item in ids)
 
 
 def register(db, engine, tenant, execution, request):

@@ -104,7 +104,7 @@ public class AccountTests
     }
 
     // RFC 6238 with HMAC-SHA1 and six digits, as the authenticator app computes it.
-    private static string Code(byte[] secret, long step)
+    internal static string Code(byte[] secret, long step)
     {
         var hash = HMACSHA1.HashData(secret, BitConverter.GetBytes(System.Buffers.Binary.BinaryPrimitives.ReverseEndianness(step)));
         var offset = hash[^1] & 0x0f;

@@ -1,6 +1,8 @@
 using System.Diagnostics;
 using System.Net;
+using System.Net.Http.Json;
 using System.Net.Sockets;
+using System.Text.Json;
 using Ixvotix.Data;
 using Ixvotix.Data.Models;
 using Ixvotix.Frontend.Shared.Services;
@@ -172,6 +174,52 @@ public class AiTests : IClassFixture<AiServerStandIn>
         var result = await AiEvaluation.RunAsync(AiServerStandIn.Address, AiInterfaces.Vllm, "m1", "secret", AiPrompts.Large, null, default);
         Assert.Equal((2, 2, 3, 2), (result.Same.Correct, result.Derive.Correct, result.Facts.Correct, result.Images.Correct));
         Assert.Empty(result.Failures);
+    }
+
+    [Fact]
+    public async Task AdminAddsTestsAndEvaluatesAServerAndAnAiSearchRunsOnIt()
+    {
+        await using var app = await RunningApp.StartAsync();
+        var tenant = await app.AddUserAsync("admin", "Geheim-Passwort-3");
+        long dog;
+        await using (var db = app.Database())
+        {
+            (await db.User.SingleAsync()).IsIxvotixAdmin = true;
+            var item = db.MediaItem.Add(new MediaItem { IdTenant = tenant, Name = "d.jpg", RelativeLocation = "d.jpg", CreationDate = DateTime.UtcNow }).Entity;
+            await db.SaveChangesAsync();
+            dog = item.Id;
+            db.MediaItemDescription.Add(new MediaItemDescription { IdMediaItem = dog, IdTenant = tenant, Description = "A dog.", Model = "m1", CreationDate = DateTime.UtcNow });
+            await db.SaveChangesAsync();
+        }
+        using var client = app.Client();
+        var login = await (await client.PostAsJsonAsync("/api/mobile/login", new { username = "admin", password = "Geheim-Passwort-3" }))
+            .EnsureSuccessStatusCode().Content.ReadFromJsonAsync<JsonElement>();
+        client.DefaultRequestHeaders.Authorization = new("Bearer", login.GetProperty("accessToken").GetString());
+
+        var input = new AiServerInput("Stand-in", AiServerStandIn.Address, AiInterfaces.Ollama, "m1", "secret", false, true, 2, [], "Large");
+        Assert.True((await (await client.PostAsJsonAsync("/api/mobile/ai-servers/test", input)).Content.ReadFromJsonAsync<AiServerTestResult>())!.Ok);
+        var saved = await (await client.PostAsJsonAsync("/api/mobile/ai-servers", input)).Content.ReadFromJsonAsync<WorkspaceAction>();
+        Assert.Equal("Started", (await (await client.PostAsync($"/api/mobile/ai-servers/{saved!.Id}/evaluate", null))
+            .Content.ReadFromJsonAsync<WorkspaceAction>())!.Code);
+        var waited = Stopwatch.StartNew();
+        AiServerItem server;
+        do server = (await client.GetFromJsonAsync<AiServerPage>("/api/mobile/ai-servers"))!.Servers.Single();
+        while ((server.State != "Ready" || server.Evaluation is null) && await Delay());
+        Assert.Equal((2, 2), (server.Evaluation!.Same, server.Evaluation.SameTotal));
+
+        var search = await (await client.PostAsJsonAsync($"/api/mobile/workspace/{tenant}/ai-searches", new AiSearchRequest("dog", "en")))
+            .Content.ReadFromJsonAsync<AiSearchStatus>();
+        do search = await client.GetFromJsonAsync<AiSearchStatus>($"/api/mobile/workspace/{tenant}/ai-searches/{search!.Id}");
+        while (search!.Running && await Delay());
+        Assert.True(search.State == "Done", app.Output);
+        Assert.Equal([dog], search.Matches.Select(x => x.Id));
+
+        // The server's first probe comes within SearchBackground's 30 s.
+        async Task<bool> Delay()
+        {
+            await Task.Delay(500);
+            return waited.Elapsed < TimeSpan.FromSeconds(90);
+        }
     }
 
     internal static byte[] Resource(string name)

@@ -128,7 +128,7 @@ app.UseAntiforgery();
 
 app.MapStaticAssets();
 app.MapGet("/.well-known/acme-challenge/{token}", (string token, CertificateStore store) =>
-    store.Challenges.TryGetValue(token, out var answer) ? Results.Text(answer, "text/plain") : Results.NotFound());
+    store.Challenges.TryGetValue(token, out var answer) || store.Probes.TryGetValue(token, out answer) ? Results.Text(answer, "text/plain") : Results.NotFound());
 app.MapIxvotixSessions();
 app.MapIxvotixHealth();
 app.MapIxvotixHelp();

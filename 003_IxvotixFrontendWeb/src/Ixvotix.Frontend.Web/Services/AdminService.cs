@@ -196,9 +196,10 @@ internal sealed class AdminService
                 return new WorkspaceAction("Forbidden");
             }
 
-            await db.ExecutionSchedule
+            db.ExecutionSchedule.RemoveRange(await db.ExecutionSchedule
                 .Where(x => x.Id == id && x.IdTenant == tenant)
-                .ExecuteDeleteAsync(ct);
+                .ToListAsync(ct));
+            await db.SaveChangesAsync(ct);
 
             return new WorkspaceAction("Saved");
         }

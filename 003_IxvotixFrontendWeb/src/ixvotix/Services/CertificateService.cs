@@ -68,8 +68,7 @@ internal sealed class CertificateService(
             served?.NotAfter.ToUniversalTime());
     }
 
-    /// <summary>Records a Let's Encrypt request after the domains answered the reachability check;
-    /// the worker issues it right away.</summary>
+    /// <summary>Records a Let's Encrypt request; the worker issues it right away.</summary>
     public async Task<WorkspaceAction> RequestAsync(ClaimsPrincipal principal, CertificateRequestInput input, CancellationToken ct)
     {
         await using var db = await contexts.CreateDbContextAsync(ct);
@@ -77,13 +76,11 @@ internal sealed class CertificateService(
             return new("Forbidden");
         var domains = SplitDomains(input.Domains);
         if (domains.Length is 0 or > 100 || !domains.All(ValidDomain))
-            return new("InvalidDomains");
+            return new("CertificateCheck_Invalid");
         if (!MailAddress.TryCreate(input.Email?.Trim(), out _))
             return new("InvalidEmail");
         if (!input.AcceptTerms)
             return new("TermsRequired");
-        if ((await CheckDomainsAsync(domains, ct)).FirstOrDefault(x => x.Result != "Ok") is { } problem)
-            return new("CertificateCheck_" + problem.Result);
 
         var row = new Certificate
         {

@@ -196,10 +196,9 @@ internal sealed class AdminService
                 return new WorkspaceAction("Forbidden");
             }
 
-            db.ExecutionSchedule.RemoveRange(await db.ExecutionSchedule
+            await db.ExecutionSchedule
                 .Where(x => x.Id == id && x.IdTenant == tenant)
-                .ToListAsync(ct));
-            await db.SaveChangesAsync(ct);
+                .ExecuteDeleteAsync(ct);
 
             return new WorkspaceAction("Saved");
         }

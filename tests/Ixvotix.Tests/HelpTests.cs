@@ -14,8 +14,9 @@ public class HelpTests
     [Fact]
     public async Task EveryHelpRouteAndHelpLinkAnswersInBothLanguages()
     {
-        var builder = WebApplication.CreateBuilder();
-        builder.WebHost.UseUrls("http://127.0.0.1:0");
+        var builder = WebApplication.CreateEmptyBuilder(new());
+        builder.WebHost.UseKestrelCore().UseUrls("http://127.0.0.1:0");
+        builder.Services.AddRoutingCore();
         await using var app = builder.Build();
         app.MapIxvotixHelp();
         await app.StartAsync();

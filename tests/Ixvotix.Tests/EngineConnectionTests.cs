@@ -10,6 +10,7 @@ using Microsoft.Extensions.Logging.Abstractions;
 
 namespace Ixvotix.Tests;
 
+[Collection("Accounts")] // port 18766, as the engine stand-in tests
 public class EngineConnectionTests
 {
     private const string ApiKey = "geheim";

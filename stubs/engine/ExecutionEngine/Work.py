@@ -4,7 +4,6 @@ import io
 import json
 import os
 import tempfile
-import uuid
 
 from PIL import Image, ImageOps
 
@@ -134,7 +133,7 @@ def run(db, engine, request):
     tenant = request["ID_Tenant"]
     execution = db.insert("Execution", ID_Tenant=tenant, ID_ExecutionRequest=request["ID"],
                           ExecutionType=request["ExecutionType"], StartTime=now(), IsPaused=False,
-                          DiscoveryComplete=False, RecoveryVersion=1, OwnerToken=str(uuid.uuid4()),
+                          DiscoveryComplete=False, RecoveryVersion=1,
                           CleanupComplete=False, RecoveryState="Processing", ID_ExecutionEngine=engine.id, Shared=False)
     db.execute('UPDATE "ExecutionRequest" SET "ID_Execution" = %s WHERE "ID" = %s', execution, request["ID"])
     done, failed, cancelled = 0, 0, False

@@ -53,14 +53,14 @@ def count(db, tenant):
         entry = {"id": source["ID"], "images": None, "error": None}
         folder = root(source["AdapterConfig"])
         if source["AdapterType"] != "FileSystem":
-            entry["error"] = "Unsupported"
+            entry["error"] = "EngineUnsupported"
         elif not os.path.isdir(folder):
             entry["error"] = "NotFound"
         else:
             try:
                 entry["images"] = len(images(folder))
             except OSError:
-                entry["error"] = "ReadDenied"
+                entry["error"] = "Rejected"
         counted.append(entry)
     return counted
 
@@ -72,13 +72,14 @@ def test(storage):
     answer = {"ok": False, "code": "Ok", "detail": None, "notes": [], "detailData": None, "images": None}
     folder = root(storage.get("settings"))
     if storage.get("adapter") != "FileSystem":
-        return dict(answer, code="Unsupported")
+        return dict(answer, code="EngineUnsupported")
     if not os.path.isdir(folder):
         return dict(answer, code="NotFound", detail=folder)
+    limit = storage.get("countImages") or 0
     try:
-        found = len(images(folder, storage.get("countImages") or 0)) if storage.get("countImages") else None
+        found = len(images(folder, limit)) if limit else None
     except OSError as error:
-        return dict(answer, code="ReadDenied", detail=str(error))
+        return dict(answer, code="Rejected", detail=str(error))
     if storage.get("isSource") or storage.get("deleteSourceFiles"):
         try:
             with tempfile.TemporaryFile(dir=folder):

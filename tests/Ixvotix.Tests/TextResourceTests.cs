@@ -45,7 +45,7 @@ public class TextResourceTests
         => XDocument.Load(Path.Combine(Shared, "Resources", file)).Root!.Elements("data")
             .ToDictionary(x => (string)x.Attribute("name")!, x => (string?)x.Element("value") ?? "");
 
-    private static string Root()
+    internal static string Root()
     {
         var directory = new DirectoryInfo(AppContext.BaseDirectory);
         while (!File.Exists(Path.Combine(directory.FullName, "Ixvotix.sln"))) directory = directory.Parent!;

@@ -23,7 +23,7 @@ public class ProgramTests
     }
 
     [Fact]
-    public async Task WebLoginSignsInOnlyWithTheRightPassword()
+    public async Task WebLoginSignsInOnlyWithTheRightPasswordAndNotTooOften()
     {
         await using var app = await RunningApp.StartAsync();
         await app.AddUserAsync("anna", "Geheim-Passwort-1");
@@ -38,6 +38,10 @@ public class ProgramTests
 
         Assert.Equal("/login?error=credentials", await LoginAsync("falsch"));
         Assert.Equal("/", await LoginAsync("Geheim-Passwort-1"));
+        // 20 sign-ins a minute from one address; the 21st is sent back to the login page.
+        for (var i = 0; i < 17; i++) await LoginAsync("falsch");
+        Assert.NotEqual("/login?error=rate", await LoginAsync("falsch"));
+        Assert.Equal("/login?error=rate", await LoginAsync("falsch"));
     }
 
     [Theory]

@@ -54,7 +54,7 @@ services.AddSingleton<AiEvaluationRunner>();
 services.AddHostedService<SearchCoordinator>();
 services.AddSingleton<AcmeIssuer>();
 services.AddSingleton<CertificateWorker>();
-services.AddHostedService(provider => provider.GetRequiredService<CertificateWorker>());
+services.AddHostedService(host => host.GetRequiredService<CertificateWorker>());
 services.AddScoped<TenantWorkspaceService>();
 services.AddScoped<IxvotixQueries>();
 services.AddScoped<AdminService>();
@@ -105,7 +105,6 @@ services.AddRateLimiter(options =>
             _ => new FixedWindowRateLimiterOptions { PermitLimit = permits, Window = TimeSpan.FromMinutes(1) }));
 });
 
-services.AddAntiforgery();
 services.AddRazorComponents().AddInteractiveServerComponents();
 services.AddOpenApi();
 

@@ -54,7 +54,7 @@ services.AddSingleton<AiEvaluationRunner>();
 services.AddHostedService<SearchCoordinator>();
 services.AddSingleton<AcmeIssuer>();
 services.AddSingleton<CertificateWorker>();
-services.AddHostedService(provider => provider.GetRequiredService<CertificateWorker>());
+services.AddHostedService(host => host.GetRequiredService<CertificateWorker>());
 services.AddScoped<TenantWorkspaceService>();
 services.AddScoped<IxvotixQueries>();
 services.AddScoped<AdminService>();
@@ -105,7 +105,6 @@ services.AddRateLimiter(options =>
             _ => new FixedWindowRateLimiterOptions { PermitLimit = permits, Window = TimeSpan.FromMinutes(1) }));
 });
 
-services.AddAntiforgery();
 services.AddRazorComponents().AddInteractiveServerComponents();
 services.AddOpenApi();
 
@@ -128,7 +127,7 @@ app.UseAntiforgery();
 
 app.MapStaticAssets();
 app.MapGet("/.well-known/acme-challenge/{token}", (string token, CertificateStore store) =>
-    store.Challenges.TryGetValue(token, out var answer) ? Results.Text(answer, "text/plain") : Results.NotFound());
+    store.Challenges.TryGetValue(token, out var answer) || store.Probes.TryGetValue(token, out answer) ? Results.Text(answer, "text/plain") : Results.NotFound());
 app.MapIxvotixSessions();
 app.MapIxvotixHealth();
 app.MapIxvotixHelp();

@@ -129,10 +129,7 @@ internal sealed class SearchAdminService(
         if (discard.ExpectedAnswers is { } expectedAnswers && await answers.CountAsync(ct) != expectedAnswers
             || discard.ExpectedDescriptions is { } expectedDescriptions && await descriptions.CountAsync(ct) != expectedDescriptions)
             return new WorkspaceAction("Conflict");
-        // Loaded and removed: MariaDB rejects the DELETE ... AS alias that ExecuteDelete writes.
-        db.AiFindingMediaItem.RemoveRange(await answers.ToListAsync(ct));
-        db.MediaItemDescription.RemoveRange(await descriptions.ToListAsync(ct));
-        var removed = await db.SaveChangesAsync(ct);
+        var removed = await answers.ExecuteDeleteAsync(ct) + await descriptions.ExecuteDeleteAsync(ct);
         await transaction.CommitAsync(ct);
         return new WorkspaceAction("Discarded", removed);
     }

@@ -46,10 +46,8 @@ internal sealed class SearchCoordinator(IDbContextFactory<IxvotixDbContext> cont
         try
         {
             await using var db = await contexts.CreateDbContextAsync();
-            // Loaded and removed: MariaDB rejects the DELETE ... AS alias that ExecuteDelete writes.
-            db.RemoveRange(await db.Set<CoordinatorNode>().Where(node => node.Slot == slot && node.Instance == instance)
-                .ToListAsync());
-            await db.SaveChangesAsync();
+            await db.Set<CoordinatorNode>().Where(node => node.Slot == slot && node.Instance == instance)
+                .ExecuteDeleteAsync();
         }
         catch (DbException error) { logger.LogWarning(error, "The coordinator registration will expire."); }
         if (fatal is not null) throw fatal;
@@ -83,9 +81,8 @@ internal sealed class SearchCoordinator(IDbContextFactory<IxvotixDbContext> cont
             node.LastSeen >= threshold, ct)) return;
 
         var queue = db.Set<AiSearchJob>();
-        queue.RemoveRange(await queue.Where(job => job.FinishedAt != null && job.FinishedAt <
-            now.AddMinutes(-30)).ToListAsync(ct));
-        await db.SaveChangesAsync(ct);
+        await queue.Where(job => job.FinishedAt != null && job.FinishedAt <
+            now.AddMinutes(-30)).ExecuteDeleteAsync(ct);
         int capacity = 4 - running.Count;
         if (capacity <= 0) return;
         var candidates = await queue.AsNoTracking().Where(job => job.FinishedAt == null &&

@@ -4,7 +4,6 @@ import io
 import json
 import os
 import tempfile
-import uuid
 
 from PIL import Image, ImageOps
 
@@ -54,14 +53,14 @@ def count(db, tenant):
         entry = {"id": source["ID"], "images": None, "error": None}
         folder = root(source["AdapterConfig"])
         if source["AdapterType"] != "FileSystem":
-            entry["error"] = "Unsupported"
+            entry["error"] = "EngineUnsupported"
         elif not os.path.isdir(folder):
             entry["error"] = "NotFound"
         else:
             try:
                 entry["images"] = len(images(folder))
             except OSError:
-                entry["error"] = "ReadDenied"
+                entry["error"] = "Rejected"
         counted.append(entry)
     return counted
 
@@ -73,13 +72,14 @@ def test(storage):
     answer = {"ok": False, "code": "Ok", "detail": None, "notes": [], "detailData": None, "images": None}
     folder = root(storage.get("settings"))
     if storage.get("adapter") != "FileSystem":
-        return dict(answer, code="Unsupported")
+        return dict(answer, code="EngineUnsupported")
     if not os.path.isdir(folder):
         return dict(answer, code="NotFound", detail=folder)
+    limit = storage.get("countImages") or 0
     try:
-        found = len(images(folder, storage.get("countImages") or 0)) if storage.get("countImages") else None
+        found = len(images(folder, limit)) if limit else None
     except OSError as error:
-        return dict(answer, code="ReadDenied", detail=str(error))
+        return dict(answer, code="Rejected", detail=str(error))
     if storage.get("isSource") or storage.get("deleteSourceFiles"):
         try:
             with tempfile.TemporaryFile(dir=folder):
@@ -162,7 +162,7 @@ def run(db, engine, request):
     tenant = request["ID_Tenant"]
     execution = db.insert("Execution", ID_Tenant=tenant, ID_ExecutionRequest=request["ID"],
                           ExecutionType=request["ExecutionType"], StartTime=now(), IsPaused=False,
-                          DiscoveryComplete=False, RecoveryVersion=1, OwnerToken=str(uuid.uuid4()),
+                          DiscoveryComplete=False, RecoveryVersion=1,
                           CleanupComplete=False, RecoveryState="Processing", ID_ExecutionEngine=engine.id, Shared=False)
     db.execute('UPDATE "ExecutionRequest" SET "ID_Execution" = %s WHERE "ID" = %s', execution, request["ID"])
     done, failed, cancelled = 0, 0, False

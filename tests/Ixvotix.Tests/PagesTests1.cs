@@ -97,6 +97,7 @@ public class PagesTests1
 
         var activity = await GetAsync(client, $"{route}/activity?requestId={request}");
         Assert.Equal("Completed", activity.GetProperty("run").GetProperty("state").GetString());
+        Assert.False(activity.GetProperty("requests")[0].GetProperty("canCancel").GetBoolean());
         Assert.Equal(2, activity.GetProperty("run").GetProperty("total").GetInt32());
     }
 

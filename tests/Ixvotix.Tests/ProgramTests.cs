@@ -11,15 +11,18 @@ namespace Ixvotix.Tests;
 public class ProgramTests
 {
     [Fact]
-    public async Task HealthAnswersWithTheDatabase()
+    public async Task FreshAppAnswersHealthAndOffersFirstSetupOnlyOverHttps()
     {
         await using var app = await RunningApp.StartAsync();
         using var client = app.Client();
+        using var plain = new HttpClient { BaseAddress = app.Http };
 
         // 503 without an engine online; the database is reached.
         var health = await (await client.GetAsync("/health")).Content.ReadFromJsonAsync<JsonElement>();
 
         Assert.Equal("Ok", health.GetProperty("database").GetString());
+        Assert.Contains("setup-dialog", await client.GetStringAsync("/login"));
+        Assert.DoesNotContain("setup-dialog", await plain.GetStringAsync("/login"));
     }
 
     [Fact]

@@ -35,8 +35,11 @@ public sealed class RunningApp : IAsyncDisposable
     {
         var connectionString = await FreshDatabase.CreateAsync(provider);
         var (init, initOutput) = Run(provider, connectionString, settings, "db-init");
-        await init.WaitForExitAsync();
-        if (init.ExitCode != 0) throw new InvalidOperationException("db-init: " + initOutput);
+        using (init)
+        {
+            await init.WaitForExitAsync();
+            if (init.ExitCode != 0) throw new InvalidOperationException("db-init: " + initOutput);
+        }
 
         var (http, https) = (FreePort(), FreePort());
         var (process, output) = Run(provider, connectionString,

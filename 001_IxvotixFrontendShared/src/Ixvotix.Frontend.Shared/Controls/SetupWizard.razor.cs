@@ -705,6 +705,8 @@ public class SetupWizard : ComponentBase, IAsyncDisposable
         {
             draft.Account = new SetupAccount();
         }
+        AddSource();
+        AddOutput();
         if (Client.IsMobile)
         {
             var (server, _) = await Client.LoadLoginAsync();

@@ -177,11 +177,11 @@ internal sealed class IxvotixSetup(IDbContextFactory<IxvotixDbContext> contexts,
         {
             Rules = new object[]
             {
-                new { Title = german ? "Ereignisse" : "Events", When = new object[]
-                    { new { Condition = "Event.Name", Function = "exists" } },
-                    Use = "${YEAR}/${Event.Name}/${MediaItem.Name}${extension}" },
-                new { Title = german ? "Alle übrigen Medien" : "All other media", When = Array.Empty<object>(),
-                    Use = "${YEAR}/${DATE}/${MediaItem.Name}${extension}" }
+                new { Name = german ? "Ereignisse" : "Events", Criteria = new object[]
+                    { new { Field = "Event.Name", Operator = "exists", Value = true } },
+                    PathMask = "${YEAR}/${Event.Name}/${MediaItem.Name}${extension}" },
+                new { Name = german ? "Alle übrigen Medien" : "All other media", Criteria = Array.Empty<object>(),
+                    PathMask = "${YEAR}/${DATE}/${MediaItem.Name}${extension}" }
             }
         };
         return new RuleSet

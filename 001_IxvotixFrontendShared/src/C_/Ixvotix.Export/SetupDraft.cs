@@ -9,8 +9,8 @@ public sealed class SetupDraft
     public SetupAccount? Account { get; set; }
     public string TenantName { get; set; } = "";
     public string Description { get; set; } = "";
-    public int DetectionWidth { get; set; }
-    public int DetectionHeight { get; set; }
+    public int DetectionWidth { get; set; } = InferenceSettings.DefaultDetectionSize;
+    public int DetectionHeight { get; set; } = InferenceSettings.DefaultDetectionSize;
     public bool DetectionUseOriginalSize { get; set; }
     public bool Thumbnails { get; set; }
 

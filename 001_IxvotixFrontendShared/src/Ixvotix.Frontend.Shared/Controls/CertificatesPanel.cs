@@ -639,7 +639,7 @@ public class CertificatesPanel : ComponentBase, IDisposable
     private async System.Threading.Tasks.Task LoadAsync()
     {
         page = await Client.LoadCertificatesAsync();
-        var waiting = page?.Items.Any(x => x.Running) == true;
+        var waiting = page?.Items.Any(x => x.Running || x.Provider != "Custom" && x.LastAttempt is null) == true; // queued for the worker too
         if (waiting && timer is null) timer = new System.Threading.Timer(_ => { _ = InvokeAsync(async () => { await LoadAsync(); StateHasChanged(); }); }, null, 3000, 3000);
         else if (!waiting && timer is not null) { timer.Dispose(); timer = null; }
     }

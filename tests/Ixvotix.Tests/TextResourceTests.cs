@@ -17,6 +17,7 @@ public class TextResourceTests
             .Where(file => file.EndsWith(".cs") || file.EndsWith(".razor"))
             .SelectMany(file => LiteralKeys(File.ReadAllText(file)))
             .ToHashSet();
+        keys.UnionWith(new[] { "NEU", "STARTED", "RestartRequested", "CancelRequested", "Cancelled" }.Select(state => "Activity_" + state)); // request states the Activities list shows
 
         Assert.True(keys.Count > 800, $"only {keys.Count} keys found");
         Assert.Empty(keys.Where(key => !german.ContainsKey(key) || !english.ContainsKey(key)).Order());

@@ -605,7 +605,13 @@ namespace Ixvotix.Data
                         property.SetColumnName("ID_" + property.Name[2..]);
                     var clr = Nullable.GetUnderlyingType(property.ClrType) ?? property.ClrType;
                     if (property.GetColumnType() is not null) continue;
-                    if (clr == typeof(DateTime)) property.SetColumnType("datetime");
+                    // MySQL reads char(36) as text (OldGuids): Guids are stored as that text.
+                    if (clr == typeof(Guid) && Provider == IxvotixDatabaseProvider.MySql)
+                    {
+                        property.SetColumnType("char(36)");
+                        property.SetValueConverter(new Microsoft.EntityFrameworkCore.Storage.ValueConversion.GuidToStringConverter());
+                    }
+                    else if (clr == typeof(DateTime)) property.SetColumnType("datetime");
                     else if (clr == typeof(TimeOnly))
                     {
                         property.SetColumnType("time");

@@ -43,10 +43,13 @@ public class AcmeTests
         Assert.Equal(old.Certificate.NotAfter.ToUniversalTime() - (old.Certificate.NotAfter - old.Certificate.NotBefore) / 3, old.RenewAfter);
         await using (var db = await contexts.CreateDbContextAsync())
         {
-            db.Certificate.Add(Row("renew.ixvotix.test", "Valid", CertificateService.Protect(protection, old.Pfx), old.Certificate.Thumbprint));
+            var served = Row("renew.ixvotix.test", "Valid", CertificateService.Protect(protection, old.Pfx), old.Certificate.Thumbprint);
+            served.IsActive = true;
+            db.Certificate.Add(served);
             db.Certificate.Add(Row("new.ixvotix.test", "Pending", null, null));
             db.Certificate.Add(Row("broken.ixvotix.test", "Pending", null, null));
             await db.SaveChangesAsync();
+            store.Activate(served.Id, old.Pfx);
         }
 
         var worker = new CertificateWorker(contexts, protection, store, issuer, NullLogger<CertificateWorker>.Instance);
@@ -62,6 +65,7 @@ public class AcmeTests
 
         Assert.NotEqual(old.Certificate.Thumbprint, rows[0].Thumbprint);
         Assert.Contains("Ersatzbestellung", rows[0].Log);
+        Assert.Equal(rows[0].Thumbprint, store.Active!.Thumbprint);
         Assert.Equal(["Valid", "Valid", "Failed"], rows.Select(x => x.Status));
         Assert.Contains("ACME-Konto verwendet", rows[1].Log);
         Assert.NotNull(CertificateStore.Load(CertificateService.Unprotect(protection, rows[1].Pfx), null).chain.Single());

@@ -132,6 +132,7 @@ internal sealed class CertificateWorker(
                     store.Activate(row.Id, issued.Pfx);
                     Log("Zertifikat wird jetzt vom Webserver verwendet");
                 }
+                else if (row.IsActive) store.Activate(row.Id, issued.Pfx); // the renewed certificate is served at once
 
                 AccountService.Audit(db, replaces is null ? "Zertifikat für {domains} von Let's Encrypt erhalten" : "Zertifikat für {domains} erneuert", new AuditArgs<string>(row.Domains));
             }

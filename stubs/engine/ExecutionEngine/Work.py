@@ -114,6 +114,34 @@ def jpeg(path, size=None):
         return out.getvalue()
 
 
+def exif(path):
+    """The camera, capture time (local, and UTC where the picture names its offset, else taken as UTC) and position the
+    picture's EXIF names."""
+    try:
+        with Image.open(path) as image:
+            tags = image.getexif()
+    except (OSError, ValueError):
+        return {}
+    photo, gps = tags.get_ifd(0x8769), tags.get_ifd(0x8825)
+    found = {"DeviceMake": tags.get(0x010F), "DeviceModel": tags.get(0x0110), "DeviceSerial": photo.get(0xA431)}
+    taken = photo.get(0x9003) or tags.get(0x0132)
+    try:
+        taken = datetime.datetime.strptime(str(taken).strip(), "%Y:%m:%d %H:%M:%S")
+        found.update(CreationDate=taken, CaptureTimeUtc=taken, TimeSource="Exif")  # CreationDate: the local capture time
+        offset = photo.get(0x9011)
+        if offset:
+            sign = -1 if offset[0] == "-" else 1
+            found.update(CaptureTimeUtc=taken - sign * datetime.timedelta(hours=int(offset[1:3]), minutes=int(offset[4:6])))
+    except (TypeError, ValueError):
+        pass
+    try:
+        degrees = lambda value, ref: (-1 if ref in ("S", "W") else 1) * sum(float(v) / 60 ** i for i, v in enumerate(value))
+        found.update(Latitude=degrees(gps[2], gps[1]), Longitude=degrees(gps[4], gps[3]))
+    except (KeyError, TypeError, ValueError, ZeroDivisionError):
+        pass
+    return {key: str(value).strip("\x00 ") if isinstance(value, str) else value for key, value in found.items() if value is not None}
+
+
 def take(db, engine):
     """Takes the due execution requests the engine may serve, one after the other."""
     if not engine.enabled or engine.draining:
@@ -140,12 +168,28 @@ def run(db, engine, request):
     done, failed, cancelled = 0, 0, False
     if request["ExecutionType"] in REGISTERING:
         done, failed, cancelled = register(db, engine, tenant, execution, request["ID"])
+    elif request["ExecutionType"] == "DeleteMediaItems":
+        done = delete(db, tenant, request["ID"])
     db.insert("ExecutionLog", ID_Execution=execution, CreationDate=now(), MessageData=None,
               Message="%d Medien registriert, %d fehlgeschlagen%s." % (done, failed, ", abgebrochen" if cancelled else ""))
     db.execute('UPDATE "Execution" SET "EndTime" = %s, "DiscoveryComplete" = %s, "CleanupComplete" = %s, "RecoveryState" = %s '
                'WHERE "ID" = %s', now(), True, True, "Failed" if cancelled else "Completed", execution)
     if cancelled:
         db.execute('UPDATE "ExecutionRequest" SET "Status" = %s WHERE "ID" = %s', "Cancelled", request["ID"])
+
+
+def delete(db, tenant, request):
+    """Removes the media items the request names, with their rows in the tables that point at them (the files in
+    the outputs are not touched: the stand-in copies none there); gives their count."""
+    parameters = db.row('SELECT "ExecutionParameters" FROM "ExecutionRequest" WHERE "ID" = %s', request)["ExecutionParameters"]
+    ids = [int(x) for x in json.loads(parameters or "{}").get("MediaItemIDs", [])]
+    for item in ids:
+        for table in ("MediaItemThumbnail", "MediaItemEmbedding", "MediaItemFeature", "MediaItemDescription", "PersonMediaItem",
+                      "MediaItemTranscript", "MediaItemSound", "MediaItemBaseOutputFolder", "MediaItemProblem", "MediaItemFace",
+                      "AiFindingMediaItem", "MediaItemTag"):
+            db.execute('DELETE FROM "%s" WHERE "ID_MediaItem" = %%s' % table, item)
+        db.execute('UPDATE "Job" SET "ResultingMediaItem" = NULL WHERE "ResultingMediaItem" = %s', item)
+    return sum(db.execute('DELETE FROM "MediaItem" WHERE "ID" = %s AND "ID_Tenant" = %s', item, tenant) for item in ids)
 
 
 def register(db, engine, tenant, execution, request):
@@ -175,7 +219,7 @@ def register(db, engine, tenant, execution, request):
             if picture is not None:
                 if item is None:
                     item = db.insert("MediaItem", ID_Tenant=tenant, Name=os.path.basename(relative), RelativeLocation=relative,
-                                     CreationDate=started, MediaType="Image", TimeCorrection=0)
+                                     **{"CreationDate": started, "MediaType": "Image", "TimeCorrection": 0, **exif(os.path.join(folder, relative))})
                 db.insert("MediaItemThumbnail", key=False, ID_MediaItem=item, ID_Tenant=tenant, Image=picture, CreationDate=started)
                 known[relative] = (item, item)
             db.insert("Job", ID_Tenant=tenant, ID_Execution=execution, ResultingMediaItem=item if picture else None,

@@ -71,10 +71,18 @@ public partial class Users
 
     private Task SaveProfileAsync() => RunAsync(() => Client.SaveProfileAsync(new ProfileInput(firstname, lastname, email)));
 
+    /// A changed password ends the other sessions; the page is not reloaded.
     private async Task ChangePasswordAsync()
     {
-        if (await RunAsync(() => Client.ChangePasswordAsync(new PasswordChange(currentPassword, newPassword)), "PasswordChanged"))
-            (currentPassword, newPassword) = ("", "");
+        if (busy) return;
+        busy = true;
+        try
+        {
+            var result = await Client.ChangePasswordAsync(new PasswordChange(currentPassword, newPassword));
+            notice = Look["WorkspaceAction_" + result.Code];
+            if (result.Code == "PasswordChanged") (currentPassword, newPassword) = ("", "");
+        }
+        finally { busy = false; }
     }
 
     private Task SaveMemberAsync(MemberInput input) =>

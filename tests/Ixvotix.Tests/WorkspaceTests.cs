@@ -146,7 +146,7 @@ public class WorkspaceTests
         await using (var db = await w.Site.Contexts.CreateDbContextAsync())
         {
             var run = new Execution { IdTenant = w.Tenant, IdExecutionRequest = work.Id!.Value, ExecutionType = "Work", StartTime = DateTime.UtcNow,
-                RecoveryState = "Processing", OwnerToken = Guid.NewGuid().ToString(), RuleSnapshot = "[]" };
+                RecoveryState = "Processing", OwnerToken = "test", RuleSnapshot = "[]" };
             db.Execution.Add(run);
             await db.SaveChangesAsync();
             db.Job.AddRange(new Job { IdTenant = w.Tenant, IdExecution = run.Id, Status = 4, SubjectLocation = "a.jpg", LastChangeTime = DateTime.UtcNow, StartTime = DateTime.UtcNow },

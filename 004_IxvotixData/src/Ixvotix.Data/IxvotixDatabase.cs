@@ -35,7 +35,9 @@ public static class IxvotixDatabase
         {
             IxvotixDatabaseProvider.PostgreSql => options.UseNpgsql(connectionString),
             IxvotixDatabaseProvider.SqlServer => options.UseSqlServer(connectionString),
-            _ => options.UseMySQL(connectionString).AddInterceptors(MariaDbDelete.Instance)
+            // char(36) columns (tokens, keys) are strings in the model, not Guids
+            _ => options.UseMySQL(new MySql.Data.MySqlClient.MySqlConnectionStringBuilder(connectionString) { OldGuids = true }.ConnectionString)
+                .AddInterceptors(MariaDbDelete.Instance)
         };
     }
 

@@ -27,13 +27,7 @@ public partial class IxvotixDbContext {
 
   private void ApplyProviderTypes(ModelBuilder modelBuilder) {
     var provider = Provider;
-    if (provider is IxvotixDatabaseProvider.MySql) {
-      // MySql.Data reads every char(36) column as a Guid: the model's string tokens are read and written through one
-      foreach (var property in modelBuilder.Model.GetEntityTypes().SelectMany(x => x.GetProperties()))
-        if (property.ClrType == typeof(string) && property.GetMaxLength() == 36 && property.IsFixedLength() == true)
-          property.SetValueConverter(GuidText);
-      return;
-    }
+    if (provider is IxvotixDatabaseProvider.MySql) return;
     foreach (var entity in modelBuilder.Model.GetEntityTypes()) {
       var key = entity.FindPrimaryKey();
       if (key is not null) key.SetName(null);
@@ -63,7 +57,6 @@ public partial class IxvotixDbContext {
   }
 
   public static bool IsLocalTime(Type entity, string property) => LocalTimes.Contains((entity, property));
-  private static readonly ValueConverter<string, Guid> GuidText = new(value => Guid.Parse(value), value => value.ToString());
   private static readonly ValueConverter<TimeOnly, TimeSpan> TimeOfDay = new(value => value.ToTimeSpan(), value => TimeOnly.FromTimeSpan(value));
   private static readonly Dictionary<string, (string PostgreSql, string SqlServer)> ColumnTypes = new(StringComparer.OrdinalIgnoreCase) {
     ["datetime"] = ("timestamp(0) without time zone", "datetime2(0)"),

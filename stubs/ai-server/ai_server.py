@@ -3,7 +3,8 @@
 on one port: Ollama (POST /api/chat, POST /api/show, GET /api/tags), vLLM/llama.cpp
 (OpenAI-compatible GET /v1/models, POST /v1/chat/completions) and Whisper
 (POST /v1/audio/transcriptions). No model runs here: the answers are worked out from the request
-with plain rules (word matching for texts, the mean colour for PNG pictures) in the JSON shapes
+with plain rules (word matching for texts, the mean colour for PNG pictures, and for JPEG ones where
+Debian's python3-pil is there, as the engine's thumbnails are JPEG) in the JSON shapes
 that AiPrompts asks for. An unknown model gets 404, a wrong API key 401.
 
     python3 stubs/ai-server/ai_server.py [--port 18434] [--models stand-in,other] [--key SECRET]
@@ -31,7 +32,7 @@ def words(text):
 def png_colour(data):
     """Mean colour of an 8-bit RGB/RGBA PNG, named by the nearest of COLOURS; None for other data."""
     if not data.startswith(b"\x89PNG\r\n\x1a\n"):
-        return None
+        return jpeg_colour(data)
     pos, idat, width, height, channels = 8, b"", 0, 0, 3
     while pos < len(data):
         length, kind = struct.unpack(">I4s", data[pos:pos + 8])
@@ -59,7 +60,20 @@ def png_colour(data):
             for k in range(3):
                 total[k] += line[x * channels + k]
         previous = line
-    mean = [t / max(1, width * height) for t in total]
+    return nearest([t / max(1, width * height) for t in total])
+
+
+def jpeg_colour(data):
+    """Mean colour of a JPEG through Pillow, if installed; None for other data."""
+    try:
+        import io
+        from PIL import Image, ImageStat
+        return nearest(ImageStat.Stat(Image.open(io.BytesIO(data)).convert("RGB")).mean)
+    except Exception:
+        return None
+
+
+def nearest(mean):
     return min(COLOURS, key=lambda n: sum((m - r) ** 2 for m, r in zip(mean, COLOURS[n][0])))
 
 

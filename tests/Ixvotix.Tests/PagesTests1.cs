@@ -119,7 +119,7 @@ public class PagesTests1
 
         Assert.Equal(1, (await GetAsync(client, $"{route}/media-items?query=jahr:2026")).GetProperty("total").GetInt32());
         Assert.Equal("Invalid", (await GetAsync(client, $"{route}/media-items?query=quatsch:1")).GetProperty("code").GetString());
-        Assert.Equal("Saved", await PostAsync(client, $"{route}/media-items/tag", new MediaItemTagging([id], tag)));
+        Assert.Equal("Tagged", await PostAsync(client, $"{route}/media-items/tag", new MediaItemTagging([id], tag)));
         Assert.Equal(id, (await GetAsync(client, $"{route}/media-items?query=tag:Urlaub")).GetProperty("matches")[0].GetProperty("id").GetInt64());
         Assert.Equal("Urlaub", (await GetAsync(client, $"{route}/media-items/{id}")).GetProperty("tags")[0].GetString());
 

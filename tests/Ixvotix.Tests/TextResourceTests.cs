@@ -18,6 +18,7 @@ public class TextResourceTests
             .SelectMany(file => LiteralKeys(File.ReadAllText(file)))
             .ToHashSet();
         keys.UnionWith(new[] { "NEU", "STARTED", "RestartRequested", "CancelRequested", "Cancelled" }.Select(state => "Activity_" + state)); // request states the Activities list shows
+        keys.UnionWith(ReturnedCodes().Select(code => code.Contains('_') ? code : "WorkspaceAction_" + code)); // a CertificateCheck_ code is shown as it is
 
         Assert.True(keys.Count > 800, $"only {keys.Count} keys found");
         Assert.Empty(keys.Where(key => !german.ContainsKey(key) || !english.ContainsKey(key)).Order());
@@ -42,7 +43,18 @@ public class TextResourceTests
                 @"(?<![$\w])""([^""]+)""(?!\s*\+)"))
             .Select(literal => literal.Groups[1].Value);
 
-    private static Dictionary<string, string> Texts(string file)
+    // Codes the web app's compiled services return as new("Code") or new WorkspaceAction("Code"); the pages show WorkspaceAction_<Code>.
+    private static IEnumerable<string> ReturnedCodes()
+    {
+        var web = Path.Combine(Root(), "003_IxvotixFrontendWeb");
+        var removed = XDocument.Load(Path.Combine(web, "Ixvotix.Frontend.Web.csproj")).Descendants("Compile")
+            .Select(x => (string?)x.Attribute("Remove")).OfType<string>().Select(x => Path.GetFullPath(Path.Combine(web, x))).ToHashSet();
+        return Directory.EnumerateFiles(Path.Combine(web, "src"), "*.cs", SearchOption.AllDirectories).Where(file => !removed.Contains(file))
+            .SelectMany(file => Regex.Matches(File.ReadAllText(file), @"(?:return|[?:]|=>)\s*new(?: WorkspaceAction)?\(""(\w+)""")
+            .Select(match => match.Groups[1].Value));
+    }
+
+    internal static Dictionary<string, string> Texts(string file)
         => XDocument.Load(Path.Combine(Shared, "Resources", file)).Root!.Elements("data")
             .ToDictionary(x => (string)x.Attribute("name")!, x => (string?)x.Element("value") ?? "");
 

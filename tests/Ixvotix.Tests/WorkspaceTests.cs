@@ -88,7 +88,7 @@ public class WorkspaceTests
     public async Task TaggingAndDeletingCatalogEntries()
     {
         var w = await Workspace.CreateAsync();
-        Assert.Equal(2, (await w.Service.TagMediaItemsAsync(w.Writer, w.Tenant, new(w.Media, w.Tag))).Id);
+        Assert.Equal(new WorkspaceAction("Tagged", 2), await w.Service.TagMediaItemsAsync(w.Writer, w.Tenant, new(w.Media, w.Tag)));
         Assert.Equal(0, (await w.Service.TagMediaItemsAsync(w.Writer, w.Tenant, new([w.Media[0]], w.Tag))).Id);
         Assert.Equal("Invalid", (await w.Service.TagMediaItemsAsync(w.Writer, w.Tenant, new([-5], w.Tag))).Code);
         Assert.Equal(2, (await w.Service.LinkedMediaItemsAsync(w.Reader, w.Tenant, "tags", w.Tag, new()))!.Total);
@@ -107,6 +107,25 @@ public class WorkspaceTests
         var rebase = await w.Service.DeleteCatalogEntryAsync(w.Writer, w.Tenant, "events", second, true);
         Assert.Equal(("RebaseStarted", "Rebase"), (rebase.Code, Assert.Single(await w.RequestsAsync()).ExecutionType));
         Assert.Equal(0, (await w.Service.EventsAsync(w.Writer, w.Tenant, new()))!.Total);
+
+        // A person whose teaching run has finished can be deleted; a pending teach request blocks it.
+        var person = new Person { IdTenant = w.Tenant, Name = "Oma", DisplayName = "Oma" };
+        await using (var db = await w.Site.Contexts.CreateDbContextAsync())
+        {
+            db.Person.Add(person);
+            await db.SaveChangesAsync();
+        }
+        var learn = await w.Service.LearnPersonAsync(w.Writer, w.Tenant, new("", "", person.Id));
+        Assert.Equal("LearnPending", (await w.Service.DeleteCatalogEntryAsync(w.Writer, w.Tenant, "persons", person.Id, false)).Code);
+        await using (var db = await w.Site.Contexts.CreateDbContextAsync())
+        {
+            var run = new Execution { IdTenant = w.Tenant, IdExecutionRequest = learn.Id!.Value, ExecutionType = "LearnPerson", StartTime = DateTime.UtcNow,
+                EndTime = DateTime.UtcNow, RecoveryState = "Completed", OwnerToken = "test", RuleSnapshot = "[]" };
+            db.Execution.Add(run);
+            await db.SaveChangesAsync();
+            await db.ExecutionRequest.Where(x => x.Id == learn.Id).ExecuteUpdateAsync(x => x.SetProperty(r => r.Status, "STARTED").SetProperty(r => r.IdExecution, run.Id));
+        }
+        Assert.Equal("Saved", (await w.Service.DeleteCatalogEntryAsync(w.Writer, w.Tenant, "persons", person.Id, false)).Code);
     }
 
     [Fact]
@@ -120,6 +139,8 @@ public class WorkspaceTests
         }
         var page = (await w.Service.ProblemsAsync(w.Writer, w.Tenant, 0))!;
         Assert.Equal((2, "Blurry"), (page.Total, page.MediaItems[0].Problems.Single()));
+        Assert.Equal(2, (await w.Service.SearchAsync(w.Reader, w.Tenant, "problem:blurry", default))!.Total);
+        Assert.Equal("Blurry", (await w.Service.MediaItemDetailsAsync(w.Reader, w.Tenant, w.Media[0], default))!.Problems.Single().Code);
         Assert.Equal("Forbidden", (await w.Service.AcknowledgeProblemsAsync(w.Reader, w.Tenant, new([w.Media[0]]))).Code);
         Assert.Equal("Saved", (await w.Service.AcknowledgeProblemsAsync(w.Writer, w.Tenant, new([w.Media[0]]))).Code);
 
@@ -168,5 +189,11 @@ public class WorkspaceTests
         Assert.Equal("Berg.jpg", Assert.Single((await w.Service.SearchAsync(w.Reader, w.Tenant, "tag:Urlaub", default))!.Matches).Name);
         Assert.Equal(2, (await w.Service.SearchAsync(w.Reader, w.Tenant, "typ:Image limit:1", default))!.Total);
         Assert.Equal("Invalid", (await w.Service.SearchAsync(w.Reader, w.Tenant, "unbekannt:x", default))!.Code);
+
+        // Every example of the search guide, German and English, is a query the standard search takes.
+        await using var db = await w.Site.Contexts.CreateDbContextAsync();
+        Assert.All(TextResourceTests.Texts("Strings.resx").Concat(TextResourceTests.Texts("Strings.en.resx"))
+                .Where(x => x.Key.StartsWith("SearchExample_") && x.Key is not ("SearchExample_Ai" or "SearchExample_Semantic")),
+            x => Assert.Null(TenantWorkspaceService.ApplyFilters(db, db.MediaItem, x.Value, true).Error));
     }
 }

@@ -6,6 +6,7 @@ namespace Ixvotix.Frontend.Shared.Pages;
 public partial class Users
 {
     [Inject] private WorkspaceNavigation Workspace { get; set; } = default!;
+    [Inject] private NavigationManager Navigation { get; set; } = default!;
     [CascadingParameter] private Appearance Look { get; set; } = default!;
     [Inject] private IIxvotixClient Client { get; set; } = default!;
     [CascadingParameter(Name = "SelectedTenant")] private long? Tenant { get; set; }
@@ -71,7 +72,7 @@ public partial class Users
 
     private Task SaveProfileAsync() => RunAsync(() => Client.SaveProfileAsync(new ProfileInput(firstname, lastname, email)));
 
-    /// A changed password ends the other sessions; the page is not reloaded.
+    /// A changed password ends every session, this one too: the user signs in again.
     private async Task ChangePasswordAsync()
     {
         if (busy) return;
@@ -80,7 +81,9 @@ public partial class Users
         {
             var result = await Client.ChangePasswordAsync(new PasswordChange(currentPassword, newPassword));
             notice = Look["WorkspaceAction_" + result.Code];
-            if (result.Code == "PasswordChanged") (currentPassword, newPassword) = ("", "");
+            if (result.Code != "PasswordChanged") return;
+            Workspace.Update(null);
+            Navigation.NavigateTo("login", replace: true);
         }
         finally { busy = false; }
     }

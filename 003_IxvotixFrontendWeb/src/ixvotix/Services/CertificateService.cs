@@ -130,7 +130,7 @@ internal sealed class CertificateService(
             {
                 using var response = await Probe.GetAsync($"http://{domain}/.well-known/acme-challenge/{token}", ct);
                 var answer = response.IsSuccessStatusCode ? await response.Content.ReadAsStringAsync(ct) : null;
-                items.Add(new(domain, shown, answer?.Trim() == value ? "Ok" : "OtherServer", ((int)response.StatusCode).ToString(System.Globalization.CultureInfo.InvariantCulture)));
+                items.Add(new(domain, shown, answer?.Trim() == value ? "Ok" : "WrongAddress", ((int)response.StatusCode).ToString(System.Globalization.CultureInfo.InvariantCulture)));
             }
             catch (Exception exception) when (exception is HttpRequestException || exception is TaskCanceledException && !ct.IsCancellationRequested)
             {

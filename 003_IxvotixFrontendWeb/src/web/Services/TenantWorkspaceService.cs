@@ -103,7 +103,7 @@ internal sealed partial class TenantWorkspaceService
             extractGps ? media.Longitude : null,
             feature == null ? null : new MediaItemFeatureInfo(feature.Width, feature.Height, feature.Orientation, feature.Brightness, feature.Overexposed, feature.Underexposed, feature.Contrast, feature.Sharpness, feature.ColorCast, feature.ColorCastChannel, feature.Uniform, feature.Grayscale, feature.FaceCount, feature.FaceDetectionSkipped),
             faces.Select(x => new MediaItemFaceInfo(x.Face.FaceIndex, x.Person, x.Face.DetectionScore, x.Face.EyeBlink, x.Face.EyesClosed, x.Face.Smile, x.Face.Smiling, x.Face.MouthOpen, x.Face.Yaw, x.Face.Pitch, x.Face.Roll, x.Face.LookingAway, x.Face.Cropped, x.Face.Sharpness, x.Face.Brightness, x.Face.Id, x.Face.BoxLeft, x.Face.BoxTop, x.Face.BoxWidth, x.Face.BoxHeight, x.Face.IdPerson, x.Face.Position)).ToArray(),
-            problems,
+            problems.Select(x => x with { Code = ProblemCodes.GetValueOrDefault(x.Code, x.Code) }).ToList(),
             thumbnail,
             media.Locations.Where(l => l.Missing).Select(l => l.Text).ToArray(),
             media.MediaType,

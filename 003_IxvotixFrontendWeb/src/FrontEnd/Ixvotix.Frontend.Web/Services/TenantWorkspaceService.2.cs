@@ -426,8 +426,9 @@ internal sealed partial class TenantWorkspaceService
         var count = int.TryParse(value, NumberStyles.None, CultureInfo.InvariantCulture, out var parsed) ? parsed : -1;
         return key switch
         {
-            "problem" or "probleme" or "problems" when ProblemCodes.TryGetValue(value, out var code) =>
-                x => db.MediaItemProblem.Any(p => p.IdMediaItem == x.Id && p.Code == code && !p.Acknowledged),
+            "problem" or "probleme" or "problems" when ProblemCodes.TryGetValue(value, out var code)
+                && ProblemCodes.Where(c => c.Value == code).Select(c => c.Key).Append(code).ToList() is var stored =>
+                x => db.MediaItemProblem.Any(p => p.IdMediaItem == x.Id && stored.Contains(p.Code) && !p.Acknowledged),
             "gesichter" or "faces" when count >= 0 => x => db.MediaItemFeature.Any(f => f.IdMediaItem == x.Id && f.FaceCount == count),
             "ausrichtung" or "orientation" => x => db.MediaItemFeature.Any(f => f.IdMediaItem == x.Id && f.Orientation == value),
             "graustufen" or "grayscale" => x => db.MediaItemFeature.Any(f => f.IdMediaItem == x.Id && f.Grayscale == (value != "0" && value != "nein" && value != "no")),

@@ -46,7 +46,7 @@ internal sealed partial class TenantWorkspaceService
         db.MediaItemTag.AddRange(ids.Except(pictures)
             .Select(x => new MediaItemTag { IdTenant = tenant, IdMediaItem = x, IdTag = input.TagId }));
         await db.SaveChangesAsync(ct);
-        return new WorkspaceAction("Saved", ids.Length - pictures.Count);
+        return new WorkspaceAction("Tagged", ids.Length - pictures.Count);
     }
 
     /// <summary>

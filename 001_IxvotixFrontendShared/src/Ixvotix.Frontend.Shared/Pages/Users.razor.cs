@@ -83,7 +83,7 @@ public partial class Users
             notice = Look["WorkspaceAction_" + result.Code];
             if (result.Code != "PasswordChanged") return;
             Workspace.Update(null);
-            Navigation.NavigateTo("login", replace: true);
+            Navigation.NavigateTo("login", !Client.IsMobile, replace: true);
         }
         finally { busy = false; }
     }

@@ -29,10 +29,13 @@ def words(text):
     return {w for w in re.findall(r"\w+", text.lower()) if w not in STOP}
 
 
+def picture_colour(data):
+    """Mean colour of a PNG picture, or else of a JPEG one."""
+    return png_colour(data) if data.startswith(b"\x89PNG\r\n\x1a\n") else jpeg_colour(data)
+
+
 def png_colour(data):
-    """Mean colour of an 8-bit RGB/RGBA PNG, named by the nearest of COLOURS; None for other data."""
-    if not data.startswith(b"\x89PNG\r\n\x1a\n"):
-        return jpeg_colour(data)
+    """Mean colour of an 8-bit RGB/RGBA PNG, named by the nearest of COLOURS; None for other PNG kinds."""
     pos, idat, width, height, channels = 8, b"", 0, 0, 3
     while pos < len(data):
         length, kind = struct.unpack(">I4s", data[pos:pos + 8])
@@ -80,7 +83,7 @@ def nearest(mean):
 def answer(fields, system, user, images):
     """The JSON object the prompt's schema asks for, built from the request."""
     if "match" in fields:
-        colour = png_colour(images[0]) if images else None
+        colour = picture_colour(images[0]) if images else None
         asked = words(user)
         match = colour is not None and any(w.startswith((colour, COLOURS[colour][1])) for w in asked)
         return {"match": match, "reason": f"The picture is mostly {colour or 'unreadable'}.",

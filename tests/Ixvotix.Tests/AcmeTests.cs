@@ -8,7 +8,6 @@ using Microsoft.AspNetCore.DataProtection;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Http;
 using Microsoft.EntityFrameworkCore;
-using Microsoft.EntityFrameworkCore.Infrastructure;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging.Abstractions;
@@ -28,11 +27,7 @@ public class AcmeTests
     [Fact]
     public async Task WorkerIssuesRenewsAndKeepsTheServersError()
     {
-        var cs = await FreshDatabase.CreateAsync(IxvotixDatabaseProvider.MySql);
-        await SchemaGuard.ValidateAsync(IxvotixDatabaseProvider.MySql, cs, initialize: true);
-        var options = new DbContextOptionsBuilder<IxvotixDbContext>();
-        options.UseIxvotix(IxvotixDatabaseProvider.MySql, cs);
-        var contexts = new PooledDbContextFactory<IxvotixDbContext>(options.Options);
+        var contexts = await EngineConnectionTests.ContextsAsync(IxvotixDatabaseProvider.MySql);
         var protection = new EphemeralDataProtectionProvider();
         var store = new CertificateStore(new ConfigurationBuilder().Build());
         var issuer = new AcmeIssuer(contexts, protection, store);

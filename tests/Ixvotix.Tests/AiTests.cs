@@ -22,17 +22,13 @@ public sealed class AiServerStandIn : IDisposable
 
     static AiServerStandIn()
     {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        Port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
+        Port = RunningApp.FreePort();
         Address = $"http://127.0.0.1:{Port}";
     }
 
     public AiServerStandIn()
     {
-        var root = AppContext.BaseDirectory;
-        while (!Directory.Exists(Path.Combine(root, "stubs", "ai-server"))) root = Path.GetDirectoryName(root)!;
+        var root = TextResourceTests.Root();
         process = Process.Start(new ProcessStartInfo("/usr/bin/python3",
             [Path.Combine(root, "stubs", "ai-server", "ai_server.py"), "--port", Port.ToString(), "--models", "m1", "--key", "secret"]))!;
         for (var i = 0; i < 100; i++)
@@ -191,10 +187,7 @@ public class AiTests : IClassFixture<AiServerStandIn>
             db.MediaItemDescription.Add(new MediaItemDescription { IdMediaItem = dog, IdTenant = tenant, Description = "A dog.", Model = "m1", CreationDate = DateTime.UtcNow });
             await db.SaveChangesAsync();
         }
-        using var client = app.Client();
-        var login = await (await client.PostAsJsonAsync("/api/mobile/login", new { username = "admin", password = "Geheim-Passwort-3" }))
-            .EnsureSuccessStatusCode().Content.ReadFromJsonAsync<JsonElement>();
-        client.DefaultRequestHeaders.Authorization = new("Bearer", login.GetProperty("accessToken").GetString());
+        using var client = await app.SignedInClientAsync("admin", "Geheim-Passwort-3");
 
         var input = new AiServerInput("Stand-in", AiServerStandIn.Address, AiInterfaces.Ollama, "m1", "secret", false, true, 2, [], "Large");
         Assert.True((await (await client.PostAsJsonAsync("/api/mobile/ai-servers/test", input)).Content.ReadFromJsonAsync<AiServerTestResult>())!.Ok);

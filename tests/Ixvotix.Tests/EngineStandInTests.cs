@@ -43,8 +43,7 @@ public class EngineStandInTests
             (tenant, database) = (row.Id, db.Database.GetDbConnection().Database);
         }
 
-        var root = AppContext.BaseDirectory;
-        while (!Directory.Exists(Path.Combine(root, "stubs", "engine"))) root = Path.GetDirectoryName(root)!;
+        var root = TextResourceTests.Root();
         var stop = Path.Combine(Directory.CreateTempSubdirectory().FullName, "engine.stop");
         using var process = Process.Start(new ProcessStartInfo("/usr/bin/python3", ["-B", "-m", "ExecutionEngine.Shell"])
         {

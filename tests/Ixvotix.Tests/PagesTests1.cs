@@ -1,6 +1,5 @@
 using System.IO.Compression;
 using System.Net;
-using System.Net.Http.Headers;
 using System.Net.Http.Json;
 using System.Text.Json;
 using System.Text.RegularExpressions;
@@ -20,11 +19,7 @@ public class PagesTests1
     {
         var app = await RunningApp.StartAsync();
         var tenant = await app.AddUserAsync("ada", Password);
-        var client = app.Client();
-        var login = await (await client.PostAsJsonAsync("/api/mobile/login", new { username = "ada", password = Password }))
-            .EnsureSuccessStatusCode().Content.ReadFromJsonAsync<JsonElement>();
-        client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", login.GetProperty("accessToken").GetString());
-        return (app, client, tenant);
+        return (app, await app.SignedInClientAsync("ada", Password), tenant);
     }
 
     private static async Task<JsonElement> GetAsync(HttpClient client, string path) =>

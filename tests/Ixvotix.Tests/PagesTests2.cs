@@ -1,4 +1,3 @@
-using System.Net.Http.Headers;
 using System.Net.Http.Json;
 using System.Text.Json;
 using Ixvotix.Data;
@@ -24,10 +23,7 @@ public sealed class PagesApp : IAsyncLifetime
         App = await RunningApp.StartAsync();
         Tenant = await App.AddUserAsync("ada", "Wanderdüne-42");
         await using (var db = App.Database()) await db.User.Where(x => x.Username == "ada").ExecuteUpdateAsync(x => x.SetProperty(u => u.IsIxvotixAdmin, true));
-        Client = App.Client();
-        var login = await (await Client.PostAsJsonAsync("/api/mobile/login", new { username = "ada", password = "Wanderdüne-42" }))
-            .EnsureSuccessStatusCode().Content.ReadFromJsonAsync<JsonElement>();
-        Client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", login.GetProperty("accessToken").GetString());
+        Client = await App.SignedInClientAsync("ada", "Wanderdüne-42");
     }
 
     public async Task<WorkspaceAction> SendAsync(HttpMethod method, string path, object? body = null)
@@ -127,7 +123,7 @@ public class PagesTests2(PagesApp site) : IClassFixture<PagesApp>
 [Collection("Accounts")]
 public class UsersPageTests
 {
-    private static async Task<(Site Site, AccountService Accounts, long Tenant)> SiteAsync()
+    private static async Task<(Site Site, AccountService Accounts, long Tenant, long Chef, long Dora)> SiteAsync()
     {
         var site = await Site.CreateAsync(IxvotixDatabaseProvider.MySql);
         var chef = await site.UserAsync("chef", admin: true);
@@ -138,16 +134,14 @@ public class UsersPageTests
         tenant.TenantRole.Add(new() { IdUser = dora, Role = Roles.IxvotixUser, CreationDate = DateTime.UtcNow });
         db.Tenant.Add(tenant);
         await db.SaveChangesAsync();
-        return (site, new AccountService(site.Contexts, site.Queries, site.Hasher), tenant.Id);
+        return (site, new AccountService(site.Contexts, site.Queries, site.Hasher), tenant.Id, chef, dora);
     }
 
     [Fact]
     public async Task OnlyAManagerRemovesAMember()
     {
-        var (site, accounts, tenant) = await SiteAsync();
+        var (site, accounts, tenant, chefId, doraId) = await SiteAsync();
         var (chef, dora) = (await site.SignInAsync("chef"), await site.SignInAsync("dora"));
-        await using var db = await site.Contexts.CreateDbContextAsync();
-        var (chefId, doraId) = (await db.User.Where(x => x.Username == "chef").Select(x => x.Id).SingleAsync(), await db.User.Where(x => x.Username == "dora").Select(x => x.Id).SingleAsync());
         Assert.Equal("Forbidden", (await accounts.RemoveMemberAsync(dora, tenant, chefId, default)).Code);
         Assert.Equal("Saved", (await accounts.RemoveMemberAsync(chef, tenant, doraId, default)).Code);
     }
@@ -155,7 +149,7 @@ public class UsersPageTests
     [Fact]
     public async Task ProfileAndPasswordAreTheOwnersAndTheOldPasswordIsChecked()
     {
-        var (site, accounts, _) = await SiteAsync();
+        var (site, accounts, _, _, _) = await SiteAsync();
         var dora = await site.SignInAsync("dora");
         Assert.Equal("Saved", (await accounts.SaveProfileAsync(dora, new ProfileInput("Dora", "Neu", "dora@example.org"), default)).Code);
         Assert.Equal("WrongPassword", (await accounts.ChangePasswordAsync(dora, new PasswordChange("falsch-falsch", "Lindenblatt-9"), default)).Code);
@@ -166,10 +160,9 @@ public class UsersPageTests
     [Fact]
     public async Task AnAdminResetsTwoFactorAndDeletesOtherAccountsOnly()
     {
-        var (site, accounts, _) = await SiteAsync();
+        var (site, accounts, _, chefId, doraId) = await SiteAsync();
         var chef = await site.SignInAsync("chef");
         await using var db = await site.Contexts.CreateDbContextAsync();
-        var (chefId, doraId) = (await db.User.Where(x => x.Username == "chef").Select(x => x.Id).SingleAsync(), await db.User.Where(x => x.Username == "dora").Select(x => x.Id).SingleAsync());
         await db.User.Where(x => x.Id == doraId).ExecuteUpdateAsync(x => x.SetProperty(u => u.TotpSecret, "geheim").SetProperty(u => u.TotpEnabledTime, DateTime.UtcNow));
 
         Assert.Equal("Saved", (await site.TwoFactor.ResetAsync(chef, doraId, default)).Code);

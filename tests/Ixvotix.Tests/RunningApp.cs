@@ -1,7 +1,9 @@
 using System.Diagnostics;
 using System.Net;
+using System.Net.Http.Json;
 using System.Net.Sockets;
 using System.Text;
+using System.Text.Json;
 using Ixvotix.Data;
 using Ixvotix.Data.Models;
 using Microsoft.AspNetCore.Identity;
@@ -65,6 +67,16 @@ public sealed class RunningApp : IAsyncDisposable
         AllowAutoRedirect = false
     }) { BaseAddress = Https };
 
+    /// <summary>A client signed in over the mobile API: it sends the access token the login gave.</summary>
+    public async Task<HttpClient> SignedInClientAsync(string username, string password)
+    {
+        var client = Client();
+        var login = await (await client.PostAsJsonAsync("/api/mobile/login", new { username, password }))
+            .EnsureSuccessStatusCode().Content.ReadFromJsonAsync<JsonElement>();
+        client.DefaultRequestHeaders.Authorization = new("Bearer", login.GetProperty("accessToken").GetString());
+        return client;
+    }
+
     public IxvotixDbContext Database()
     {
         var options = new DbContextOptionsBuilder<IxvotixDbContext>();
@@ -114,7 +126,7 @@ public sealed class RunningApp : IAsyncDisposable
         return (process, output);
     }
 
-    private static int FreePort()
+    internal static int FreePort()
     {
         using var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();

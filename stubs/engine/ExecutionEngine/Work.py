@@ -146,7 +146,7 @@ def take(db, engine):
     """Takes the due execution requests the engine may serve, one after the other."""
     if not engine.enabled or engine.draining:
         return
-    due = db.rows('SELECT "ID", "ID_Tenant", "ExecutionType", "Status" FROM "ExecutionRequest" '
+    due = db.rows('SELECT "ID", "ID_Tenant", "ExecutionType", "Status", "ExecutionParameters" FROM "ExecutionRequest" '
                   'WHERE ("Status" = %s AND "IsDisabled" = %s OR "Status" = %s) AND "PlannedExecutionDate" <= %s '
                   'AND ("ID_ExecutionEngine" IS NULL OR "ID_ExecutionEngine" = %s) ORDER BY "PlannedExecutionDate", "ID"',
                   "NEU", False, "RestartRequested", now(), engine.id)
@@ -169,7 +169,7 @@ def run(db, engine, request):
     if request["ExecutionType"] in REGISTERING:
         done, failed, cancelled = register(db, engine, tenant, execution, request["ID"])
     elif request["ExecutionType"] == "DeleteMediaItems":
-        done = delete(db, tenant, request["ID"])
+        done = delete(db, tenant, request["ExecutionParameters"])
     db.insert("ExecutionLog", ID_Execution=execution, CreationDate=now(), MessageData=None,
               Message="%d Medien registriert, %d fehlgeschlagen%s." % (done, failed, ", abgebrochen" if cancelled else ""))
     db.execute('UPDATE "Execution" SET "EndTime" = %s, "DiscoveryComplete" = %s, "CleanupComplete" = %s, "RecoveryState" = %s '
@@ -178,10 +178,9 @@ def run(db, engine, request):
         db.execute('UPDATE "ExecutionRequest" SET "Status" = %s WHERE "ID" = %s', "Cancelled", request["ID"])
 
 
-def delete(db, tenant, request):
+def delete(db, tenant, parameters):
     """Removes the media items the request names, with their rows in the tables that point at them (the files in
     the outputs are not touched: the stand-in copies none there); gives their count."""
-    parameters = db.row('SELECT "ExecutionParameters" FROM "ExecutionRequest" WHERE "ID" = %s', request)["ExecutionParameters"]
     ids = [int(x) for x in json.loads(parameters or "{}").get("MediaItemIDs", [])]
     for item in ids:
         for table in ("MediaItemThumbnail", "MediaItemEmbedding", "MediaItemFeature", "MediaItemDescription", "PersonMediaItem",

@@ -45,7 +45,7 @@ internal sealed partial class TenantWorkspaceService {
     public async Task<PerformanceSummary?> PerformanceAsync(IxvotixDbContext db, long tenant, CancellationToken ct)
     {
         var current = await db.ExecutionRequest.AsNoTracking()
-            .Where(x => x.IdTenant == tenant && x.ExecutionType == "PerformanceAdjustment" && (x.Status == "NEU" || x.Status == "RestartRequested" || x.Status == "STARTED" && x.Execution.Any(run => run.Id == x.IdExecution && run.EndTime == null && run.RecoveryState == "Processing")))
+            .Where(x => x.IdTenant == tenant && x.ExecutionType == "PerformanceAdjustment").Where(Pending)
             .OrderByDescending(x => x.Id).Select(x => new { x.Id, x.Status }).FirstOrDefaultAsync(ct);
         var id = await db.PerformanceResult.AsNoTracking().Where(x => x.IdTenant == tenant).OrderByDescending(x => x.CreationDate).ThenByDescending(x => x.Id).FirstOrDefaultAsync(ct);
         if (id is null && current is null) return null;

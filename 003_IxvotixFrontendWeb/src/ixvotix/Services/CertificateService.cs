@@ -52,9 +52,6 @@ internal sealed class CertificateService(
         return (await AccountRoles.LoadAsync(db, user, ct)).IsIxvotixAdmin ? user : null;
     }
 
-    private static Task<string> NameAsync(IxvotixDbContext db, long user, CancellationToken ct) =>
-        db.User.Where(x => x.Id == user).Select(x => x.Username).SingleAsync(ct);
-
     public async Task<CertificatesPage?> PageAsync(ClaimsPrincipal principal, CancellationToken ct)
     {
         await using var db = await contexts.CreateDbContextAsync(ct);
@@ -88,7 +85,7 @@ internal sealed class CertificateService(
             Email = input.Email!.Trim(), Status = "Pending", AutoRenew = true, CreationDate = DateTime.UtcNow,
         };
         db.Certificate.Add(row);
-        AccountService.Audit(db, "Zertifikat für {domains} angefordert von {actor}", new { domains = row.Domains, actor = await NameAsync(db, user, ct) });
+        AccountService.Audit(db, "Zertifikat für {domains} angefordert von {actor}", new { domains = row.Domains, actor = await AccountService.NameAsync(db, user, ct) });
         await db.SaveChangesAsync(ct);
         worker.Enqueue(row.Id);
         return new("Started", row.Id);
@@ -189,7 +186,7 @@ internal sealed class CertificateService(
             Status = "Valid", CreationDate = DateTime.UtcNow,
         };
         db.Certificate.Add(row);
-        AccountService.Audit(db, "Zertifikat für {domains} hochgeladen von {actor}", new { domains = row.Domains, actor = await NameAsync(db, user, ct) });
+        AccountService.Audit(db, "Zertifikat für {domains} hochgeladen von {actor}", new { domains = row.Domains, actor = await AccountService.NameAsync(db, user, ct) });
         await db.SaveChangesAsync(ct);
         return new("Saved", row.Id);
     }
@@ -246,7 +243,7 @@ internal sealed class CertificateService(
         }
         foreach (var row in rows)
             row.IsActive = row.Id == id;
-        AccountService.Audit(db, "Zertifikat {domains} aktiviert von {actor}", new { domains = chosen?.Domains ?? "der Installation", actor = await NameAsync(db, user, ct) });
+        AccountService.Audit(db, "Zertifikat {domains} aktiviert von {actor}", new { domains = chosen?.Domains ?? "der Installation", actor = await AccountService.NameAsync(db, user, ct) });
         await db.SaveChangesAsync(ct);
         return new("Saved", id);
     }
@@ -261,7 +258,7 @@ internal sealed class CertificateService(
         if (row.IsActive || store.ActiveId == id)
             store.Deactivate();
         db.Certificate.Remove(row);
-        AccountService.Audit(db, "Zertifikat für {domains} gelöscht von {actor}", new { domains = row.Domains, actor = await NameAsync(db, user, ct) });
+        AccountService.Audit(db, "Zertifikat für {domains} gelöscht von {actor}", new { domains = row.Domains, actor = await AccountService.NameAsync(db, user, ct) });
         await db.SaveChangesAsync(ct);
         return new("Saved", id);
     }

@@ -1,15 +1,10 @@
 using System.Linq.Expressions; using System.Security.Claims; using Microsoft.EntityFrameworkCore; using Ixvotix.Data; using Ixvotix.Data.Models; using Ixvotix.Frontend.Shared.Services;
 using System.Data;
 using System.Globalization;
-using System.Security.Claims;
 using System.Text;
 using System.Text.Json;
 using System.Text.RegularExpressions;
 using Microsoft.AspNetCore.Http;
-using Microsoft.EntityFrameworkCore;
-using Ixvotix.Data;
-using Ixvotix.Data.Models;
-using Ixvotix.Frontend.Shared.Services;
 
 namespace Ixvotix.Frontend.Web.Services;
 

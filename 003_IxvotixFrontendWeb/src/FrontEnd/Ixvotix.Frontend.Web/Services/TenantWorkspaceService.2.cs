@@ -86,7 +86,7 @@ internal sealed partial class TenantWorkspaceService
 	}
 
     private async Task<long> AddRequestAsync(
-        IxvotixDbContext db, long tenant, long user, string type, string parameters, CancellationToken ct)
+        IxvotixDbContext db, long tenant, long user, string type, string parameters, CancellationToken ct, long? engine = null, string? timeZone = null)
     {
         var now = DateTime.UtcNow;
         var entity = new ExecutionRequest
@@ -98,6 +98,8 @@ internal sealed partial class TenantWorkspaceService
             CreationDate = now,
             Status = "NEU",
             ExecutionParameters = parameters,
+            IdExecutionEngine = engine,
+            TimeZone = timeZone,
         };
         db.ExecutionRequest.Add(entity);
         await db.SaveChangesAsync(ct);

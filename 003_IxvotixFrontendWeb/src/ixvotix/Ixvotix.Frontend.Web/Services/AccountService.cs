@@ -58,7 +58,7 @@ internal sealed class AccountService(
         });
     }
 
-    private static Task<string> NameAsync(IxvotixDbContext db, long user, CancellationToken ct) =>
+    internal static Task<string> NameAsync(IxvotixDbContext db, long user, CancellationToken ct) =>
         db.User.Where(x => x.Id == user).Select(x => x.Username).SingleAsync(ct);
 
     private static Task<string> TenantNameAsync(IxvotixDbContext db, long tenant, CancellationToken ct) =>

@@ -114,13 +114,9 @@ internal sealed partial class TenantWorkspaceService
     (IxvotixDbContext db, long tenant, CancellationToken ct) {
         var images = db.MediaItem.Where(x => x.IdTenant == tenant && x.MediaType == "Image");
         var checks = db.MediaItemDescription.Where(x => x.IdTenant == tenant && images.Any(m => m.Id == x.IdMediaItem));
-        var progress = new { MediaItems = await images.CountAsync(ct), Done = await checks.CountAsync(x => x.OverviewState == null, ct),
-            Failed = await checks.CountAsync(x => x.OverviewState != null, ct) };
-        var enabled = await db
-            .Config
-            .AsNoTracking()
-            .AnyAsync(x => x.Id == tenant && x.AiBackground, ct);
-        return new(progress.MediaItems, progress.Done, progress.Failed, enabled);
+        return new(await images.CountAsync(ct), await checks.CountAsync(x => x.OverviewState == null, ct),
+            await checks.CountAsync(x => x.OverviewState != null, ct),
+            await db.Config.AsNoTracking().AnyAsync(x => x.Id == tenant && x.AiBackground, ct));
     }
 
     internal static List<AiFindingTrend> Trends
@@ -133,20 +129,21 @@ internal sealed partial class TenantWorkspaceService
                     finding,
                     counts.GetValueOrDefault(finding.Id),
                     index + 1,
-                    AiFindingTrends.Recent(finding.Id, now)))
+                    AiFindingTrends.Recent(finding.Id, now),
+                    now))
             .ToList();
         result.AddRange
         (findings
                 .Where(x => x.Hidden)
                 .OrderBy(x => x.Position ?? int.MaxValue)
                 .ThenBy(x => x.Id)
-                .Select(finding => Trend(finding, counts.GetValueOrDefault(finding.Id), 0, false)));
+                .Select(finding => Trend(finding, counts.GetValueOrDefault(finding.Id), 0, false, now)));
         return result;
     }
 
-    static AiFindingTrend Trend(AiFinding finding, (int Yes, int All) counts, int rank, bool recent) =>
+    static AiFindingTrend Trend(AiFinding finding, (int Yes, int All) counts, int rank, bool recent, DateTime now) =>
         new(finding.Id, AiFindingTrends.Name(finding, "de"), AiFindingTrends.Name(finding, "en"), finding.Question, rank,
-            AiFindingTrends.TierName(finding, DateTime.UtcNow), AiFindingTrends.Current(finding, DateTime.UtcNow), finding.Searches,
+            AiFindingTrends.TierName(finding, now), AiFindingTrends.Current(finding, now), finding.Searches,
             recent || finding.Searches > 0 ? finding.LastUsed : null, finding.Pinned, finding.Hidden,
             rank is > 0 and <= AiFindingTrends.TopCount, counts.Yes, counts.All);
 

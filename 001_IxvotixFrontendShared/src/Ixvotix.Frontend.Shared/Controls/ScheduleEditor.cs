@@ -286,7 +286,10 @@ public class ScheduleEditor : ComponentBase
         if (loaded == Tenant) return;
         loaded = Tenant;
         notice = null;
-        page = await Client.LoadSchedulesAsync(Tenant);
+        engine = null;
+        var tenant = Tenant;
+        var result = await Client.LoadSchedulesAsync(tenant);
+        if (loaded == tenant) page = result;
     }
 
     private string Days(int mask)

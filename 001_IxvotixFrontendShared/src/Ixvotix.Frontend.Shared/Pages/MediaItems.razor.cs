@@ -1051,15 +1051,18 @@ public partial class MediaItems : ComponentBase, IAsyncDisposable
     // Forward the query (and a starting photo, if there is one) once the page is up.
     protected override async Task OnAfterRenderAsync(bool firstRender)
     {
+        var changed = false;
         var pending = await JS.InvokeAsync<string?>("ixvotixNavigation.consume");
         if (!string.IsNullOrWhiteSpace(pending) && TryQuery(pending, out var next))
         {
+            changed |= query != next;
             query = next;
         }
 
         var mediaItem = await JS.InvokeAsync<string?>("ixvotixNavigation.consumeParam", "mediaItem");
         if (long.TryParse(mediaItem, out var pictureId))
         {
+            changed |= opened != pictureId;
             opened = pictureId;
         }
 
@@ -1067,12 +1070,18 @@ public partial class MediaItems : ComponentBase, IAsyncDisposable
         var preference = await JS.InvokeAsync<string?>("localStorage.getItem", ViewKey);
         if (preference is "list" or "gallery" or "timeline" or "map")
         {
+            changed |= view != preference;
             view = preference;
         }
 
         if (mapPending && view == "map")
         {
             await ShowMapAsync();
+        }
+
+        if (changed)
+        {
+            StateHasChanged();
         }
     }
 
@@ -1294,6 +1303,11 @@ public partial class MediaItems : ComponentBase, IAsyncDisposable
 
         StopPolling();
         var status = await Client.CancelAiSearchAsync(id, running.Id);
+        if (Tenant != id)
+        {
+            return;
+        }
+
         ShowAi(status ?? running);
     }
 

@@ -36,7 +36,8 @@ public class Problems : ComponentBase, IAsyncDisposable
     [Inject] private IIxvotixClient Client { get; set; } = null!;
 
     private bool AllSelected => page is { MediaItems.Count: > 0 }
-        && page.MediaItems.All(x => selected.Contains(x.Id));
+        && page.MediaItems.Any(x => !x.Deleting)
+        && page.MediaItems.All(x => x.Deleting || selected.Contains(x.Id));
 
     protected override void BuildRenderTree(RenderTreeBuilder builder)
     {
@@ -398,6 +399,11 @@ public class Problems : ComponentBase, IAsyncDisposable
     private async Task LoadAsync(long id, int skip)
     {
         var loaded = await Client.LoadProblemsAsync(id, skip);
+        if (loadedTenant != id)
+        {
+            return;
+        }
+
         unavailable = loaded is null;
         if (loaded is not null)
         {
@@ -415,10 +421,23 @@ public class Problems : ComponentBase, IAsyncDisposable
         }
     }
 
-    private Task LoadMoreAsync() =>
-        Tenant is { } id && page is not null
-            ? LoadAsync(id, page.MediaItems.Count)
-            : Task.CompletedTask;
+    private async Task LoadMoreAsync()
+    {
+        if (busy || Tenant is not { } id || page is null)
+        {
+            return;
+        }
+
+        busy = true;
+        try
+        {
+            await LoadAsync(id, page.MediaItems.Count);
+        }
+        finally
+        {
+            busy = false;
+        }
+    }
 
     private void Toggle(ProblemMediaItem picture)
     {
@@ -566,7 +585,23 @@ public class Problems : ComponentBase, IAsyncDisposable
                     {
                         if (!busy && dialog == DialogKind.None)
                         {
+                            var count = page?.MediaItems.Count ?? 0;
                             var loaded = await Client.LoadProblemsAsync(id, skip: 0);
+                            while (!token.IsCancellationRequested && loaded is not null
+                                && loaded.MediaItems.Count < Math.Min(count, loaded.Total))
+                            {
+                                var more = await Client.LoadProblemsAsync(id, loaded.MediaItems.Count);
+                                if (more is null || more.MediaItems.Count == 0)
+                                {
+                                    break;
+                                }
+
+                                loaded = loaded with
+                                {
+                                    MediaItems = [.. loaded.MediaItems, .. more.MediaItems],
+                                };
+                            }
+
                             if (!token.IsCancellationRequested && loaded is not null)
                             {
                                 page = loaded;

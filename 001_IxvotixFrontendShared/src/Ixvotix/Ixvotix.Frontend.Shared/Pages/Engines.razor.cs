@@ -886,9 +886,10 @@ public class Engines : ComponentBase, IDisposable
 
     protected override async Task OnInitializedAsync()
     {
-        await LoadAsync();
         lifetime = new CancellationTokenSource();
-        _ = PollAsync(lifetime.Token);
+        var token = lifetime.Token;
+        await LoadAsync();
+        _ = PollAsync(token);
     }
 
     private async Task PollAsync(CancellationToken token)

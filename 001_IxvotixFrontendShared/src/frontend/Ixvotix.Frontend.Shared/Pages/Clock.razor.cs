@@ -18,6 +18,7 @@ public class Clock : ComponentBase, IDisposable {
     private TimeSpan offset;
     private DateTime now = DateTime.UtcNow;
     private bool synced;
+    private bool disposed;
     private string code = "";
 
     protected override void BuildRenderTree(RenderTreeBuilder builder) {
@@ -84,6 +85,10 @@ public class Clock : ComponentBase, IDisposable {
             synced = true;
         }
 
+        if (disposed) {
+            return;
+        }
+
         Tick();
         timer = new Timer(_ => {
             _ = InvokeAsync(() => {
@@ -105,6 +110,7 @@ public class Clock : ComponentBase, IDisposable {
     }
 
     public void Dispose() {
+        disposed = true;
         timer?.Dispose();
         generator.Dispose();
     }

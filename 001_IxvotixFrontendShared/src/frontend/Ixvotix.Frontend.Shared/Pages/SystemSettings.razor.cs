@@ -78,7 +78,9 @@ public partial class SystemSettings
 
     private async Task TestAsync()
     {
+        if (busy) return;
         await SaveAsync();
+        if (notice != "WorkspaceAction_Saved") return;
         var result = await Client.RequestTestMailAsync();
         notice = $"WorkspaceAction_{result.Code}";
     }

@@ -155,6 +155,7 @@ internal sealed partial class TenantWorkspaceService
                 var table2 = kind switch
                 {
                     "Device" => "device_model_catalog",
+                    "Attribute" => "attribute",
                     _ => "tag",
                 };
                 if ((await store.Database.SqlQueryRaw<long>(

@@ -176,6 +176,7 @@ internal sealed partial class TenantWorkspaceService
         if (!context.Access.Write(1)) return new WorkspaceAction("Forbidden");
         var found = await db.Person.FirstOrDefaultAsync(x => x.IdTenant == tenant && x.Id == id, ct);
         if (found is null) return new WorkspaceAction("NotFound");
+        found.Name = input.Name;
         found.Attention = input.Attention;
         found.AktualisierungReferenz = input.CalculateKey;
         found.New = input.LearnNew;

@@ -332,7 +332,7 @@ internal sealed class EngineConnection(IDbContextFactory<IxvotixDbContext> conte
                     settings = storage.Settings,
                     credentialType = storage.CredentialType,
                     secret = storage.Secret,
-                    isSource = output,
+                    isSource = !output,
                     deleteSourceFiles = entry is SetupSource source && source.DeleteSourceFiles,
                     countImages = output ? 0 : Math.Clamp(countImages, 0, 500),
                 },

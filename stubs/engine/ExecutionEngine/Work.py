@@ -67,7 +67,7 @@ def count(db, tenant):
 
 def test(storage):
     """A storage draft as the web app sends it: the folder must exist and be readable; an output root
-    (the web app sends isSource true for an output) must take a file, and so must a source whose files
+    (isSource false) must take a file, and so must a source whose files
     are deleted. A source's images are counted up to countImages."""
     answer = {"ok": False, "code": "Ok", "detail": None, "notes": [], "detailData": None, "images": None}
     folder = root(storage.get("settings"))
@@ -80,12 +80,12 @@ def test(storage):
         found = len(images(folder, limit)) if limit else None
     except OSError as error:
         return dict(answer, code="Rejected", detail=str(error))
-    if storage.get("isSource") or storage.get("deleteSourceFiles"):
+    if not storage.get("isSource") or storage.get("deleteSourceFiles"):
         try:
             with tempfile.TemporaryFile(dir=folder):
                 pass
         except OSError as error:
-            return dict(answer, code="WriteDenied" if storage.get("isSource") else "DeleteDenied", detail=str(error))
+            return dict(answer, code="DeleteDenied" if storage.get("isSource") else "WriteDenied", detail=str(error))
     return dict(answer, ok=True, images=found)
 
 

@@ -150,7 +150,10 @@ internal sealed partial class TenantWorkspaceService
         {
             return null;
         }
-        string foundFormat = media.File.AspectRatio!.AspectRatioFormat!.MediaTypeList!.Code!;
+        if (media.File.AspectRatio!.AspectRatioFormat?.MediaTypeList?.Code is not string foundFormat)
+        {
+            return null;
+        }
         string format = foundFormat switch
         {
             "FullHD" => "1080p",

@@ -711,13 +711,14 @@ public class AiServers : ComponentBase, IDisposable
 
     protected override async Task OnInitializedAsync()
     {
+        lifetime = new CancellationTokenSource();
+        var token = lifetime.Token;
         await LoadAsync();
 
         // Configuration that changes by itself is shown, not driven by clicks:
         // a server that goes away, or one whose evaluation finishes from
         // another screen, must appear without a reload.
-        lifetime = new CancellationTokenSource();
-        _ = PollAsync(lifetime.Token);
+        _ = PollAsync(token);
     }
 
     /// <summary>

@@ -156,9 +156,15 @@ public class LinkPanel : ComponentBase
 
     private async Task LoadAsync()
     {
+        var key = loaded;
         if (Kind == "Invite")
         {
             var result = await Client.LoadInvitationsAsync(Tenant);
+            if (loaded != key)
+            {
+                return;
+            }
+
             items = (result ?? [])
                 .Select(x => (x.Id, Look["Role_" + x.Role] + (x.CreatedBy is null ? "" : " · " + x.CreatedBy), x.Expires))
                 .ToList();
@@ -171,6 +177,11 @@ public class LinkPanel : ComponentBase
         }
 
         var links = await Client.LoadShareLinksAsync(Tenant, id);
+        if (loaded != key)
+        {
+            return;
+        }
+
         items = (links ?? [])
             .Where(x => !x.Revoked && x.Expires > DateTime.UtcNow)
             .Select(x => (x.Id, Look.Time(x.Created), x.Expires))

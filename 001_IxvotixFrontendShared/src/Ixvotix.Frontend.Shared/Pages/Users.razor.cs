@@ -48,7 +48,10 @@ public partial class Users
 
     private async Task LoadAsync()
     {
-        page = await Client.LoadAccountsAsync(Tenant);
+        var tenant = Tenant;
+        var result = await Client.LoadAccountsAsync(tenant);
+        if (loadedTenant != tenant) return;
+        page = result;
         unavailable = page is null;
         if (page is not null)
             (firstname, lastname, email) = (page.Me.Firstname, page.Me.Lastname, page.Me.Email ?? "");

@@ -239,7 +239,14 @@ public class FaceGroups : ComponentBase
 
     private async Task LoadAsync()
     {
-        groups = await Client.LoadFaceGroupsAsync(Tenant) ?? [];
+        long tenant = Tenant;
+        IReadOnlyList<FaceGroup> found = await Client.LoadFaceGroupsAsync(tenant) ?? [];
+        if (loaded != tenant)
+        {
+            return;
+        }
+
+        groups = found;
         foreach (FaceGroup group in groups)
         {
             _ = choices.TryAdd(group.Cluster, new());
@@ -248,8 +255,13 @@ public class FaceGroups : ComponentBase
         // Choosing an existing person instead of naming a new one needs their
         // names, so the names already in use are offered too.
         CatalogPage<PersonItem>? people = await Client.LoadPersonsAsync(
-            Tenant,
+            tenant,
             new(0, 200, null));
+        if (loaded != tenant)
+        {
+            return;
+        }
+
         persons = [.. people?.Items.Where(x => !string.IsNullOrWhiteSpace(x.Name)) ?? []];
     }
 

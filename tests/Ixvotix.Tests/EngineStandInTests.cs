@@ -11,7 +11,7 @@ using Microsoft.Extensions.Logging.Abstractions;
 
 namespace Ixvotix.Tests;
 
-// The engine stand-in (stubs/engine) started as 002_EngineHost starts it, on 127.0.0.1:18766 over a
+// The engine stand-in (stubs/engine) started as EngineHost starts it, on 127.0.0.1:18766 over a
 // fresh database; the web side reaches it through EngineConnection and MediaItemFiles.
 [Collection("Accounts")]
 public class EngineStandInTests

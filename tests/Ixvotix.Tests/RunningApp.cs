@@ -15,7 +15,7 @@ namespace Ixvotix.Tests;
 // (HTTP and HTTPS) against a fresh database that the app's own db-init verb has set up.
 public sealed class RunningApp : IAsyncDisposable
 {
-    private static readonly string Bin = AppContext.BaseDirectory.Replace("tests/Ixvotix.Tests", "003_IxvotixFrontendWeb");
+    private static readonly string Bin = AppContext.BaseDirectory.Replace("tests/Ixvotix.Tests", "Ixvotix.Frontend.Web");
     private readonly Process process;
     private readonly StringBuilder output;
 
@@ -106,7 +106,7 @@ public sealed class RunningApp : IAsyncDisposable
 
     private static (Process, StringBuilder) Run(IxvotixDatabaseProvider provider, string connectionString, string[] settings, params string[] args)
     {
-        // As `dotnet run --project 003_IxvotixFrontendWeb` does: in the project folder, in Development.
+        // As `dotnet run --project Ixvotix.Frontend.Web` does: in the project folder, in Development.
         var start = new ProcessStartInfo("dotnet", [Path.Combine(Bin, "Ixvotix.Frontend.Web.dll"), .. args])
         {
             WorkingDirectory = Path.Combine(Bin, "../../.."),

@@ -6,14 +6,14 @@ namespace Ixvotix.Tests;
 
 public class TextResourceTests
 {
-    private static readonly string Shared = Path.Combine(Root(), "001_IxvotixFrontendShared");
+    private static readonly string Shared = Path.Combine(Root(), "Ixvotix.Frontend.Shared");
 
     [Fact]
     public void EveryLiteralKeyHasGermanAndEnglishText()
     {
         var german = Texts("Strings.resx");
         var english = Texts("Strings.en.resx");
-        var keys = Directory.EnumerateFiles(Path.Combine(Shared, "src"), "*.*", SearchOption.AllDirectories)
+        var keys = Directory.EnumerateFiles(Shared, "*.*", SearchOption.AllDirectories)
             .Where(file => file.EndsWith(".cs") || file.EndsWith(".razor"))
             .SelectMany(file => LiteralKeys(File.ReadAllText(file)))
             .ToHashSet();
@@ -46,10 +46,10 @@ public class TextResourceTests
     // Codes the web app's compiled services return as new("Code") or new WorkspaceAction("Code"); the pages show WorkspaceAction_<Code>.
     private static IEnumerable<string> ReturnedCodes()
     {
-        var web = Path.Combine(Root(), "003_IxvotixFrontendWeb");
+        var web = Path.Combine(Root(), "Ixvotix.Frontend.Web");
         var removed = XDocument.Load(Path.Combine(web, "Ixvotix.Frontend.Web.csproj")).Descendants("Compile")
             .Select(x => (string?)x.Attribute("Remove")).OfType<string>().Select(x => Path.GetFullPath(Path.Combine(web, x))).ToHashSet();
-        return Directory.EnumerateFiles(Path.Combine(web, "src"), "*.cs", SearchOption.AllDirectories).Where(file => !removed.Contains(file))
+        return Directory.EnumerateFiles(web, "*.cs", SearchOption.AllDirectories).Where(file => !removed.Contains(file))
             .SelectMany(file => Regex.Matches(File.ReadAllText(file), @"(?:return|[?:]|=>)\s*new(?: WorkspaceAction)?\(""(\w+)""")
             .Select(match => match.Groups[1].Value));
     }

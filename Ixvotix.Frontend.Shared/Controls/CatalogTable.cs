@@ -52,37 +52,37 @@ public class CatalogTable<TItem> : ComponentBase
             _ => Task.CompletedTask
         };
 
-    protected override void BuildRenderTree(RenderTreeBuilder __builder)
+    protected override void BuildRenderTree(RenderTreeBuilder builder)
     {
-        __builder.OpenElement(0, "div");
-        __builder.AddAttribute(1, "class", "workspace-table-scroll");
-        __builder.OpenElement(2, "table");
-        __builder.AddAttribute(3, "class", "workspace-table catalog-table");
-        __builder.AddAttribute(4, "aria-label", Label);
-        __builder.OpenElement(5, "thead");
-        __builder.OpenElement(6, "tr");
-        __builder.AddContent(7, Header);
-        __builder.CloseElement();
-        __builder.CloseElement();
-        __builder.AddMarkupContent(8, "\n        ");
-        __builder.OpenElement(9, "tbody");
+        builder.OpenElement(0, "div");
+        builder.AddAttribute(1, "class", "workspace-table-scroll");
+        builder.OpenElement(2, "table");
+        builder.AddAttribute(3, "class", "workspace-table catalog-table");
+        builder.AddAttribute(4, "aria-label", Label);
+        builder.OpenElement(5, "thead");
+        builder.OpenElement(6, "tr");
+        builder.AddContent(7, Header);
+        builder.CloseElement();
+        builder.CloseElement();
+        builder.AddMarkupContent(8, "\n        ");
+        builder.OpenElement(9, "tbody");
         foreach (var item in Items)
         {
             var id = IdOf(item); var isSelected = id == Selected;
 
-            __builder.OpenElement(10, "tr");
-            __builder.AddAttribute(11, "class", isSelected ? "selected-row" : null);
-            __builder.AddAttribute(12, "tabindex", "0");
-            __builder.AddAttribute(13, "aria-selected", isSelected ? "true" : "false");
-            __builder.AddAttribute(14, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => SelectAsync(id)));
-            __builder.AddAttribute(15, "ondblclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => OpenAsync(id)));
-            __builder.AddAttribute(16, "onkeydown", EventCallback.Factory.Create<KeyboardEventArgs>(this, args => KeyAsync(args, id)));
-            __builder.SetKey(id);
-            __builder.AddContent(17, Row(item));
-            __builder.CloseElement();
+            builder.OpenElement(10, "tr");
+            builder.AddAttribute(11, "class", isSelected ? "selected-row" : null);
+            builder.AddAttribute(12, "tabindex", "0");
+            builder.AddAttribute(13, "aria-selected", isSelected ? "true" : "false");
+            builder.AddAttribute(14, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => SelectAsync(id)));
+            builder.AddAttribute(15, "ondblclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => OpenAsync(id)));
+            builder.AddAttribute(16, "onkeydown", EventCallback.Factory.Create<KeyboardEventArgs>(this, args => KeyAsync(args, id)));
+            builder.SetKey(id);
+            builder.AddContent(17, Row(item));
+            builder.CloseElement();
         }
-        __builder.CloseElement();
-        __builder.CloseElement();
-        __builder.CloseElement();
+        builder.CloseElement();
+        builder.CloseElement();
+        builder.CloseElement();
     }
 }

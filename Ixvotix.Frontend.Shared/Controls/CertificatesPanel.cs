@@ -13,7 +13,7 @@ public class CertificatesPanel : ComponentBase, IDisposable
     private RequestDraft? requesting;
     private UploadDraft? uploading;
     private CertificateCheck? check;
-    private CertificateItem? protocol;
+    private CertificateItem? logShown;
     private CertificateItem? deleting;
     private CertificateDownload? download;
     private string? notice, dialogNotice;
@@ -132,11 +132,11 @@ public class CertificatesPanel : ComponentBase, IDisposable
         if (requesting is { } draft) BuildRequestDialog(builder, draft);
         if (uploading is { } file) BuildUploadDialog(builder, file);
 
-        if (protocol is { } shown)
+        if (logShown is { } shown)
         {
             builder.OpenComponent<ModalDialog>(324);
             builder.AddComponentParameter(325, "Title", Look["CertificateLog"]);
-            builder.AddComponentParameter(326, "Closed", EventCallback.Factory.Create(this, () => { protocol = null; }));
+            builder.AddComponentParameter(326, "Closed", EventCallback.Factory.Create(this, () => { logShown = null; }));
             builder.AddAttribute(327, "ChildContent", (RenderFragment)(inner =>
             {
                 inner.OpenElement(328, "pre");
@@ -377,7 +377,7 @@ public class CertificatesPanel : ComponentBase, IDisposable
                 builder.OpenElement(153, "button");
                 builder.AddAttribute(154, "type", "button");
                 builder.AddAttribute(155, "class", "secondary-button");
-                builder.AddAttribute(156, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => { protocol = item; }));
+                builder.AddAttribute(156, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => { logShown = item; }));
                 builder.AddContent(157, Look["CertificateLog"]);
                 builder.CloseElement();
             }

@@ -73,93 +73,93 @@ public class DeleteDialog : ComponentBase
     }
 
     /// <inheritdoc />
-    protected override void BuildRenderTree(RenderTreeBuilder __builder)
+    protected override void BuildRenderTree(RenderTreeBuilder builder)
     {
-        __builder.OpenComponent<ModalDialog>(0);
-        __builder.AddComponentParameter(1, "Title", Title);
-        __builder.AddComponentParameter(2, "Busy", Busy);
-        __builder.AddComponentParameter(3, "Closed", EventCallback.Factory.Create(this, Closed));
-        __builder.AddAttribute(4, "ChildContent", (RenderFragment)(__builder2 =>
+        builder.OpenComponent<ModalDialog>(0);
+        builder.AddComponentParameter(1, "Title", Title);
+        builder.AddComponentParameter(2, "Busy", Busy);
+        builder.AddComponentParameter(3, "Closed", EventCallback.Factory.Create(this, Closed));
+        builder.AddAttribute(4, "ChildContent", (RenderFragment)(content =>
         {
-            __builder2.OpenElement(5, "p");
-            __builder2.AddContent(6, Message);
-            __builder2.CloseElement();
+            content.OpenElement(5, "p");
+            content.AddContent(6, Message);
+            content.CloseElement();
 
             if (Usages is { Count: > 0 })
             {
-                __builder2.OpenElement(7, "div");
-                __builder2.AddAttribute(8, "class", "notice error-notice");
-                __builder2.AddAttribute(9, "role", "alert");
-                __builder2.OpenElement(10, "p");
-                __builder2.AddContent(11, Look["DeleteInUse"]);
-                __builder2.CloseElement();
-                __builder2.AddMarkupContent(12, "\n            ");
-                __builder2.OpenComponent<UsageList>(13);
-                __builder2.AddComponentParameter(14, "Items", Usages);
-                __builder2.CloseComponent();
-                __builder2.CloseElement();
+                content.OpenElement(7, "div");
+                content.AddAttribute(8, "class", "notice error-notice");
+                content.AddAttribute(9, "role", "alert");
+                content.OpenElement(10, "p");
+                content.AddContent(11, Look["DeleteInUse"]);
+                content.CloseElement();
+                content.AddMarkupContent(12, "\n            ");
+                content.OpenComponent<UsageList>(13);
+                content.AddComponentParameter(14, "Items", Usages);
+                content.CloseComponent();
+                content.CloseElement();
             }
             else if (Error is not null)
             {
-                __builder2.OpenElement(15, "p");
-                __builder2.AddAttribute(16, "class", "notice error-notice");
-                __builder2.AddAttribute(17, "role", "alert");
-                __builder2.AddContent(18, Error);
-                __builder2.CloseElement();
+                content.OpenElement(15, "p");
+                content.AddAttribute(16, "class", "notice error-notice");
+                content.AddAttribute(17, "role", "alert");
+                content.AddContent(18, Error);
+                content.CloseElement();
             }
             else
             {
-                __builder2.OpenElement(19, "p");
-                __builder2.AddAttribute(20, "class", "muted");
-                __builder2.AddContent(21, Look["DeleteRebaseQuestion"]);
-                __builder2.AddContent(22, " ");
-                __builder2.AddContent(23, Look["RebaseDurationHint"]);
-                __builder2.CloseElement();
+                content.OpenElement(19, "p");
+                content.AddAttribute(20, "class", "muted");
+                content.AddContent(21, Look["DeleteRebaseQuestion"]);
+                content.AddContent(22, " ");
+                content.AddContent(23, Look["RebaseDurationHint"]);
+                content.CloseElement();
             }
 
-            __builder2.OpenElement(24, "div");
-            __builder2.AddAttribute(25, "class", "wizard-actions");
+            content.OpenElement(24, "div");
+            content.AddAttribute(25, "class", "wizard-actions");
 
-            __builder2.OpenElement(26, "button");
-            __builder2.AddAttribute(27, "class", "secondary-button");
-            __builder2.AddAttribute(28, "type", "button");
-            __builder2.AddAttribute(29, "disabled", Busy);
-            __builder2.AddAttribute(30, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, Closed));
-            __builder2.AddContent(31, Look["Cancel"]);
-            __builder2.CloseElement();
+            content.OpenElement(26, "button");
+            content.AddAttribute(27, "class", "secondary-button");
+            content.AddAttribute(28, "type", "button");
+            content.AddAttribute(29, "disabled", Busy);
+            content.AddAttribute(30, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, Closed));
+            content.AddContent(31, Look["Cancel"]);
+            content.CloseElement();
 
             if (Usages is not { Count: > 0 } && Error is null)
             {
-                __builder2.OpenElement(32, "button");
-                __builder2.AddAttribute(33, "class", "secondary-button danger-button");
-                __builder2.AddAttribute(34, "type", "button");
-                __builder2.AddAttribute(35, "disabled", Busy);
-                __builder2.AddAttribute(36, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => Deleted.InvokeAsync(false)));
-                __builder2.OpenComponent<Glyph>(37);
-                __builder2.AddComponentParameter(38, "Name", "trash");
-                __builder2.CloseComponent();
-                __builder2.AddContent(39, " ");
-                __builder2.AddContent(40, Look["DeleteOnly"]);
-                __builder2.CloseElement();
+                content.OpenElement(32, "button");
+                content.AddAttribute(33, "class", "secondary-button danger-button");
+                content.AddAttribute(34, "type", "button");
+                content.AddAttribute(35, "disabled", Busy);
+                content.AddAttribute(36, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => Deleted.InvokeAsync(false)));
+                content.OpenComponent<Glyph>(37);
+                content.AddComponentParameter(38, "Name", "trash");
+                content.CloseComponent();
+                content.AddContent(39, " ");
+                content.AddContent(40, Look["DeleteOnly"]);
+                content.CloseElement();
 
                 if (CanRebase)
                 {
-                    __builder2.OpenElement(41, "button");
-                    __builder2.AddAttribute(42, "class", "primary-button danger-button");
-                    __builder2.AddAttribute(43, "type", "button");
-                    __builder2.AddAttribute(44, "disabled", Busy);
-                    __builder2.AddAttribute(45, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => Deleted.InvokeAsync(true)));
-                    __builder2.OpenComponent<Glyph>(46);
-                    __builder2.AddComponentParameter(47, "Name", "refresh");
-                    __builder2.CloseComponent();
-                    __builder2.AddContent(48, " ");
-                    __builder2.AddContent(49, Look["DeleteAndRebase"]);
-                    __builder2.CloseElement();
+                    content.OpenElement(41, "button");
+                    content.AddAttribute(42, "class", "primary-button danger-button");
+                    content.AddAttribute(43, "type", "button");
+                    content.AddAttribute(44, "disabled", Busy);
+                    content.AddAttribute(45, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => Deleted.InvokeAsync(true)));
+                    content.OpenComponent<Glyph>(46);
+                    content.AddComponentParameter(47, "Name", "refresh");
+                    content.CloseComponent();
+                    content.AddContent(48, " ");
+                    content.AddContent(49, Look["DeleteAndRebase"]);
+                    content.CloseElement();
                 }
             }
 
-            __builder2.CloseElement();
+            content.CloseElement();
         }));
-        __builder.CloseComponent();
+        builder.CloseComponent();
     }
 }

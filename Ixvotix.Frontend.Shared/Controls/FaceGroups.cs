@@ -55,173 +55,173 @@ public class FaceGroups : ComponentBase
     }
 
     /// <inheritdoc />
-    protected override void BuildRenderTree(RenderTreeBuilder __builder)
+    protected override void BuildRenderTree(RenderTreeBuilder builder)
     {
-        __builder.OpenElement(0, "section");
-        __builder.AddAttribute(1, "class", "panel workspace-panel");
-        __builder.AddAttribute(2, "aria-labelledby", "facegroups-heading");
+        builder.OpenElement(0, "section");
+        builder.AddAttribute(1, "class", "panel workspace-panel");
+        builder.AddAttribute(2, "aria-labelledby", "facegroups-heading");
 
-        __builder.OpenElement(3, "div");
-        __builder.AddAttribute(4, "class", "results-heading");
-        __builder.OpenElement(5, "h2");
-        __builder.AddAttribute(6, "id", "facegroups-heading");
-        __builder.OpenComponent<Glyph>(7);
-        __builder.AddComponentParameter(8, "Name", "people");
-        __builder.CloseComponent();
-        __builder.AddContent(9, " ");
-        __builder.AddContent(10, Look["FaceGroupsHeading"]);
-        __builder.CloseElement();
+        builder.OpenElement(3, "div");
+        builder.AddAttribute(4, "class", "results-heading");
+        builder.OpenElement(5, "h2");
+        builder.AddAttribute(6, "id", "facegroups-heading");
+        builder.OpenComponent<Glyph>(7);
+        builder.AddComponentParameter(8, "Name", "people");
+        builder.CloseComponent();
+        builder.AddContent(9, " ");
+        builder.AddContent(10, Look["FaceGroupsHeading"]);
+        builder.CloseElement();
         if (CanEdit)
         {
-            __builder.OpenElement(11, "button");
-            __builder.AddAttribute(12, "type", "button");
-            __builder.AddAttribute(13, "class", "secondary-button");
-            __builder.AddAttribute(14, "disabled", busy);
-            __builder.AddAttribute(15, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, StartGroupingAsync));
-            __builder.OpenComponent<Glyph>(16);
-            __builder.AddComponentParameter(17, "Name", "refresh");
-            __builder.CloseComponent();
-            __builder.AddContent(18, " ");
-            __builder.AddContent(19, Look["RunFaceGroups"]);
-            __builder.CloseElement();
+            builder.OpenElement(11, "button");
+            builder.AddAttribute(12, "type", "button");
+            builder.AddAttribute(13, "class", "secondary-button");
+            builder.AddAttribute(14, "disabled", busy);
+            builder.AddAttribute(15, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, StartGroupingAsync));
+            builder.OpenComponent<Glyph>(16);
+            builder.AddComponentParameter(17, "Name", "refresh");
+            builder.CloseComponent();
+            builder.AddContent(18, " ");
+            builder.AddContent(19, Look["RunFaceGroups"]);
+            builder.CloseElement();
         }
-        __builder.CloseElement();
+        builder.CloseElement();
 
-        __builder.AddMarkupContent(20, "\n    ");
-        __builder.OpenElement(21, "p");
-        __builder.AddAttribute(22, "class", "muted");
-        __builder.AddContent(23, Look["FaceGroupsIntro"]);
-        __builder.CloseElement();
+        builder.AddMarkupContent(20, "\n    ");
+        builder.OpenElement(21, "p");
+        builder.AddAttribute(22, "class", "muted");
+        builder.AddContent(23, Look["FaceGroupsIntro"]);
+        builder.CloseElement();
 
         if (notice is not null)
         {
-            __builder.OpenElement(24, "p");
-            __builder.AddAttribute(25, "class", "notice");
-            __builder.AddAttribute(26, "role", "status");
-            __builder.AddContent(27, Look[notice]);
-            __builder.CloseElement();
+            builder.OpenElement(24, "p");
+            builder.AddAttribute(25, "class", "notice");
+            builder.AddAttribute(26, "role", "status");
+            builder.AddContent(27, Look[notice]);
+            builder.CloseElement();
         }
 
         if (groups is null)
         {
-            __builder.OpenElement(28, "p");
-            __builder.AddAttribute(29, "class", "muted");
-            __builder.AddContent(30, Look["Loading"]);
-            __builder.CloseElement();
+            builder.OpenElement(28, "p");
+            builder.AddAttribute(29, "class", "muted");
+            builder.AddContent(30, Look["Loading"]);
+            builder.CloseElement();
         }
         else if (groups.Count == 0)
         {
-            __builder.OpenElement(31, "p");
-            __builder.AddAttribute(32, "class", "muted");
-            __builder.AddContent(33, Look["NoFaceGroups"]);
-            __builder.CloseElement();
+            builder.OpenElement(31, "p");
+            builder.AddAttribute(32, "class", "muted");
+            builder.AddContent(33, Look["NoFaceGroups"]);
+            builder.CloseElement();
         }
         else
         {
-            __builder.OpenElement(34, "ul");
-            __builder.AddAttribute(35, "class", "face-groups");
+            builder.OpenElement(34, "ul");
+            builder.AddAttribute(35, "class", "face-groups");
             foreach (FaceGroup group in groups)
             {
-                __builder.OpenElement(36, "li");
-                __builder.AddAttribute(37, "class", "face-group");
-                __builder.SetKey(group.Cluster);
+                builder.OpenElement(36, "li");
+                builder.AddAttribute(37, "class", "face-group");
+                builder.SetKey(group.Cluster);
 
-                __builder.OpenElement(38, "div");
-                __builder.AddAttribute(39, "class", "face-group-samples");
+                builder.OpenElement(38, "div");
+                builder.AddAttribute(39, "class", "face-group-samples");
                 foreach (FaceSample sample in group.Samples)
                 {
                     if (sample.Avatar is { } avatar)
                     {
-                        __builder.OpenElement(40, "span");
-                        __builder.AddAttribute(41, "class", "person-avatar");
-                        __builder.AddAttribute(42, "style", avatar.Style);
-                        __builder.AddAttribute(43, "role", "img");
-                        __builder.AddAttribute(44, "aria-label", Look["UnknownFace"]);
-                        __builder.CloseElement();
+                        builder.OpenElement(40, "span");
+                        builder.AddAttribute(41, "class", "person-avatar");
+                        builder.AddAttribute(42, "style", avatar.Style);
+                        builder.AddAttribute(43, "role", "img");
+                        builder.AddAttribute(44, "aria-label", Look["UnknownFace"]);
+                        builder.CloseElement();
                     }
                     else
                     {
-                        __builder.OpenElement(45, "span");
-                        __builder.AddAttribute(46, "class", "person-avatar");
-                        __builder.AddAttribute(47, "role", "img");
-                        __builder.AddAttribute(48, "aria-label", Look["UnknownFace"]);
-                        __builder.CloseElement();
+                        builder.OpenElement(45, "span");
+                        builder.AddAttribute(46, "class", "person-avatar");
+                        builder.AddAttribute(47, "role", "img");
+                        builder.AddAttribute(48, "aria-label", Look["UnknownFace"]);
+                        builder.CloseElement();
                     }
                 }
-                __builder.OpenElement(49, "small");
-                __builder.AddAttribute(50, "class", "muted");
-                __builder.AddContent(51, Look.Format("FaceGroupCount", new object[] { group.Count }));
-                __builder.CloseElement();
-                __builder.CloseElement();
+                builder.OpenElement(49, "small");
+                builder.AddAttribute(50, "class", "muted");
+                builder.AddContent(51, Look.Format("FaceGroupCount", new object[] { group.Count }));
+                builder.CloseElement();
+                builder.CloseElement();
 
                 if (CanEdit)
                 {
-                    __builder.OpenElement(52, "form");
-                    __builder.AddAttribute(53, "onsubmit", EventCallback.Factory.Create<EventArgs>(this, () => NameAsync(group.Cluster)));
-                    __builder.AddEventPreventDefaultAttribute(54, "onsubmit", true);
+                    builder.OpenElement(52, "form");
+                    builder.AddAttribute(53, "onsubmit", EventCallback.Factory.Create<EventArgs>(this, () => NameAsync(group.Cluster)));
+                    builder.AddEventPreventDefaultAttribute(54, "onsubmit", true);
 
-                    __builder.OpenElement(55, "label");
-                    __builder.AddAttribute(56, "class", "field");
-                    __builder.AddContent(57, Look["ExistingPerson"]);
-                    __builder.AddMarkupContent(58, "\n                                ");
-                    __builder.OpenElement(59, "select");
-                    __builder.AddAttribute(60, "value", BindConverter.FormatValue(choices[group.Cluster].PersonId));
-                    __builder.AddAttribute(61, "onchange", EventCallback.Factory.CreateBinder<long?>(
+                    builder.OpenElement(55, "label");
+                    builder.AddAttribute(56, "class", "field");
+                    builder.AddContent(57, Look["ExistingPerson"]);
+                    builder.AddMarkupContent(58, "\n                                ");
+                    builder.OpenElement(59, "select");
+                    builder.AddAttribute(60, "value", BindConverter.FormatValue(choices[group.Cluster].PersonId));
+                    builder.AddAttribute(61, "onchange", EventCallback.Factory.CreateBinder<long?>(
                         this,
                         value => choices[group.Cluster].PersonId = value,
                         choices[group.Cluster].PersonId));
-                    __builder.SetUpdatesAttributeName("value");
-                    __builder.OpenElement(62, "option");
-                    __builder.AddAttribute(63, "value");
-                    __builder.AddContent(64, Look["NewPersonOption"]);
-                    __builder.CloseElement();
+                    builder.SetUpdatesAttributeName("value");
+                    builder.OpenElement(62, "option");
+                    builder.AddAttribute(63, "value");
+                    builder.AddContent(64, Look["NewPersonOption"]);
+                    builder.CloseElement();
                     foreach (PersonItem person in persons)
                     {
-                        __builder.OpenElement(65, "option");
-                        __builder.AddAttribute(66, "value", person.Id);
-                        __builder.AddContent(67, person.DisplayName ?? person.Name);
-                        __builder.CloseElement();
+                        builder.OpenElement(65, "option");
+                        builder.AddAttribute(66, "value", person.Id);
+                        builder.AddContent(67, person.DisplayName ?? person.Name);
+                        builder.CloseElement();
                     }
-                    __builder.CloseElement();
-                    __builder.CloseElement();
+                    builder.CloseElement();
+                    builder.CloseElement();
 
                     if (choices[group.Cluster].PersonId is null)
                     {
-                        __builder.OpenElement(68, "label");
-                        __builder.AddAttribute(69, "class", "field");
-                        __builder.AddContent(70, Look["NewPersonName"]);
-                        __builder.OpenElement(71, "input");
-                        __builder.AddAttribute(72, "maxlength", "50");
-                        __builder.AddAttribute(73, "value", BindConverter.FormatValue(choices[group.Cluster].Name));
-                        __builder.AddAttribute(74, "onchange", EventCallback.Factory.CreateBinder<string?>(
+                        builder.OpenElement(68, "label");
+                        builder.AddAttribute(69, "class", "field");
+                        builder.AddContent(70, Look["NewPersonName"]);
+                        builder.OpenElement(71, "input");
+                        builder.AddAttribute(72, "maxlength", "50");
+                        builder.AddAttribute(73, "value", BindConverter.FormatValue(choices[group.Cluster].Name));
+                        builder.AddAttribute(74, "onchange", EventCallback.Factory.CreateBinder<string?>(
                             this,
                             value => choices[group.Cluster].Name = value,
                             choices[group.Cluster].Name));
-                        __builder.SetUpdatesAttributeName("value");
-                        __builder.CloseElement();
-                        __builder.CloseElement();
+                        builder.SetUpdatesAttributeName("value");
+                        builder.CloseElement();
+                        builder.CloseElement();
                     }
 
-                    __builder.OpenElement(75, "button");
-                    __builder.AddAttribute(76, "type", "submit");
-                    __builder.AddAttribute(77, "class", "primary-button");
-                    __builder.AddAttribute(78, "disabled", busy);
-                    __builder.OpenComponent<Glyph>(79);
-                    __builder.AddComponentParameter(80, "Name", "check");
-                    __builder.CloseComponent();
-                    __builder.AddContent(81, " ");
-                    __builder.AddContent(82, Look["AssignFace"]);
-                    __builder.CloseElement();
+                    builder.OpenElement(75, "button");
+                    builder.AddAttribute(76, "type", "submit");
+                    builder.AddAttribute(77, "class", "primary-button");
+                    builder.AddAttribute(78, "disabled", busy);
+                    builder.OpenComponent<Glyph>(79);
+                    builder.AddComponentParameter(80, "Name", "check");
+                    builder.CloseComponent();
+                    builder.AddContent(81, " ");
+                    builder.AddContent(82, Look["AssignFace"]);
+                    builder.CloseElement();
 
-                    __builder.CloseElement();
+                    builder.CloseElement();
                 }
 
-                __builder.CloseElement();
+                builder.CloseElement();
             }
-            __builder.CloseElement();
+            builder.CloseElement();
         }
 
-        __builder.CloseElement();
+        builder.CloseElement();
     }
 
     /// <inheritdoc />

@@ -37,129 +37,129 @@ public class FolderTreeView : ComponentBase
     protected override void OnParametersSet() => root = FolderTree.Build(Rules);
 
 
-    protected override void BuildRenderTree(RenderTreeBuilder __builder)
+    protected override void BuildRenderTree(RenderTreeBuilder builder)
     {
-        __builder.OpenElement(0, "section");
-        __builder.AddAttribute(1, "class", "folder-tree");
-        __builder.AddAttribute(2, "aria-labelledby", "folder-tree-heading");
-        __builder.OpenElement(3, "h3");
-        __builder.AddAttribute(4, "id", "folder-tree-heading");
-        __builder.OpenComponent<global::Ixvotix.Frontend.Shared.Controls.Glyph>(5);
-        __builder.AddComponentParameter(6, "Name", "folder");
-        __builder.CloseComponent();
-        __builder.AddContent(7, " ");
-        __builder.AddContent(8, Look["FolderTreeTitle"]);
-        __builder.CloseElement();
-        __builder.AddMarkupContent(9, "\n    ");
-        __builder.OpenElement(10, "p");
-        __builder.AddAttribute(11, "class", "field-hint");
-        __builder.AddContent(12, Look["FolderTreeHint"]);
-        __builder.CloseElement();
+        builder.OpenElement(0, "section");
+        builder.AddAttribute(1, "class", "folder-tree");
+        builder.AddAttribute(2, "aria-labelledby", "folder-tree-heading");
+        builder.OpenElement(3, "h3");
+        builder.AddAttribute(4, "id", "folder-tree-heading");
+        builder.OpenComponent<global::Ixvotix.Frontend.Shared.Controls.Glyph>(5);
+        builder.AddComponentParameter(6, "Name", "folder");
+        builder.CloseComponent();
+        builder.AddContent(7, " ");
+        builder.AddContent(8, Look["FolderTreeTitle"]);
+        builder.CloseElement();
+        builder.AddMarkupContent(9, "\n    ");
+        builder.OpenElement(10, "p");
+        builder.AddAttribute(11, "class", "field-hint");
+        builder.AddContent(12, Look["FolderTreeHint"]);
+        builder.CloseElement();
         if (root.Children.Count == 0 && root.Files.Count == 0)
         {
-            __builder.OpenElement(13, "p");
-            __builder.AddAttribute(14, "class", "muted");
-            __builder.AddContent(15, Look["FolderTreeEmpty"]);
-            __builder.CloseElement();
+            builder.OpenElement(13, "p");
+            builder.AddAttribute(14, "class", "muted");
+            builder.AddContent(15, Look["FolderTreeEmpty"]);
+            builder.CloseElement();
         }
         else
         {
-            __builder.OpenElement(16, "ul");
-            __builder.AddAttribute(17, "class", "tree");
-            __builder.AddAttribute(18, "role", "tree");
-            __builder.AddAttribute(19, "aria-labelledby", "folder-tree-heading");
-            __builder.OpenElement(20, "li");
-            __builder.AddAttribute(21, "role", "treeitem");
-            __builder.AddAttribute(22, "aria-expanded", "true");
-            __builder.OpenElement(23, "span");
-            __builder.AddAttribute(24, "class", "tree-folder tree-root");
-            __builder.OpenComponent<global::Ixvotix.Frontend.Shared.Controls.Glyph>(25);
-            __builder.AddComponentParameter(26, "Name", "folder");
-            __builder.CloseComponent();
-            __builder.AddContent(27, " ");
-            __builder.AddContent(28, FolderName ?? Look["RuleSetOutput"]);
-            __builder.CloseElement();
-            __builder.AddMarkupContent(29, "\n                ");
-            __builder.AddContent(30, Branch(root));
-            __builder.CloseElement();
-            __builder.CloseElement();
+            builder.OpenElement(16, "ul");
+            builder.AddAttribute(17, "class", "tree");
+            builder.AddAttribute(18, "role", "tree");
+            builder.AddAttribute(19, "aria-labelledby", "folder-tree-heading");
+            builder.OpenElement(20, "li");
+            builder.AddAttribute(21, "role", "treeitem");
+            builder.AddAttribute(22, "aria-expanded", "true");
+            builder.OpenElement(23, "span");
+            builder.AddAttribute(24, "class", "tree-folder tree-root");
+            builder.OpenComponent<global::Ixvotix.Frontend.Shared.Controls.Glyph>(25);
+            builder.AddComponentParameter(26, "Name", "folder");
+            builder.CloseComponent();
+            builder.AddContent(27, " ");
+            builder.AddContent(28, FolderName ?? Look["RuleSetOutput"]);
+            builder.CloseElement();
+            builder.AddMarkupContent(29, "\n                ");
+            builder.AddContent(30, Branch(root));
+            builder.CloseElement();
+            builder.CloseElement();
         }
-        __builder.CloseElement();
+        builder.CloseElement();
     }
 
     /// <summary>Draws one folder level: its sub-folders, then the files filed directly into it.</summary>
-    private RenderFragment Branch(FolderNode node) => __builder =>
+    private RenderFragment Branch(FolderNode node) => builder =>
     {
-        __builder.OpenElement(31, "ul");
-        __builder.AddAttribute(32, "role", "group");
+        builder.OpenElement(31, "ul");
+        builder.AddAttribute(32, "role", "group");
         foreach (FolderNode child in node.Children)
         {
-            __builder.OpenElement(33, "li");
-            __builder.AddAttribute(34, "role", "treeitem");
-            __builder.AddAttribute(35, "aria-expanded", "true");
-            __builder.OpenElement(36, "span");
-            __builder.AddAttribute(37, "class", "tree-folder");
-            __builder.OpenComponent<global::Ixvotix.Frontend.Shared.Controls.Glyph>(38);
-            __builder.AddComponentParameter(39, "Name", "folder");
-            __builder.CloseComponent();
-            __builder.AddContent(40, " ");
-            __builder.AddContent(41, Name(child.Segment));
-            __builder.AddContent(42, " ");
-            __builder.AddContent(43, Badges(child.Rules));
-            __builder.CloseElement();
-            __builder.AddMarkupContent(44, "\n                    ");
-            __builder.AddContent(45, Branch(child));
-            __builder.CloseElement();
+            builder.OpenElement(33, "li");
+            builder.AddAttribute(34, "role", "treeitem");
+            builder.AddAttribute(35, "aria-expanded", "true");
+            builder.OpenElement(36, "span");
+            builder.AddAttribute(37, "class", "tree-folder");
+            builder.OpenComponent<global::Ixvotix.Frontend.Shared.Controls.Glyph>(38);
+            builder.AddComponentParameter(39, "Name", "folder");
+            builder.CloseComponent();
+            builder.AddContent(40, " ");
+            builder.AddContent(41, Name(child.Segment));
+            builder.AddContent(42, " ");
+            builder.AddContent(43, Badges(child.Rules));
+            builder.CloseElement();
+            builder.AddMarkupContent(44, "\n                    ");
+            builder.AddContent(45, Branch(child));
+            builder.CloseElement();
         }
         foreach ((int rule, string file) in node.Files)
         {
-            __builder.OpenElement(46, "li");
-            __builder.AddAttribute(47, "role", "treeitem");
-            __builder.AddAttribute(48, "class", "tree-file");
-            __builder.OpenComponent<global::Ixvotix.Frontend.Shared.Controls.Glyph>(49);
-            __builder.AddComponentParameter(50, "Name", "images");
-            __builder.CloseComponent();
-            __builder.AddContent(51, " ");
-            __builder.AddContent(52, Name(file));
-            __builder.AddContent(53, " ");
-            __builder.AddContent(54, Badges(new[] { rule }));
-            __builder.CloseElement();
+            builder.OpenElement(46, "li");
+            builder.AddAttribute(47, "role", "treeitem");
+            builder.AddAttribute(48, "class", "tree-file");
+            builder.OpenComponent<global::Ixvotix.Frontend.Shared.Controls.Glyph>(49);
+            builder.AddComponentParameter(50, "Name", "images");
+            builder.CloseComponent();
+            builder.AddContent(51, " ");
+            builder.AddContent(52, Name(file));
+            builder.AddContent(53, " ");
+            builder.AddContent(54, Badges(new[] { rule }));
+            builder.CloseElement();
         }
-        __builder.CloseElement();
+        builder.CloseElement();
     };
 
     /// <summary>A folder or file name built from a mask, marking the <c>${...}</c> placeholders.</summary>
-    private RenderFragment Name(string segment) => __builder =>
+    private RenderFragment Name(string segment) => builder =>
     {
         foreach (MaskPiece piece in FolderTree.Pieces(segment))
         {
             if (piece.IsPlaceholder)
             {
-                __builder.OpenElement(55, "span");
-                __builder.AddAttribute(56, "class", "tree-placeholder");
-                __builder.AddAttribute(57, "title", "${" + piece.Text + "}");
-                __builder.AddContent(58, PlaceholderLabel(piece));
-                __builder.CloseElement();
+                builder.OpenElement(55, "span");
+                builder.AddAttribute(56, "class", "tree-placeholder");
+                builder.AddAttribute(57, "title", "${" + piece.Text + "}");
+                builder.AddContent(58, PlaceholderLabel(piece));
+                builder.CloseElement();
             }
             else
             {
-                __builder.OpenElement(59, "span");
-                __builder.AddContent(60, piece.Text);
-                __builder.CloseElement();
+                builder.OpenElement(59, "span");
+                builder.AddContent(60, piece.Text);
+                builder.CloseElement();
             }
         }
     };
 
     /// <summary>Numbered marks pointing back at the rule sets filing into this folder.</summary>
-    private RenderFragment Badges(IReadOnlyList<int> rules) => __builder =>
+    private RenderFragment Badges(IReadOnlyList<int> rules) => builder =>
     {
         foreach (int index in rules)
         {
-            __builder.OpenElement(61, "span");
-            __builder.AddAttribute(62, "class", "tree-rule");
-            __builder.AddAttribute(63, "title", Look.Format("FolderTreeRule", index + 1, Rules[index].Name));
-            __builder.AddContent(64, index + 1);
-            __builder.CloseElement();
+            builder.OpenElement(61, "span");
+            builder.AddAttribute(62, "class", "tree-rule");
+            builder.AddAttribute(63, "title", Look.Format("FolderTreeRule", index + 1, Rules[index].Name));
+            builder.AddContent(64, index + 1);
+            builder.CloseElement();
         }
     };
 

@@ -62,21 +62,21 @@ public class Glyph : ComponentBase
         ["key"] = "<circle cx=\"8\" cy=\"15\" r=\"4\"></circle><path d=\"m11 12 8-8m-3 3 2 2m-4 0 1.5 1.5\"></path>",
     };
 
-    protected override void BuildRenderTree(RenderTreeBuilder __builder)
+    protected override void BuildRenderTree(RenderTreeBuilder builder)
     {
-        __builder.OpenElement(0, "svg");
-        __builder.AddAttribute(1, "class", "glyph");
-        __builder.AddAttribute(2, "viewBox", "0 0 24 24");
-        __builder.AddAttribute(3, "fill", "none");
-        __builder.AddAttribute(4, "stroke", "currentColor");
-        __builder.AddAttribute(5, "stroke-width", "1.7");
-        __builder.AddAttribute(6, "stroke-linecap", "round");
-        __builder.AddAttribute(7, "stroke-linejoin", "round");
-        __builder.AddAttribute(8, "aria-hidden", "true");
+        builder.OpenElement(0, "svg");
+        builder.AddAttribute(1, "class", "glyph");
+        builder.AddAttribute(2, "viewBox", "0 0 24 24");
+        builder.AddAttribute(3, "fill", "none");
+        builder.AddAttribute(4, "stroke", "currentColor");
+        builder.AddAttribute(5, "stroke-width", "1.7");
+        builder.AddAttribute(6, "stroke-linecap", "round");
+        builder.AddAttribute(7, "stroke-linejoin", "round");
+        builder.AddAttribute(8, "aria-hidden", "true");
         if (Name is not null && Shapes.TryGetValue(Name, out string? shape))
         {
-            __builder.AddMarkupContent(9, shape);
+            builder.AddMarkupContent(9, shape);
         }
-        __builder.CloseElement();
+        builder.CloseElement();
     }
 }

@@ -157,14 +157,14 @@ public class LinkedMediaItems : ComponentBase
     protected override async Task OnParametersSetAsync()
     {
         var next = (Tenant, EntityId, Version);
-        var reset = loaded.Item1 == Tenant && loaded.Item2 == EntityId;
+        var sameEntry = loaded.Item1 == Tenant && loaded.Item2 == EntityId;
         if (loaded == next)
         {
             return;
         }
 
         loaded = next;
-        if (!reset)
+        if (!sameEntry)
         {
             skip = 0;
             search = null;

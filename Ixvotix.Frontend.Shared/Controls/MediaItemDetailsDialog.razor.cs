@@ -40,8 +40,7 @@ public class MediaItemDetailsDialog : ComponentBase
 
     string StartFragment {
         get {
-            var seconds = start;
-            return seconds is > 0 ? FormattableString.Invariant($"#t={seconds.Value / 1000d:0.#}") : "";
+            return start is > 0 ? FormattableString.Invariant($"#t={start.Value / 1000d:0.#}") : "";
         }
     }
 

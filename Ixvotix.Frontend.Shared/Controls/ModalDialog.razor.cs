@@ -82,8 +82,7 @@ public class ModalDialog : ComponentBase, IAsyncDisposable
         if (!firstRender) return;
         try
         {
-            var extracted = await JS.InvokeAsync<IJSObjectReference>("import", "./_content/Ixvotix.Frontend.Shared/appearance.js");
-            module = extracted;
+            module = await JS.InvokeAsync<IJSObjectReference>("import", "./_content/Ixvotix.Frontend.Shared/appearance.js");
             await module.InvokeVoidAsync("openSetup", element);
         }
         catch (JSDisconnectedException)

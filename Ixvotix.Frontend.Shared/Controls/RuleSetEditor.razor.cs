@@ -73,10 +73,10 @@ public partial class RuleSetEditor : ComponentBase
 
     protected override async Task OnAfterRenderAsync(bool firstRender)
     {
-        var now = Dirty;
-        if (now == lastDirty) return;
-        lastDirty = now;
-        await DirtyChanged.InvokeAsync(now);
+        var dirty = Dirty;
+        if (dirty == lastDirty) return;
+        lastDirty = dirty;
+        await DirtyChanged.InvokeAsync(dirty);
     }
 
     private void ToggleTag(long id)

@@ -129,7 +129,7 @@ public class MainLayout : LayoutComponentBase, IAsyncDisposable
         builder.CloseElement();
         builder.AddMarkupContent(62, "\n");
         builder.OpenElement(63, "select");
-        builder.AddAttribute(64, "onchange", EventCallback.Factory.Create<ChangeEventArgs>(this, ChangeThemeAsync));
+        builder.AddAttribute(64, "onchange", EventCallback.Factory.Create<ChangeEventArgs>(this, ChangeTheme));
         foreach (var theme in Appearance.Themes)
         {
             builder.OpenElement(65, "option");
@@ -154,7 +154,7 @@ public class MainLayout : LayoutComponentBase, IAsyncDisposable
         builder.CloseElement();
         builder.AddMarkupContent(78, "\n");
         builder.OpenElement(79, "select");
-        builder.AddAttribute(80, "onchange", EventCallback.Factory.Create<ChangeEventArgs>(this, ChangeLanguageAsync));
+        builder.AddAttribute(80, "onchange", EventCallback.Factory.Create<ChangeEventArgs>(this, ChangeLanguage));
         builder.OpenElement(81, "option");
         builder.AddAttribute(82, "value", "de");
         builder.AddAttribute(83, "lang", "de");
@@ -426,10 +426,10 @@ public class MainLayout : LayoutComponentBase, IAsyncDisposable
         }
     }
 
-    private void ChangeThemeAsync(ChangeEventArgs args)
+    private void ChangeTheme(ChangeEventArgs args)
         => Look.Apply(args.Value?.ToString(), Look.Language, persist: true);
 
-    private void ChangeLanguageAsync(ChangeEventArgs args)
+    private void ChangeLanguage(ChangeEventArgs args)
         => Look.Apply(Look.Theme, args.Value?.ToString(), persist: true);
 
     private void AppearanceChanged(bool persist)

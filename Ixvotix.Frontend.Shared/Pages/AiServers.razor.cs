@@ -750,8 +750,7 @@ public class AiServers : ComponentBase, IDisposable
         page = await Client.LoadAiServersAsync();
         unavailable = page is null;
 
-        long? chosen = selected;
-        if (chosen is { } id && page is not null
+        if (selected is { } id && page is not null
             && page.Servers.All(x => x.Id != id))
         {
             selected = null;
@@ -836,16 +835,16 @@ public class AiServers : ComponentBase, IDisposable
 
     private static string Suggest(string model)
     {
-        string m = model.ToLowerInvariant();
-        if (Regex.IsMatch(m, @"(^|[^\d])(70|72|90|110|120|123|235|405)b|gpt-oss|maverick|scout|-large"))
+        string lowered = model.ToLowerInvariant();
+        if (Regex.IsMatch(lowered, @"(^|[^\d])(70|72|90|110|120|123|235|405)b|gpt-oss|maverick|scout|-large"))
             return "Large";
 
-        if (m.Contains("qwen3-vl") || m.Contains("qwen3vl"))
-            return m.Contains("thinking") ? "Qwen3VLThinking" : "Qwen3VL";
+        if (lowered.Contains("qwen3-vl") || lowered.Contains("qwen3vl"))
+            return lowered.Contains("thinking") ? "Qwen3VLThinking" : "Qwen3VL";
 
-        if (m.Contains("qwen2.5vl") || m.Contains("qwen2.5-vl")) return "Qwen3VL";
-        if (m.Contains("gemma3") || m.Contains("gemma-3")) return "Gemma3";
-        if (m.Contains("mistral-small")) return "MistralSmall";
+        if (lowered.Contains("qwen2.5vl") || lowered.Contains("qwen2.5-vl")) return "Qwen3VL";
+        if (lowered.Contains("gemma3") || lowered.Contains("gemma-3")) return "Gemma3";
+        if (lowered.Contains("mistral-small")) return "MistralSmall";
 
         return "General";
     }

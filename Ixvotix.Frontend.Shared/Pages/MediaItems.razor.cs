@@ -1186,9 +1186,8 @@ public partial class MediaItems : ComponentBase, IAsyncDisposable
             }
 
             // The result belongs to the query that was submitted; do not change the paging basis while typing.
-            var submitted = query;
             results = page;
-            lastQuery = submitted;
+            lastQuery = query;
             moreLoaded = false;
             matches = page?.Matches.ToList() ?? [];
             selected.Clear();
@@ -1223,8 +1222,7 @@ public partial class MediaItems : ComponentBase, IAsyncDisposable
                 return;
             }
 
-            var submitted = query;
-            lastQuery = submitted;
+            lastQuery = query;
             moreLoaded = false;
             selected.Clear();
             ShowAi(status);
@@ -1264,14 +1262,14 @@ public partial class MediaItems : ComponentBase, IAsyncDisposable
     }
 
     /// Poll only while this workspace instance remains mounted and has not moved to another tenant.
-    private async Task PollAsync(long id, string search, CancellationToken token)
+    private async Task PollAsync(long id, string searchId, CancellationToken token)
     {
         try
         {
             while (!token.IsCancellationRequested)
             {
                 await Task.Delay(1500, token);
-                var status = await Client.LoadAiSearchAsync(id, search);
+                var status = await Client.LoadAiSearchAsync(id, searchId);
                 if (token.IsCancellationRequested || Tenant != id)
                 {
                     return;

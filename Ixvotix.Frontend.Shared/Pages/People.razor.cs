@@ -42,9 +42,9 @@ public partial class People
     private async Task LoadAsync()
     {
         if (Tenant is not { } tenant) return;
-        int answer = ++request;
+        int current = ++request;
         var value = await Client.LoadPersonsAsync(tenant, new(skip, take, search));
-        if (answer != request) return;
+        if (current != request) return;
         page = value;
         unavailable = value is null;
         if (selected is { } chosen && value?.Items.All(x => x.Id != chosen) == true) selected = null;

@@ -45,11 +45,11 @@ public partial class SystemSettings
             Username = page.Mail.Username,
             From = page.Mail.From
         };
-        var t = page.Translation;
-        if (t is not null)
+        var saved = page.Translation;
+        if (saved is not null)
         {
             translation = new TranslationDraft
-            { Enabled = t.Enabled, Address = t.Address, Model = t.Model, SendNames = t.SendNames };
+            { Enabled = saved.Enabled, Address = saved.Address, Model = saved.Model, SendNames = saved.SendNames };
         }
         maxCandidates = page.Semantic?.MaxCandidates ?? 60;
     }

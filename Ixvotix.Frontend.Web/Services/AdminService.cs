@@ -860,7 +860,7 @@ internal sealed class AdminService
         return await db.ShareLink
             .AsNoTracking()
             .Where(x => x.TokenHash == hash)
-            .Select(x => (long?)x.IdCreatedBy)
+            .Select(x => x.IdCreatedBy)
             .SingleOrDefaultAsync(ct);
     }
 }

@@ -183,7 +183,7 @@ internal static class AiEvaluation
         var imageTimes = new List<double>();
         foreach (var item in stages.Contains("images") ? cases.Images : [])
         {
-            foreach (var (name, proposed) in item.Yes.Select(x => (x, true))
+            foreach (var (name, expected) in item.Yes.Select(x => (x, true))
                 .Concat(item.No.Select(x => (x, false))))
             {
                 var picture = MediaItem(name);
@@ -193,13 +193,13 @@ internal static class AiEvaluation
                     AiPrompts.CheckSchema(profile), (picture, "image/jpeg"));
                 imageTimes.Add(seconds);
                 if (raw is not null && AiSearchService.ReadCheck(raw) is { } check
-                    && check.Item1 == proposed)
+                    && check.Item1 == expected)
                 {
                     imageRight++;
                     continue;
                 }
                 imageWrong++;
-                failures.Add($"Image: \"{item.Check}\" bei {name} ⇒ falsch (richtig: {(proposed ? "ja" : "nein")})");
+                failures.Add($"Image: \"{item.Check}\" bei {name} ⇒ falsch (richtig: {(expected ? "ja" : "nein")})");
             }
         }
         var imageScore = new Score(imageRight, imageWrong, 0, Average(imageTimes));

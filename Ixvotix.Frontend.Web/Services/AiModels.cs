@@ -34,7 +34,7 @@ sealed record AiProfile(
     public bool Derive => DeriveRules || DeriveFacts;
 }
 
-/// <summary>A model's measured decoding recipe — every knob <see cref="OllamaChatOptions"/>
+/// <summary>A model's measured decoding recipe — every knob the options object of the Ollama chat request (built in AiClient.ChatAsync)
 /// carries, named once (Exact and Thinking are the two cuts the bench ships).</summary>
 sealed record AiSampling(double Temperature, double? TopP = null, int? TopK = null, int? MaxTokens = null)
 {

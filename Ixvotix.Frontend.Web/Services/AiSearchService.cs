@@ -252,9 +252,9 @@ sealed internal class AiSearchService(IDbContextFactory<IxvotixDbContext> contex
             }
 
             job.Gps = await db.Config.AnyAsync(x => x.Id == job.Tenant && x.ExtractGps, ct);
-            (string? nameYear, string free) = TenantWorkspaceService.SplitQuery(job.Query);
+            (string? filters, string free) = TenantWorkspaceService.SplitQuery(job.Query);
             string withNames = free;
-            (nameYear, free, _) = await TenantWorkspaceService.ResolveNamesAsync(db, job.Tenant, nameYear, free, ct);
+            (filters, free, _) = await TenantWorkspaceService.ResolveNamesAsync(db, job.Tenant, filters, free, ct);
             if (free.Length == 0)
             {
                 Fail(job, "AiNeedsText");
@@ -263,7 +263,7 @@ sealed internal class AiSearchService(IDbContextFactory<IxvotixDbContext> contex
 
             (IQueryable<MediaItem> owned, _, string? validation) = TenantWorkspaceService.ApplyFilters(
                 db, db.MediaItem.AsNoTracking().Where(x => x.IdTenant == job.Tenant && (x.MediaType == "Image" || x.Duration != null)),
-                nameYear, job.Gps);
+                filters, job.Gps);
             if (validation != null)
             {
                 Fail(job, validation);
@@ -308,8 +308,8 @@ sealed internal class AiSearchService(IDbContextFactory<IxvotixDbContext> contex
                     .Select(x => x.IdMediaItem));
             }
 
-            HashSet<long> ranks = ranked.ToHashSet();
-            ranked.AddRange(allowed.Where(ranks.Add));
+            HashSet<long> seen = ranked.ToHashSet();
+            ranked.AddRange(allowed.Where(seen.Add));
             List<long> open = ranked.Take(limit).Where(id => !answered.Contains(id)).ToList();
             Dictionary<long, int> rank = ranked.Select((id, position) => (id, position)).ToDictionary(x => x.id, x => x.position);
             job.Candidates = open.Count;

@@ -167,7 +167,7 @@ internal sealed class CertificateWorker(
             .ToListAsync(ct);
         foreach (var row in automatic)
         {
-            if (windowChecked.TryGetValue(row.Id, out var checked1) && checked1 > DateTime.UtcNow.AddDays(-1)) continue;
+            if (windowChecked.TryGetValue(row.Id, out var lastChecked) && lastChecked > DateTime.UtcNow.AddDays(-1)) continue;
             windowChecked[row.Id] = DateTime.UtcNow;
             try
             {

@@ -81,11 +81,11 @@ internal sealed class EngineConnection(IDbContextFactory<IxvotixDbContext> conte
             return null;
         }
 
-        byte[] bytes;
+        byte[] nonce;
         byte[] cipher;
         try
         {
-            bytes = Convert.FromBase64String(envelopeValue.Nonce);
+            nonce = Convert.FromBase64String(envelopeValue.Nonce);
             cipher = Convert.FromBase64String(envelopeValue.Data);
         }
         catch (FormatException)
@@ -93,7 +93,7 @@ internal sealed class EngineConnection(IDbContextFactory<IxvotixDbContext> conte
             return null;
         }
 
-        if (bytes.Length != 12 || cipher.Length < 16)
+        if (nonce.Length != 12 || cipher.Length < 16)
         {
             return null;
         }
@@ -102,7 +102,7 @@ internal sealed class EngineConnection(IDbContextFactory<IxvotixDbContext> conte
         try
         {
             using var aesgcm = new AesGcm(SHA256.HashData(Encoding.ASCII.GetBytes("Ixvotix engine API|" + key)), 16);
-            aesgcm.Decrypt(bytes, cipher.AsSpan(0, data.Length), cipher.AsSpan(data.Length), data, AnswerData);
+            aesgcm.Decrypt(nonce, cipher.AsSpan(0, data.Length), cipher.AsSpan(data.Length), data, AnswerData);
         }
         catch (AuthenticationTagMismatchException)
         {
@@ -247,7 +247,7 @@ internal sealed class EngineConnection(IDbContextFactory<IxvotixDbContext> conte
 
     /// <summary>A part of a media item's file from start on, with the file's total length and the
     /// offset the engine answered from.</summary>
-    public async Task<(byte[]? data, string? type, long total, long offset, string signal)> RangeAsync(long tenantId, long mediaItemId, long userId, long start, int length, CancellationToken cancellation)
+    public async Task<(byte[]? data, string? type, long total, long offset, string code)> RangeAsync(long tenantId, long mediaItemId, long userId, long start, int length, CancellationToken cancellation)
     {
         var (item, headers, code) = await MediaItemAsync(tenantId, "/media/range", new { timestamp = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() / 1000.0, tenantId, userId, mediaItemId, start, length }, cancellation);
         long Header(string name) => headers != null && headers.TryGetValues(name, out var values) && long.TryParse(values.FirstOrDefault(), out var value) ? value : 0;

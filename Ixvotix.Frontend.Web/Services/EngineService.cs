@@ -94,7 +94,7 @@ internal sealed class EngineService(IDbContextFactory<IxvotixDbContext> contexts
 	private static async Task<List<EngineInfo>> InfosAsync(IxvotixDbContext db, long? id, CancellationToken ct)
 	{
 		var now = DateTime.UtcNow;
-		var engines = (await db.ExecutionEngine.AsNoTracking()
+		return (await db.ExecutionEngine.AsNoTracking()
 				       .Where(x => id == null || x.Id == id)
 				       .OrderBy(x => x.Name)
 				       .Select(x => new
@@ -134,7 +134,6 @@ internal sealed class EngineService(IDbContextFactory<IxvotixDbContext> contexts
 						: null,
 					engine.SemanticReason, engine.SemanticSeconds);
 			}).ToList();
-		return engines;
 	}
 
 	private static string[] Providers(string json)

@@ -198,7 +198,7 @@ internal sealed class IxvotixQueries
 		// One snapshot for the name, the roles and the figures, so a concurrent role, tenant, or password change cannot split them
 		await using var transaction = await db.Database.BeginTransactionAsync(System.Data.IsolationLevel.RepeatableRead, cancellation);
 
-		var full = await db.User
+		var account = await db.User
 			.Where(row => row.Id == userId)
 			.Select(row => new
 			{
@@ -210,12 +210,12 @@ internal sealed class IxvotixQueries
 			})
 			.SingleOrDefaultAsync(cancellation);
 
-		if (full is not { } || !SessionEndpoints.MatchesStamp(principal, full.SecurityStamp, full.Password))
+		if (account is not { } || !SessionEndpoints.MatchesStamp(principal, account.SecurityStamp, account.Password))
 			return null;
 
-		var name = $"{full.Firstname} {full.Lastname}".Trim();
+		var name = $"{account.Firstname} {account.Lastname}".Trim();
 		if (name.Length == 0)
-			name = full.Username;
+			name = account.Username;
 
 		// Only the tenants this account may read
 		var roles = await AccountRoles.LoadAsync(db, userId, cancellation);
@@ -243,7 +243,7 @@ internal sealed class IxvotixQueries
 									 null);
 		}
 
-		var projectedMediaCount = await db.MediaItem.CountAsync(row => row.IdTenant == selected.Id, cancellation);
+		var mediaItemCount = await db.MediaItem.CountAsync(row => row.IdTenant == selected.Id, cancellation);
 
 		IQueryable<Execution> executions = db.Execution.AsNoTracking().Where(row => row.IdTenant == selected.Id);
 		IQueryable<ExecutionRequest> requests = db.ExecutionRequest.AsNoTracking().Where(row => row.IdTenant == selected.Id);
@@ -280,11 +280,11 @@ internal sealed class IxvotixQueries
 			.ToListAsync(cancellation);
 
 		List<RecentRequest> recentRequests = rawRequests.Select(row => {
-			string request = TenantWorkspaceService.RequestState(row.Status, row.IsDisabled, row.Run is { } run
+			string state = TenantWorkspaceService.RequestState(row.Status, row.IsDisabled, row.Run is { } run
 				? TenantWorkspaceService.RunState(run.RecoveryState, run.EndTime, run.IsPaused, run.CleanupComplete, row.Total, row.Failed, false)
 				: null);
 
-			return new RecentRequest(row.Id, row.ExecutionType, row.PlannedExecutionDate, row.Status, row.IsDisabled, request);
+			return new RecentRequest(row.Id, row.ExecutionType, row.PlannedExecutionDate, row.Status, row.IsDisabled, state);
 		}).ToList();
 
 		var rawRuns = await executions
@@ -338,11 +338,11 @@ internal sealed class IxvotixQueries
 			.Select(person => new PersonFrequency(person.Id, person.Name, person.MediaItems))
 			.ToListAsync(cancellation);
 
-		var realizedTrends = await TenantWorkspaceService.AiTrendSummaryAsync(db, selected.Id, cancellation);
+		var aiTrends = await TenantWorkspaceService.AiTrendSummaryAsync(db, selected.Id, cancellation);
 
-		return new(name, tenants, selected.Id, projectedMediaCount, executionsInProgress,
+		return new(name, tenants, selected.Id, mediaItemCount, executionsInProgress,
 				   executionsQueuedOrFailed, counts, recentRequests, recentRuns, upcomingEvents, personFrequency,
-				   systemLog, roles.RoleIn(selected.Id), realizedTrends);
+				   systemLog, roles.RoleIn(selected.Id), aiTrends);
 	}
 
 	/// <summary>Finished work jobs with a resulting media item in <paramref name="tenantId"/>, counted up to <paramref name="now"/> over the last day, four weeks, three and six months, the year so far and in total.</summary>

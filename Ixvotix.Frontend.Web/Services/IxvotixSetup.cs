@@ -48,8 +48,8 @@ internal sealed class IxvotixSetup(IDbContextFactory<IxvotixDbContext> contexts,
         await using var db = await contexts.CreateDbContextAsync(cancellation);
         await db.Database.OpenConnectionAsync(cancellation);
         var connection = db.Database.GetDbConnection();
-        var database = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes("Ixvotix setup " + connection.Database)));
-        if (!await NamedLock.AcquireAsync(db.Provider, connection, database, TimeSpan.FromSeconds(10), cancellation))
+        var lockKey = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes("Ixvotix setup " + connection.Database)));
+        if (!await NamedLock.AcquireAsync(db.Provider, connection, lockKey, TimeSpan.FromSeconds(10), cancellation))
             return new(SetupResult.AnotherRunning);
         try
         {
@@ -143,29 +143,29 @@ internal sealed class IxvotixSetup(IDbContextFactory<IxvotixDbContext> contexts,
                 db.BaseOutputFolder.Add(output);
                 db.RuleSet.Add(DefaultRuleSet(tenant.Id, output));
             }
-            ExecutionRequest? execution = null;
+            ExecutionRequest? request = null;
             if (draft.PerformanceProfile is { } profile)
             {
                 // Queue while the transaction is still open.
                 var now = DateTime.UtcNow;
-                execution = new ExecutionRequest
+                request = new ExecutionRequest
                 {
                     IdTenant = tenant.Id, IdUserNavigation = admin,
                     ExecutionType = "PerformanceAdjustment", PlannedExecutionDate = now, CreationDate = now,
                     Status = "NEU",
                     ExecutionParameters = JsonSerializer.Serialize(new Dictionary<string, string> { ["profile"] = profile })
                 };
-                db.ExecutionRequest.Add(execution);
+                db.ExecutionRequest.Add(request);
             }
             await db.SaveChangesAsync(cancellation);
             await transaction.CommitAsync(cancellation);
-            if (execution is not null) await engine.TriggerAsync(tenant.Id, execution.Id);
+            if (request is not null) await engine.TriggerAsync(tenant.Id, request.Id);
             return new(SetupResult.Success, tenant.Id);
         }
         finally
         {
             if (connection.State == ConnectionState.Open)
-                await NamedLock.ReleaseAsync(db.Provider, connection, database);
+                await NamedLock.ReleaseAsync(db.Provider, connection, lockKey);
         }
     }
 

@@ -64,8 +64,8 @@ internal sealed class MediaItemFiles
             if (bounds.Length > 1 && long.TryParse(bounds[1], out long end)) requestedEnd = end;
         }
         int length = (int)Math.Min(MaxPart, requestedEnd is long requested ? Math.Max(1, requested - start + 1) : FirstPart);
-        (byte[]? data, string? type, long total, long offset, string signal) = await engine.RangeAsync(tenant, item, user.Value, start, length, context.RequestAborted);
-        if (data is null || type is null) { context.Response.StatusCode = signal == "Forbidden" ? 403 : signal == "NotFound" ? 404 : 503; return; }
+        (byte[]? data, string? type, long total, long offset, string code) = await engine.RangeAsync(tenant, item, user.Value, start, length, context.RequestAborted);
+        if (data is null || type is null) { context.Response.StatusCode = code == "Forbidden" ? 403 : code == "NotFound" ? 404 : 503; return; }
         context.Response.Headers.AcceptRanges = "bytes";
         context.Response.Headers.CacheControl = "private, max-age=600";
         context.Response.ContentType = type;

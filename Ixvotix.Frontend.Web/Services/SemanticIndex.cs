@@ -40,13 +40,13 @@ internal sealed class SemanticIndex(IDbContextFactory<IxvotixDbContext> contexts
     {
         await using var db = await contexts.CreateDbContextAsync(ct);
 
-        var rows = db.Set<MediaItemEmbedding>().AsNoTracking()
+        var query = db.Set<MediaItemEmbedding>().AsNoTracking()
             .Where(x => x.IdTenant == tenant && x.Model == model);
 
-        var count = await rows.CountAsync(ct);
+        var count = await query.CountAsync(ct);
         var latest = count == 0
             ? null
-            : await rows.MaxAsync(x => (DateTime?)x.CreationDate, ct);
+            : await query.MaxAsync(x => (DateTime?)x.CreationDate, ct);
 
         // The cache is keyed by tenant only: a changed count or timestamp
         // means new embedding rows, which is the only thing that can change
@@ -58,23 +58,23 @@ internal sealed class SemanticIndex(IDbContextFactory<IxvotixDbContext> contexts
             return cached;
         }
 
-        var rows_ = await rows.OrderBy(x => x.IdMediaItem).ThenBy(x => x.Position)
+        var rows = await query.OrderBy(x => x.IdMediaItem).ThenBy(x => x.Position)
             .Select(x => new { x.IdMediaItem, x.Position, x.Vector })
             .ToListAsync(ct);
 
-        var matrix = new float[rows_.Count * 512];
-        for (var i = 0; i < rows_.Count; i++)
+        var matrix = new float[rows.Count * 512];
+        for (var i = 0; i < rows.Count; i++)
         {
-            var src = MemoryMarshal.Cast<byte, float>(rows_[i].Vector);
+            var src = MemoryMarshal.Cast<byte, float>(rows[i].Vector);
             src.CopyTo(matrix.AsSpan(i * 512));
         }
 
         var entry = new Entry(
             count,
             latest,
-            rows_.Select(x => x.IdMediaItem).ToArray(),
+            rows.Select(x => x.IdMediaItem).ToArray(),
             matrix,
-            rows_.Select(x => x.Position).ToArray());
+            rows.Select(x => x.Position).ToArray());
 
         cache[tenant] = entry;
         return entry;
@@ -88,12 +88,12 @@ internal sealed class SemanticIndex(IDbContextFactory<IxvotixDbContext> contexts
     {
         await using var db = await contexts.CreateDbContextAsync(ct);
 
-        var rows = db.Set<MediaItemDescription>().AsNoTracking()
+        var query = db.Set<MediaItemDescription>().AsNoTracking()
             .Where(x => x.IdTenant == tenant && x.Vector != null);
-        var count = await rows.CountAsync(ct);
+        var count = await query.CountAsync(ct);
         var latest = count == 0
             ? null
-            : await rows.MaxAsync(x => x.OverviewAt, ct);
+            : await query.MaxAsync(x => x.OverviewAt, ct);
 
         if (descriptions.TryGetValue(tenant, out var cached)
             && cached.Count == count && cached.Latest == latest)
@@ -101,19 +101,19 @@ internal sealed class SemanticIndex(IDbContextFactory<IxvotixDbContext> contexts
             return cached;
         }
 
-        var rows_ = await rows.OrderBy(x => x.IdMediaItem)
+        var rows = await query.OrderBy(x => x.IdMediaItem)
             .Select(x => new { x.IdMediaItem, x.Vector })
             .ToListAsync(ct);
 
-        var matrix = new float[rows_.Count * 512];
-        for (var i = 0; i < rows_.Count; i++)
+        var matrix = new float[rows.Count * 512];
+        for (var i = 0; i < rows.Count; i++)
         {
-            MemoryMarshal.Cast<byte, float>(rows_[i].Vector!)
+            MemoryMarshal.Cast<byte, float>(rows[i].Vector!)
                 .CopyTo(matrix.AsSpan(i * 512));
         }
 
         var entry = new Entry(count, latest,
-            rows_.Select(x => x.IdMediaItem).ToArray(), matrix);
+            rows.Select(x => x.IdMediaItem).ToArray(), matrix);
         descriptions[tenant] = entry;
         return entry;
     }

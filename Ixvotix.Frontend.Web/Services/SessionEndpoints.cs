@@ -203,10 +203,10 @@ internal static class SessionEndpoints
         {
             // A refresh token must not outlive a suspended or removed account.
             var http = invocation.HttpContext;
-            var user = http.RequestServices.GetRequiredService<IxvotixQueries>();
+            var queries = http.RequestServices.GetRequiredService<IxvotixQueries>();
             try
             {
-                if (!await user.IsSessionValidAsync(http.User, http.RequestAborted))
+                if (!await queries.IsSessionValidAsync(http.User, http.RequestAborted))
                 {
                     return Results.Unauthorized();
                 }

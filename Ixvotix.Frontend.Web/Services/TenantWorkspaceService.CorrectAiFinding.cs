@@ -25,7 +25,7 @@ internal sealed partial class TenantWorkspaceService
             try { await db.SaveChangesAsync(ct); }
             catch (DbUpdateException) { if (await ApplyAnswerUpdate() != 1) throw; }
         }
-        aiSearchEngine.Corrected(tenant, finding, picture, correction.Answer, reason);
+        aiSearchService.Corrected(tenant, finding, picture, correction.Answer, reason);
         return new("Saved");
 
         Task<int> ApplyAnswerUpdate() => answers.ExecuteUpdateAsync(x => x.SetProperty(y => y.Answer, correction.Answer).SetProperty(y => y.Source, "User").SetProperty(y => y.Reason, reason).SetProperty(y => y.IdUser, user).SetProperty(y => y.CheckedAt, now), ct);

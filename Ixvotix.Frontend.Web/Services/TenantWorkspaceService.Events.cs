@@ -17,13 +17,13 @@ internal sealed partial class TenantWorkspaceService
             return null;
         }
         (int offset, int limit, string? search) = Paging(query);
-        IQueryable<Event> q = db.Event.AsNoTracking().Where(x => x.IdTenant == tenant);
+        IQueryable<Event> events = db.Event.AsNoTracking().Where(x => x.IdTenant == tenant);
         if (search != null)
         {
-            q = q.WhereIgnoreCase(db.Provider, x => x.Name!.Contains(search) || x.DisplayName!.Contains(search));
+            events = events.WhereIgnoreCase(db.Provider, x => x.Name!.Contains(search) || x.DisplayName!.Contains(search));
         }
-        int total = await q.CountAsync(ct);
-        List<EventItem> items = await q.OrderByDescending(x => x.StartTime)
+        int total = await events.CountAsync(ct);
+        List<EventItem> items = await events.OrderByDescending(x => x.StartTime)
             .ThenBy(x => x.Id)
             .Skip(offset)
             .Take(limit)

@@ -72,8 +72,8 @@ internal sealed partial class TenantWorkspaceService
             }).ToArray();
         }
 
-        var end = await db.ExecutionRequest.AnyAsync(x => x.Id == run.IdExecutionRequest && x.Status == "Cancelled", ct);
-        var state = RunState(run.RecoveryState, run.EndTime, run.IsPaused, run.CleanupComplete, groups.Sum(x => x.Count), groups.Where(x => x.Status == 5).Sum(x => x.Count), end);
+        var cancelled = await db.ExecutionRequest.AnyAsync(x => x.Id == run.IdExecutionRequest && x.Status == "Cancelled", ct);
+        var state = RunState(run.RecoveryState, run.EndTime, run.IsPaused, run.CleanupComplete, groups.Sum(x => x.Count), groups.Where(x => x.Status == 5).Sum(x => x.Count), cancelled);
         return new ActivityRun(run.Id, state, run.StartTime, run.EndTime, groups.Sum(x => x.Count),
             groups.Where(x => x.Status is > 0 and < 4).Sum(x => x.Count), groups.Where(x => x.Status == 4).Sum(x => x.Count), groups.Where(x => x.Status == 5).Sum(x => x.Count), messages, jobItems, selected, details,
             groups.Where(x => x.Status == 8).Sum(x => x.Count), engineName, participants);

@@ -16,8 +16,8 @@ internal sealed partial class TenantWorkspaceService
             return new WorkspaceAction("Invalid");
 
         await using var db = await dbContextFactory.CreateDbContextAsync(ct);
-        var used = await AccessForAsync(db, principal, tenant, ct);
-        if (used is not (_, { Create: true }))
+        var access = await AccessForAsync(db, principal, tenant, ct);
+        if (access is not (_, { Create: true }))
             return new WorkspaceAction("Forbidden");
 
         if (await IxvotixText.WhereIgnoreCase(db.Person, db.Provider, x => x.IdTenant == tenant && x.Name == name && x.Id != id).AnyAsync(ct))

@@ -133,7 +133,7 @@ internal sealed partial class TenantWorkspaceService
     }
 
 
-    private sealed class TenantFilter2
+    private sealed class TenantFilter
     {
         public long tenant;
     }
@@ -148,7 +148,7 @@ internal sealed partial class TenantWorkspaceService
     private sealed class EventRequest
     {
         public long tenant;
-        public long? EventId2;
+        public long? EventId;
         public EventInput input;
     }
 
@@ -176,7 +176,7 @@ internal sealed partial class TenantWorkspaceService
     private sealed class EventLookup
     {
         public long tenant;
-        public long? EventId3;
+        public long? EventId;
         public string name;
         public long key;
     }
@@ -262,7 +262,7 @@ internal sealed partial class TenantWorkspaceService
     private sealed class ItemLocator
     {
         public long tenant;
-        public long Id2;
+        public long Id;
     }
 
 
@@ -301,27 +301,25 @@ internal sealed partial class TenantWorkspaceService
 
         internal AiFindingTrend CreateTrendWithRank(AiFinding finding, int rank, bool top)
         {
-            ValueTuple<int, int> t;
+            ValueTuple<int, int> counts;
             int helpful;
             int unhelpful;
-            if (!this.counts.TryGetValue(finding.Id, out t))
+            if (!this.counts.TryGetValue(finding.Id, out counts))
             {
                 helpful = 0;
                 unhelpful = 0;
             }
             else
             {
-                var valueTuple = t;
-                helpful = valueTuple.Item1;
-                unhelpful = valueTuple.Item2;
+                helpful = counts.Item1;
+                unhelpful = counts.Item2;
             }
             var id = finding.Id;
-            var name = AiFindingTrends.Name(finding, "de");
-            var name2 = AiFindingTrends.Name(finding, "en");
+            var nameDe = AiFindingTrends.Name(finding, "de");
+            var nameEn = AiFindingTrends.Name(finding, "en");
             var question = finding.Question;
-            var num = rank;
             var tierName = AiFindingTrends.TierName(finding, this.now);
-            var num2 = System.Math.Round(AiFindingTrends.Current(finding, this.now), 2);
+            var score = System.Math.Round(AiFindingTrends.Current(finding, this.now), 2);
             var searches = finding.Searches;
             DateTime? scoreAt;
             if (finding.Searches <= 0)
@@ -332,13 +330,13 @@ internal sealed partial class TenantWorkspaceService
             {
                 scoreAt = finding.ScoreAt;
             }
-            return new AiFindingTrend(id, name, name2, question, num, tierName, num2, searches, scoreAt,
+            return new AiFindingTrend(id, nameDe, nameEn, question, rank, tierName, score, searches, scoreAt,
                 finding.Pinned, finding.Hidden, top, helpful, unhelpful);
         }
     }
 
 
-    private sealed class TenantScope2
+    private sealed class RuleSetTenantScope
     {
         public long tenant;
     }
@@ -347,7 +345,7 @@ internal sealed partial class TenantWorkspaceService
     private sealed class RuleSetFilterState
     {
         public long key;
-        public TenantScope2 Scope;
+        public RuleSetTenantScope Scope;
     }
 
 

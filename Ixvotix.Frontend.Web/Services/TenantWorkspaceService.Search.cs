@@ -144,24 +144,24 @@ internal sealed partial class TenantWorkspaceService
             .Select(x => new { x.Name, x.Rules, Tagged = kind == "tags" && x.RuleSetTag.Any(t => t.IdTag == id) })
             .ToArrayAsync(ct);
 
-        var sets = new List<RuleUsage>();
+        var usages = new List<RuleUsage>();
         foreach (var element in elements)
         {
             if (element.Tagged)
-                sets.Add(new RuleUsage(element.Name, "", "Tags"));
+                usages.Add(new RuleUsage(element.Name, "", "Tags"));
             foreach (var rule in JsonRules(element.Rules))
             {
                 foreach (var (field, value) in rule.Criteria)
                 {
                     if (fields.Contains(field) && JsonValues(value).Any(x => long.TryParse(x, out var target) && target == id))
                     {
-                        sets.Add(new RuleUsage(element.Name, rule.Name, field));
+                        usages.Add(new RuleUsage(element.Name, rule.Name, field));
                     }
                 }
             }
         }
 
-        return sets;
+        return usages;
     }
 
     private static IEnumerable<(string Name, List<(string Field, string Value)> Criteria)> JsonRules(string json)

@@ -36,16 +36,15 @@ internal sealed partial class TenantWorkspaceService
                 Mode: "Semantic");
         }
 
-        (string objects, string words) = SplitQuery(text);
-        (string Objects, string Words, IReadOnlyList<string> Missing) tokens = await ResolveNamesAsync(
+        (string filters, string free) = SplitQuery(text);
+        (filters, free, _) = await ResolveNamesAsync(
                 db,
                 tenant,
-                objects,
-                words,
+                filters,
+                free,
                 ct)
             .ConfigureAwait(false);
-        (objects, words, _) = tokens;
-        if (words.Length == 0)
+        if (free.Length == 0)
         {
             // There is no description to find something by. Saying so beats sending a lone "*".
             return new MediaItemSearchPage(
@@ -58,15 +57,14 @@ internal sealed partial class TenantWorkspaceService
         }
 
         IQueryable<MediaItem> query = db.MediaItem.AsNoTracking().Where(x => x.IdTenant == tenant);
-        (IQueryable<MediaItem> Query , int Radius , string Diagnostic) filtered = ApplyFilters(
+        (query, int limit, string error) = ApplyFilters(
             db,
             query,
-            objects,
+            filters,
             gps);
-        (query, int radius, string diagnostic) = filtered;
-        if (diagnostic is not null)
+        if (error is not null)
         {
-            return new MediaItemSearchPage(diagnostic, diagnostic != "GpsDisabled" && gps, [], 0, 0, Mode: "Semantic");
+            return new MediaItemSearchPage(error, error != "GpsDisabled" && gps, [], 0, 0, Mode: "Semantic");
         }
 
         if (!semanticText.IsInstalled)
@@ -80,34 +78,34 @@ internal sealed partial class TenantWorkspaceService
                 Mode: "Semantic");
         }
 
-        string asked = words;
+        string asked = free;
         TranslationService? translation = SearchSettings.Translation(settings);
         if (translation is not null)
         {
             string? english =
-                await SearchTranslator.ToEnglishAsync(translation, words, ct).ConfigureAwait(false);
+                await SearchTranslator.ToEnglishAsync(translation, free, ct).ConfigureAwait(false);
             // A failed translation degrades to the plain route, not to an error page.
-            words = english ?? words;
+            free = english ?? free;
         }
 
-        float[] queryVector = await semanticText.EmbedAsync(words, ct)
+        float[] queryVector = await semanticText.EmbedAsync(free, ct)
                 .ConfigureAwait(false);
 
         // The filters run in SQL, and the vectors below are scored against exactly those rows.
-        HashSet<long>? allowed = objects.Length == 0
+        HashSet<long>? allowed = filters.Length == 0
             ? null
             : (await query.Select(x => x.Id).ToListAsync(ct).ConfigureAwait(false)).ToHashSet();
-        Dictionary<long, int> faces = new();
+        Dictionary<long, int> positions = new();
 
         SemanticIndex.Entry content = await semanticIndex.GetAsync(
                 tenant,
                 ct)
             .ConfigureAwait(false);
-        List<(long ItemId, float Cosine)> reality = SemanticIndex.Rank(
+        List<(long ItemId, float Cosine)> byImage = SemanticIndex.Rank(
             content,
             queryVector,
             allowed,
-            faces,
+            positions,
             float.MinValue);
         SemanticIndex.Entry descriptions = await semanticIndex.GetDescriptionsAsync(
                 tenant,
@@ -120,45 +118,45 @@ internal sealed partial class TenantWorkspaceService
             null,
             float.MinValue);
         List<(long ItemId, float Cosine)>? heard = null;
-        if (clapText.IsInstalled && clapText.Embed(ClapText.English(words)) is { } queryAudio)
+        if (clapText.IsInstalled && clapText.Embed(ClapText.English(free)) is { } queryAudio)
         {
             SemanticIndex.Entry sounds = await semanticIndex.GetSoundsAsync(tenant, ct)
                 .ConfigureAwait(false);
             heard =
             [
-                .. SemanticIndex.Rank(sounds, queryAudio, allowed, faces, SoundMinimum).Take(200),
+                .. SemanticIndex.Rank(sounds, queryAudio, allowed, positions, SoundMinimum).Take(200),
             ];
         }
 
-        List<(long ItemId, float? Distance)> ranked = SemanticKnowledge.Fuse(reality, described, heard);
+        List<(long ItemId, float? Similarity)> ranked = SemanticKnowledge.Fuse(byImage, described, heard);
 
         // Named possessions are searched as names, on the wording as it was typed.
-        List<AiFinding> people = await db.AiFinding
+        List<AiFinding> findings = await db.AiFinding
             .AsNoTracking()
             .Where(x => x.IdTenant == tenant)
             .ToListAsync(ct)
             .ConfigureAwait(false);
-        (AiFinding Finding, string Name)? situation = await SemanticKnowledge.MatchAsync(
-                people,
+        (AiFinding Finding, string Name)? match = await SemanticKnowledge.MatchAsync(
+                findings,
                 asked,
                 queryVector,
-                tap => semanticText.EmbedAsync(tap, ct))
+                name => semanticText.EmbedAsync(name, ct))
             .ConfigureAwait(false);
         Dictionary<long, string>? captions = null;
-        Dictionary<long, (string Source, DateTime Checked)>? capturedDates = null;
-        if (situation is { } memory)
+        Dictionary<long, (string Source, DateTime Checked)>? origins = null;
+        if (match is { } matched)
         {
             Dictionary<long, SemanticKnowledge.Known> answers =
-                await SemanticKnowledge.AnswersAsync(db, tenant, memory.Finding.Id, ct).ConfigureAwait(false);
+                await SemanticKnowledge.AnswersAsync(db, tenant, matched.Finding.Id, ct).ConfigureAwait(false);
             ranked = SemanticKnowledge.Apply(ranked, answers);
             List<KeyValuePair<long, SemanticKnowledge.Known>> known = [.. answers.Where(x => x.Value.Answer)];
-            captions = known.ToDictionary(x => x.Key, x => memory.Name);
-            capturedDates = known.ToDictionary(x => x.Key, x => (x.Value.Source, x.Value.CheckedAt));
+            captions = known.ToDictionary(x => x.Key, x => matched.Name);
+            origins = known.ToDictionary(x => x.Key, x => (x.Value.Source, x.Value.CheckedAt));
             if (skip == 0)
             {
                 // Only when somebody names the thing do we consider them encountered. This runs once per
                 // search, not per candidate.
-                AiFinding? stored = await db.AiFinding.FindAsync([memory.Finding.Id], ct).ConfigureAwait(false);
+                AiFinding? stored = await db.AiFinding.FindAsync([matched.Finding.Id], ct).ConfigureAwait(false);
                 if (stored is not null)
                 {
                     AiFindingTrends.Record(stored, DateTime.UtcNow, asked);
@@ -167,12 +165,12 @@ internal sealed partial class TenantWorkspaceService
             }
         }
 
-        IReadOnlyList<(long ItemId, float? Distance)> page =
+        IReadOnlyList<(long ItemId, float? Similarity)> page =
         [
-            .. ranked.Skip(Math.Max(0, skip)).Take(radius),
+            .. ranked.Skip(Math.Max(0, skip)).Take(limit),
         ];
-        Dictionary<long, double> byScore = page.Where(x => x.Distance.HasValue)
-            .ToDictionary(x => x.ItemId, x => (double)x.Distance!.Value);
+        Dictionary<long, double> scores = page.Where(x => x.Similarity.HasValue)
+            .ToDictionary(x => x.ItemId, x => (double)x.Similarity!.Value);
 
         IReadOnlyList<MediaItemMatch> matches = await MatchesAsync(
                 db,
@@ -181,16 +179,16 @@ internal sealed partial class TenantWorkspaceService
                 gps,
                 ct,
                 captions,
-                byScore,
-                capturedDates,
-                faces)
+                scores,
+                origins,
+                positions)
             .ConfigureAwait(false);
         return new MediaItemSearchPage(
             "Ok",
             gps,
             matches,
             ranked.Count,
-            radius,
+            limit,
             "Semantic",
             await CoverageAsync(db, tenant, ct).ConfigureAwait(false));
     }

@@ -21,7 +21,7 @@ internal sealed partial class TenantWorkspaceService {
 		}
 
 		var config = await db.Config.AsNoTracking().SingleOrDefaultAsync(x => x.Id == tenant, ct);
-		var basic = await db.JobSourceConfig.Where(x => x.IdConfig == tenant).OrderBy(x => x.Id)
+		var sources = await db.JobSourceConfig.Where(x => x.IdConfig == tenant).OrderBy(x => x.Id)
 			.Select(x => new { x.AdapterType, x.AdapterConfig }).ToListAsync(ct);
 		var output = await db.BaseOutputFolder.Where(x => x.IdConfig == tenant).OrderBy(x => x.Id)
 			.Select(x => new { x.Name, x.PersistenceAdapterType, x.PersistenceAdapterConfig })
@@ -36,7 +36,7 @@ internal sealed partial class TenantWorkspaceService {
 				config.AiBackgroundFrom, config.AiBackgroundTo, config.TimeZone, config.SoundAnalysis,
 				config.Transcription);
 		return new(access.Admin, preferences,
-			basic.Select(x => new StorageSummary("", x.AdapterType, StoragePath(x.AdapterConfig))).ToArray(),
+			sources.Select(x => new StorageSummary("", x.AdapterType, StoragePath(x.AdapterConfig))).ToArray(),
 			output.Select(x => new StorageSummary(x.Name, x.PersistenceAdapterType,
 				StoragePath(x.PersistenceAdapterConfig))).ToArray(),
 			engines, tags, await PerformanceAsync(db, tenant, ct));
@@ -47,12 +47,12 @@ internal sealed partial class TenantWorkspaceService {
         var current = await db.ExecutionRequest.AsNoTracking()
             .Where(x => x.IdTenant == tenant && x.ExecutionType == "PerformanceAdjustment").Where(Pending)
             .OrderByDescending(x => x.Id).Select(x => new { x.Id, x.Status }).FirstOrDefaultAsync(ct);
-        var id = await db.PerformanceResult.AsNoTracking().Where(x => x.IdTenant == tenant).OrderByDescending(x => x.CreationDate).ThenByDescending(x => x.Id).FirstOrDefaultAsync(ct);
-        if (id is null && current is null) return null;
-        var engine = id?.IdExecutionEngine is { } engineId ? await db.ExecutionEngine.AsNoTracking().Where(x => x.Id == engineId).Select(x => new { x.Name, x.Hardware }).FirstOrDefaultAsync(ct) : null;
+        var latest = await db.PerformanceResult.AsNoTracking().Where(x => x.IdTenant == tenant).OrderByDescending(x => x.CreationDate).ThenByDescending(x => x.Id).FirstOrDefaultAsync(ct);
+        if (latest is null && current is null) return null;
+        var engine = latest?.IdExecutionEngine is { } engineId ? await db.ExecutionEngine.AsNoTracking().Where(x => x.Id == engineId).Select(x => new { x.Name, x.Hardware }).FirstOrDefaultAsync(ct) : null;
         var currentHardware = Hardware(engine?.Hardware);
-        var trials = id is null ? [] : await db.PerformanceTrial.AsNoTracking().Where(x => x.IdTenant == tenant && x.IdExecution == id.IdExecution).OrderBy(x => x.Number).ToListAsync(ct);
-        var previousHardware = id is null ? null : Hardware(id.Hardware);
-        return new(id?.CreationDate, id?.Profile, previousHardware, Settings(id?.PreviousSettings), Settings(id?.Settings), id?.SecondsPerImageBefore, id?.SecondsPerImage, id?.Recall, id?.Applied ?? false, previousHardware is not null && currentHardware is not null && Changed(previousHardware, currentHardware), currentHardware, trials.Select(x => new PerformanceTrialInfo(x.Number, x.Phase, Settings(x.Settings), x.SecondsPerImage, x.CpuAverage, x.MemoryPeak, x.Recall, x.Status, x.Reason)).ToArray(), current is null ? null : current.Status == "STARTED" ? "Running" : "Queued", current?.Id, engine?.Name);
+        var trials = latest is null ? [] : await db.PerformanceTrial.AsNoTracking().Where(x => x.IdTenant == tenant && x.IdExecution == latest.IdExecution).OrderBy(x => x.Number).ToListAsync(ct);
+        var previousHardware = latest is null ? null : Hardware(latest.Hardware);
+        return new(latest?.CreationDate, latest?.Profile, previousHardware, Settings(latest?.PreviousSettings), Settings(latest?.Settings), latest?.SecondsPerImageBefore, latest?.SecondsPerImage, latest?.Recall, latest?.Applied ?? false, previousHardware is not null && currentHardware is not null && Changed(previousHardware, currentHardware), currentHardware, trials.Select(x => new PerformanceTrialInfo(x.Number, x.Phase, Settings(x.Settings), x.SecondsPerImage, x.CpuAverage, x.MemoryPeak, x.Recall, x.Status, x.Reason)).ToArray(), current is null ? null : current.Status == "STARTED" ? "Running" : "Queued", current?.Id, engine?.Name);
     }
 }

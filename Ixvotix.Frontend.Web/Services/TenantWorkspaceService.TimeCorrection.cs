@@ -105,26 +105,26 @@ sealed partial class TenantWorkspaceService
         var recorded = new List<SuggestionPair>();
         foreach (var picture in camera.Where(x => x.CameraUtc is not null && x.Utc is not null).OrderBy(x => x.CameraUtc))
         {
-            var pairs = apps.Where(x => x.Utc is not null && !used.Contains(x.Id));
-            var best = pairs.Select(x => (picture: x, similarity: Similarity(picture, x, vectors, positions))).Where(x => x.similarity is not null)
+            var unusedApps = apps.Where(x => x.Utc is not null && !used.Contains(x.Id));
+            var best = unusedApps.Select(x => (app: x, similarity: Similarity(picture, x, vectors, positions))).Where(x => x.similarity is not null)
                 .OrderByDescending(x => x.similarity).FirstOrDefault();
-            if (best.picture is not null)
+            if (best.app is not null)
             {
-                used.Add(best.picture.Id);
-                recorded.Add(new SuggestionPair(picture.Id, best.picture.Id, (int)Math.Round((best.picture.Utc!.Value - picture.CameraUtc!.Value).TotalSeconds)));
+                used.Add(best.app.Id);
+                recorded.Add(new SuggestionPair(picture.Id, best.app.Id, (int)Math.Round((best.app.Utc!.Value - picture.CameraUtc!.Value).TotalSeconds)));
             }
         }
         if (recorded.Count < 3) return null;
-        var byGps = recorded.OrderBy(x => x.Seconds).ToList();
+        var byOffset = recorded.OrderBy(x => x.Seconds).ToList();
         var (start, length) = (0, 0);
         var first = 0;
-        for (var end = 0; end < byGps.Count; end++)
+        for (var end = 0; end < byOffset.Count; end++)
         {
-            while (byGps[end].Seconds - byGps[first].Seconds > PairSpread) first++;
+            while (byOffset[end].Seconds - byOffset[first].Seconds > PairSpread) first++;
             if (end - first + 1 > length) (start, length) = (first, end - first + 1);
         }
         if (length < 3) return null;
-        var run = byGps.Skip(start).Take(length).ToList();
+        var run = byOffset.Skip(start).Take(length).ToList();
         return new TimeSuggestion("Pairs", (int)Math.Round(Median(run.Select(x => (double)x.Seconds).ToList())), run.Count, run.Take(5).ToArray());
     }
 

@@ -26,28 +26,28 @@ namespace Ixvotix.Frontend.Web.Services
     public async Task<MediaItemVideoInfo?> VideoAsync(
       IxvotixDbContext db, long tenant, long item, long user, CancellationToken ct)
     {
-      var it = await db.MediaItem.AsNoTracking()
+      var video = await db.MediaItem.AsNoTracking()
         .Where(x => x.IdTenant == tenant && x.Id == item)
         .Select(x => new {x.Duration, x.FrameRate, x.Codec, x.HasAudio, x.Rotation,
           x.IntensiveAnalysisTime, x.SoundAnalysisTime})
         .SingleOrDefaultAsync(ct);
-      if (it == null)
+      if (video == null)
         return null;
       var sound = await db.MediaItemSound.AsNoTracking()
         .Where(x => x.IdTenant == tenant && x.IdMediaItem == item)
         .OrderBy(x => x.Position).ThenByDescending(x => x.Score).Take(300)
         .Select(x => new MediaItemSoundInfo(x.Position, x.Duration, x.Class, x.Score))
         .ToListAsync(ct);
-      var tr = await db.MediaItemTranscript.AsNoTracking()
+      var transcript = await db.MediaItemTranscript.AsNoTracking()
         .Where(x => x.IdTenant == tenant && x.IdMediaItem == item)
         .OrderBy(x => x.Position).Take(MaxSelection)
         .Select(x => new MediaItemTranscriptInfo(
           x.Position, x.Duration, x.Text, x.Language))
         .ToListAsync(ct);
-      return new MediaItemVideoInfo(it.Duration ?? 0, it.FrameRate, it.Codec,
-        it.HasAudio ?? false, it.Rotation ?? 0,
+      return new MediaItemVideoInfo(video.Duration ?? 0, video.FrameRate, video.Codec,
+        video.HasAudio ?? false, video.Rotation ?? 0,
         MediaItemFiles.StreamAddress(dataProtection, user, tenant, item),
-        it.IntensiveAnalysisTime, it.SoundAnalysisTime, sound, tr);
+        video.IntensiveAnalysisTime, video.SoundAnalysisTime, sound, transcript);
     }
   }
 }

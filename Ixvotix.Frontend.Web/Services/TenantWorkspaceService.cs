@@ -20,7 +20,7 @@ internal sealed partial class TenantWorkspaceService
     SemanticText semanticText,
     SemanticIndex semanticIndex,
     AiServerPool aiServerPool,
-    AiSearchService aiSearchEngine,
+    AiSearchService aiSearchService,
     AiSearchQueue aiSearchJobQueue,
     EngineConnection? engineConnection = null,
     Microsoft.AspNetCore.DataProtection.IDataProtectionProvider? dataProtection = null,
@@ -33,10 +33,10 @@ internal sealed partial class TenantWorkspaceService
     public async Task<AiFindingsPage?> AiFindingsAsync(ClaimsPrincipal principal, long tenant, CancellationToken ct = default)
     {
         var user = await UserAsync(principal, ct);
-        if (user is not { } u) return null;
+        if (user is not { } userId) return null;
 
         await using var db = await dbContextFactory.CreateDbContextAsync(ct);
-        var access = await AccessAsync(db, tenant, u, ct);
+        var access = await AccessAsync(db, tenant, userId, ct);
         if (!access.Read) return null;
 
         await AiFindingTrends.EnsureStartersAsync(db, tenant, ct);
@@ -101,7 +101,7 @@ internal sealed partial class TenantWorkspaceService
 
     static async Task<AiTrendSummary> TrendSummaryAsync
     (IxvotixDbContext db, long tenant, List<AiFinding> findings, CancellationToken ct) {
-        var trends = Trends(findings, new Dictionary<long, (int Failures, int Reviews)>(), DateTime.UtcNow)
+        var trends = Trends(findings, new Dictionary<long, (int Yes, int All)>(), DateTime.UtcNow)
             .OrderByDescending(x => x.Score)
             .ThenBy(x => x.Id)
             .Take(5)
@@ -120,7 +120,7 @@ internal sealed partial class TenantWorkspaceService
     }
 
     internal static List<AiFindingTrend> Trends
-    (IReadOnlyList<AiFinding> findings, IReadOnlyDictionary<long, (int Failures, int Reviews)> counts, DateTime now) {
+    (IReadOnlyList<AiFinding> findings, IReadOnlyDictionary<long, (int Yes, int All)> counts, DateTime now) {
         var ranked = AiFindingTrends.Ranked(findings, now);
         var result = ranked
             .Select

@@ -389,8 +389,8 @@ internal sealed class WebIxvotixClient(
 		}
 		try
 		{
-			var selected = await queries.DashboardAsync(state.User, tenantId);
-			return selected is null ? new(DashboardStatus.SignedOut) : new(DashboardStatus.Ready, selected);
+			var dashboard = await queries.DashboardAsync(state.User, tenantId);
+			return dashboard is null ? new(DashboardStatus.SignedOut) : new(DashboardStatus.Ready, dashboard);
 		}
 		catch (DbException exception)
 		{

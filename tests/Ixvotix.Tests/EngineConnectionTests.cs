@@ -47,7 +47,7 @@ public class EngineConnectionTests
         Assert.Equal(File, data);
         Assert.Equal("NotFound", (await engine.OriginalAsync(1, 8, 2, default)).code);
         var part = await engine.RangeAsync(1, 7, 2, 4, 3, default);
-        Assert.Equal(("Ok", 10L, 4L), (part.signal, part.total, part.offset));
+        Assert.Equal(("Ok", 10L, 4L), (part.code, part.total, part.offset));
         Assert.Equal(File[4..7], part.data);
         await serving;
     }

@@ -1,7 +1,7 @@
 namespace Ixvotix.Data.Models;
 
-// One detected face on a media item: box plus the face analysis (Phase 3),
-// and the embedding vector (Phase 4). PersonId (Phase 5) stays null until a
+// One detected face on a media item: box plus the face analysis,
+// and the embedding vector. IdPerson stays null until a
 // face is assigned - confirmed by the user or by an auto-clustering pass.
 public partial class MediaItemFace
 {
@@ -55,7 +55,7 @@ public partial class MediaItemFace
 
     public byte[]? Vector { get; set; }
 
-    // facial-identity cluster (Phase 6b, per tenant); NULL = unclustered
+    // facial-identity cluster (per tenant); NULL = unclustered
     public int? Cluster { get; set; }
 
     // position in the loaded collection = display order within the item

@@ -2,7 +2,7 @@ using System;
 
 namespace Ixvotix.Data.Models;
 
-// Intensive analysis (Phase 3) of a media item's final image: the scalar
+// Intensive analysis of a media item's final image: the scalar
 // picture-quality measurements plus face detection and per-face analysis.
 // One row per media item.
 // The per-face detail lives separately, in MediaItemFace.
@@ -44,7 +44,7 @@ public partial class MediaItemFeature
 
     public int FaceCount { get; set; }
 
-    // skipped while clustering is engaged: Phase 4's embedding generation
+    // skipped while clustering is engaged: the embedding generation
     // redetects at full resolution
     public bool FaceDetectionSkipped { get; set; }
 

@@ -238,7 +238,7 @@ public static partial class SchemaGuard
             {
                 await using var collation = connection.CreateCommand();
                 collation.CommandText = "SELECT CONVERT(nvarchar(128), DATABASEPROPERTYEX(DB_NAME(), 'Collation'))";
-                if (await collation.ExecuteScalarAsync() is not string database || !database.Contains("_CI", StringComparison.Ordinal))
+                if (await collation.ExecuteScalarAsync() is not string collationName || !collationName.Contains("_CI", StringComparison.Ordinal))
                     throw new InvalidOperationException("Die SQL-Server-Datenbank braucht eine Sortierung ohne Unterscheidung von Groß- und Kleinschreibung, zum Beispiel Latin1_General_100_CI_AI.");
             }
             var actual = await ReadAsync(connection, provider);
@@ -248,9 +248,8 @@ public static partial class SchemaGuard
                 using var script = new StreamReader(Resource("Ixvotix.Schema." + name + ".sql"));
                 await using var transaction = await connection.BeginTransactionAsync();
                 await CreateAsync(connection, provider, await script.ReadToEndAsync(), transaction);
-                var expected = reference.RootElement;
                 actual = await ReadAsync(connection, provider, transaction);
-                EnsureMatches(expected, actual);
+                EnsureMatches(reference.RootElement, actual);
                 await CheckMigrationHistoryAsync(connection, provider, true, transaction);
                 await transaction.CommitAsync();
             }

@@ -114,13 +114,13 @@ public class AiTests : IClassFixture<AiServerStandIn>
     public async Task SearchJobStoresTheFindingsTheServerGave()
     {
         var provider = IxvotixDatabaseProvider.MySql;
-        var connection = await FreshDatabase.CreateAsync(provider);
-        await SchemaGuard.ValidateAsync(provider, connection, initialize: true);
+        var connectionString = await FreshDatabase.CreateAsync(provider);
+        await SchemaGuard.ValidateAsync(provider, connectionString, initialize: true);
         var services = new ServiceCollection()
             .AddLogging()
             .AddSingleton<IConfiguration>(new ConfigurationBuilder().AddInMemoryCollection(
                 new Dictionary<string, string?> { ["Semantic:ModelFolder"] = "/nonexistent" }).Build())
-            .AddDbContextFactory<IxvotixDbContext>(options => options.UseIxvotix(provider, connection))
+            .AddDbContextFactory<IxvotixDbContext>(options => options.UseIxvotix(provider, connectionString))
             .AddSingleton<AiServerPool>().AddSingleton<SemanticText>().AddSingleton<SemanticIndex>()
             .AddSingleton<AiSearchService>().AddScoped<EngineConnection>()
             .BuildServiceProvider();

@@ -21,7 +21,7 @@ public class ComponentTests
         public static IIxvotixClient Create(Func<string, object?[], object?> answer)
         {
             var client = DispatchProxy.Create<IIxvotixClient, Client>();
-            ((Client)(object)client).Answer = answer;
+            ((Client)client).Answer = answer;
             return client;
         }
     }

@@ -71,8 +71,8 @@ def main():
     server = Api.serve(engine, port)
     with Database.connect(engine.database) as db:
         engine.register(db)
-    for name in (signal.SIGINT, signal.SIGTERM):
-        signal.signal(name, lambda *_: (engine.stopping.set(), engine.wake.set()))
+    for signum in (signal.SIGINT, signal.SIGTERM):
+        signal.signal(signum, lambda *_: (engine.stopping.set(), engine.wake.set()))
     beating = threading.Thread(target=heartbeat, args=(engine,))
     beating.start()
     print("ExecutionEngine stand-in %d on 127.0.0.1:%d" % (engine.id, port), flush=True)

@@ -191,7 +191,7 @@ def delete(db, tenant, parameters):
     return sum(db.execute('DELETE FROM "MediaItem" WHERE "ID" = %s AND "ID_Tenant" = %s', item, tenant) for item in ids)
 
 
-def register(db, engine, tenant, execution, request):
+def register(db, engine, tenant, execution, request_id):
     """Registers the image files of the tenant's FileSystem sources as media items with a thumbnail (and
     gives a known item without one its thumbnail), one job each; gives (done, failed, cancelled)."""
     known = {row["RelativeLocation"]: (row["ID"], row["Thumbnail"]) for row in db.rows(
@@ -208,7 +208,7 @@ def register(db, engine, tenant, execution, request):
             item, thumbnail = known.get(relative, (None, None))
             if thumbnail is not None:
                 continue
-            if db.row('SELECT "Status" FROM "ExecutionRequest" WHERE "ID" = %s', request)["Status"] == "CancelRequested":
+            if db.row('SELECT "Status" FROM "ExecutionRequest" WHERE "ID" = %s', request_id)["Status"] == "CancelRequested":
                 return done, failed, True
             started = now()
             try:

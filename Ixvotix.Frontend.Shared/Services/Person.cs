@@ -25,10 +25,10 @@ public record PersonAvatar(string Thumbnail, double Left, double Top, double Wid
             var cx = Left + Width / 2;
             var cy = Top + Height / 2;
             var imageSize = 100.0 / zoom;
-            var position = (double axis, double center) =>
+            var position = (double center) =>
                 zoom >= 1 ? 50.0 : Math.Clamp((center - zoom / 2) / (1 - zoom), 0, 1) * 100;
             return $"background-image:url('{Thumbnail}');background-size:{F(imageSize)}% auto;"
-                + $"background-position:{F(position(cx, cx))}% {F(position(cy, cy))}%";
+                + $"background-position:{F(position(cx))}% {F(position(cy))}%";
         }
     }
 }

@@ -256,7 +256,7 @@ public class FaceGroups : ComponentBase
         // names, so the names already in use are offered too.
         CatalogPage<PersonItem>? people = await Client.LoadPersonsAsync(
             tenant,
-            new(0, 200, null));
+            new(0, Catalog.MaximumPageSize, null));
         if (loaded != tenant)
         {
             return;

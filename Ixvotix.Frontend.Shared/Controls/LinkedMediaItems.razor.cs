@@ -16,7 +16,7 @@ public class LinkedMediaItems : ComponentBase
 
     private Services.CatalogPage<Services.MediaItemThumb>? page;
     private (long, long?, int) loaded;
-    private int skip, take = 25, request;
+    private int skip, take = Services.Catalog.DefaultPageSize, request;
     private string? search;
     private bool failed;
     private long? opened;

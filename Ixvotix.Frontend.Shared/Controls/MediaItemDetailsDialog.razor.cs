@@ -133,7 +133,7 @@ public class MediaItemDetailsDialog : ComponentBase
         namingNotice = null;
         if (persons.Count == 0)
         {
-            var page = await Client.LoadPersonsAsync(Tenant, new ListQuery(0, 200));
+            var page = await Client.LoadPersonsAsync(Tenant, new ListQuery(0, Catalog.MaximumPageSize));
             persons = page?.Items.Where(x => !string.IsNullOrWhiteSpace(x.Name)).ToList()
                 ?? [];
         }

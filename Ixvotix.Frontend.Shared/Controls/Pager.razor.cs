@@ -16,7 +16,7 @@ public class Pager : ComponentBase
     public int Skip { get; set; }
 
     [Parameter]
-    public int Take { get; set; } = 25;
+    public int Take { get; set; } = Services.Catalog.DefaultPageSize;
 
     /// <summary>Fires with the offset and size the caller should load next.</summary>
     [Parameter]

@@ -39,7 +39,7 @@ public class SetupWizard : ComponentBase, IAsyncDisposable
 
     private int StartStep => FirstRun ? 0 : 1;
     private bool EnoughImages => imageChecks.Values.Any(result =>
-        result?.Images is >= 500);
+        result?.Images is >= PerformanceAdjustment.RequiredImages);
     private SetupSource CurrentSource => selectedSource is { } source && draft.Sources.Contains(source)
         ? source
         : selectedSource = draft.Sources[0];
@@ -258,8 +258,8 @@ public class SetupWizard : ComponentBase, IAsyncDisposable
         builder.AddAttribute(148, "type", "password");
         builder.AddAttribute(149, "autocomplete", "new-password");
         builder.AddAttribute(150, "required");
-        builder.AddAttribute(151, "minlength", 10);
-        builder.AddAttribute(152, "maxlength", "512");
+        builder.AddAttribute(151, "minlength", PasswordRules.MinimumLength);
+        builder.AddAttribute(152, "maxlength", PasswordRules.MaximumLength);
         builder.AddAttribute(153, "aria-describedby", "setup-password-hint");
         builder.AddAttribute(154, "value", BindConverter.FormatValue(account.Password));
         builder.AddAttribute(155, "onchange", EventCallback.Factory.CreateBinder(this, value => account.Password = value, account.Password));
@@ -268,7 +268,7 @@ public class SetupWizard : ComponentBase, IAsyncDisposable
         builder.OpenElement(156, "span");
         builder.AddAttribute(157, "id", "setup-password-hint");
         builder.AddAttribute(158, "class", "field-hint");
-        builder.AddContent(159, Look.Format("SetupPasswordHint", 10));
+        builder.AddContent(159, Look.Format("SetupPasswordHint", PasswordRules.MinimumLength));
         builder.CloseElement();
         builder.CloseElement();
 
@@ -283,8 +283,8 @@ public class SetupWizard : ComponentBase, IAsyncDisposable
         builder.AddAttribute(167, "type", "password");
         builder.AddAttribute(168, "autocomplete", "new-password");
         builder.AddAttribute(169, "required");
-        builder.AddAttribute(170, "minlength", 10);
-        builder.AddAttribute(171, "maxlength", "512");
+        builder.AddAttribute(170, "minlength", PasswordRules.MinimumLength);
+        builder.AddAttribute(171, "maxlength", PasswordRules.MaximumLength);
         builder.AddAttribute(172, "value", BindConverter.FormatValue(repeatPassword));
         builder.AddAttribute(173, "onchange", EventCallback.Factory.CreateBinder(this, value => repeatPassword = value, repeatPassword));
         builder.SetUpdatesAttributeName("value");
@@ -361,9 +361,9 @@ public class SetupWizard : ComponentBase, IAsyncDisposable
         builder.AddAttribute(244, "id", "detection-width");
         builder.AddAttribute(245, "type", "number");
         builder.AddAttribute(246, "required");
-        builder.AddAttribute(247, "min", 32);
-        builder.AddAttribute(248, "max", 4096);
-        builder.AddAttribute(249, "step", 32);
+        builder.AddAttribute(247, "min", InferenceSettings.MinimumDetectionSize);
+        builder.AddAttribute(248, "max", InferenceSettings.MaximumDetectionSize);
+        builder.AddAttribute(249, "step", InferenceSettings.DetectionSizeStep);
         builder.AddAttribute(250, "aria-describedby", "detection-hint");
         builder.AddAttribute(251, "disabled", draft.DetectionUseOriginalSize);
         builder.AddAttribute(252, "value", BindConverter.FormatValue(draft.DetectionWidth, CultureInfo.InvariantCulture));
@@ -382,9 +382,9 @@ public class SetupWizard : ComponentBase, IAsyncDisposable
         builder.AddAttribute(260, "id", "detection-height");
         builder.AddAttribute(261, "type", "number");
         builder.AddAttribute(262, "required");
-        builder.AddAttribute(263, "min", 32);
-        builder.AddAttribute(264, "max", 4096);
-        builder.AddAttribute(265, "step", 32);
+        builder.AddAttribute(263, "min", InferenceSettings.MinimumDetectionSize);
+        builder.AddAttribute(264, "max", InferenceSettings.MaximumDetectionSize);
+        builder.AddAttribute(265, "step", InferenceSettings.DetectionSizeStep);
         builder.AddAttribute(266, "aria-describedby", "detection-hint");
         builder.AddAttribute(267, "disabled", draft.DetectionUseOriginalSize);
         builder.AddAttribute(268, "value", BindConverter.FormatValue(draft.DetectionHeight, CultureInfo.InvariantCulture));
@@ -635,7 +635,7 @@ public class SetupWizard : ComponentBase, IAsyncDisposable
         {
             builder.OpenElement(576, "p");
             builder.AddAttribute(577, "class", "field-hint");
-            builder.AddContent(578, Look.Format("AdjustmentNeedsImages", 500));
+            builder.AddContent(578, Look.Format("AdjustmentNeedsImages", PerformanceAdjustment.RequiredImages));
             builder.CloseElement();
         }
 
@@ -834,7 +834,7 @@ public class SetupWizard : ComponentBase, IAsyncDisposable
             StorageTestResult result;
             try
             {
-                result = await Client.TestStorageAsync(StorageTestRequest.From(source, 500));
+                result = await Client.TestStorageAsync(StorageTestRequest.From(source, PerformanceAdjustment.RequiredImages));
             }
             catch (Exception ex) when (ex is not OperationCanceledException)
             {
@@ -860,11 +860,11 @@ public class SetupWizard : ComponentBase, IAsyncDisposable
     }
     private static string ImageState(StorageTestResult? result) =>
         result is null ? "checking" :
-        result.Images is >= 500 ? "enough" :
+        result.Images is >= PerformanceAdjustment.RequiredImages ? "enough" :
         result.Ok ? "few" : "error";
     private string ImageText(StorageTestResult? result) =>
         result is null ? Look["SourceImagesChecking"] :
-        result.Images is >= 500 ? Look.Format("SourceImagesEnough", 500) :
+        result.Images is >= PerformanceAdjustment.RequiredImages ? Look.Format("SourceImagesEnough", PerformanceAdjustment.RequiredImages) :
         result.Ok ? Look.Format("SourceImagesTooFew", result.Images ?? 0) :
         Look.Text("StorageTest_" + result.Code) ?? Look["SourceImagesUnknown"];
 

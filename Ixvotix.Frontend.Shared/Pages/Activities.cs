@@ -540,7 +540,7 @@ namespace Ixvotix.Frontend.Shared.Pages
                         builder.AddMarkupContent(297, "\r\n                    ");
                         builder.OpenElement(298, "p");
                         builder.AddAttribute(299, "class", "field-hint");
-                        builder.AddContent(300, Look.Format("AdjustmentNeedsImages", 500));
+                        builder.AddContent(300, Look.Format("AdjustmentNeedsImages", PerformanceAdjustment.RequiredImages));
                         builder.CloseElement();
                     }
                     else if (type == "Maintenance")

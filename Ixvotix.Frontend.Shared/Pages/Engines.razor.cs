@@ -385,7 +385,7 @@ public class Engines : ComponentBase, IDisposable
                 form.OpenElement(206, "input");
                 form.AddAttribute(207, "id", "engine-name");
                 form.AddAttribute(208, "required");
-                form.AddAttribute(209, "maxlength", 100);
+                form.AddAttribute(209, "maxlength", EngineRules.MaximumNameLength);
                 form.AddAttribute(210, "value", BindConverter.FormatValue(name));
                 form.AddAttribute(211, "onchange", EventCallback.Factory.CreateBinder(this, (string value) => name = value, name));
                 form.SetUpdatesAttributeName("value");
@@ -514,7 +514,7 @@ public class Engines : ComponentBase, IDisposable
                 form.OpenElement(297, "input");
                 form.AddAttribute(298, "type", "number");
                 form.AddAttribute(299, "min", "1");
-                form.AddAttribute(300, "max", 64);
+                form.AddAttribute(300, "max", EngineRules.MaximumParallelJobs);
                 form.AddAttribute(301, "required");
                 form.AddAttribute(302, "value", BindConverter.FormatValue(jobs, CultureInfo.InvariantCulture));
                 form.AddAttribute(303, "onchange", EventCallback.Factory.CreateBinder(this, (int value) => jobs = value, jobs, CultureInfo.InvariantCulture));
@@ -529,7 +529,7 @@ public class Engines : ComponentBase, IDisposable
                 form.OpenElement(308, "input");
                 form.AddAttribute(309, "type", "number");
                 form.AddAttribute(310, "min", "1");
-                form.AddAttribute(311, "max", 32);
+                form.AddAttribute(311, "max", PerformanceAdjustment.MaximumInstances);
                 form.AddAttribute(312, "required");
                 form.AddAttribute(313, "value", BindConverter.FormatValue(instances, CultureInfo.InvariantCulture));
                 form.AddAttribute(314, "onchange", EventCallback.Factory.CreateBinder(this, (int value) => instances = value, instances, CultureInfo.InvariantCulture));
@@ -544,7 +544,7 @@ public class Engines : ComponentBase, IDisposable
                 form.OpenElement(319, "input");
                 form.AddAttribute(320, "type", "number");
                 form.AddAttribute(321, "min", "1");
-                form.AddAttribute(322, "max", 256);
+                form.AddAttribute(322, "max", PerformanceAdjustment.MaximumThreads);
                 form.AddAttribute(323, "placeholder", Look["Automatic"]);
                 form.AddAttribute(324, "value", BindConverter.FormatValue(threads, CultureInfo.InvariantCulture));
                 form.AddAttribute(325, "onchange", EventCallback.Factory.CreateBinder(this, (int? value) => threads = value, threads, CultureInfo.InvariantCulture));
@@ -562,7 +562,7 @@ public class Engines : ComponentBase, IDisposable
                 {
                     form.OpenElement(330, "p");
                     form.AddAttribute(331, "class", "field-hint");
-                    form.AddContent(332, Look.Format("EngineCoresHint", cores, 2 * cores));
+                    form.AddContent(332, Look.Format("EngineCoresHint", cores, EngineRules.JobsPerCore * cores));
                     form.CloseElement();
                 }
 

@@ -17,7 +17,7 @@ public partial class Events
     private long? loadedTenant;
     private long? selected;
     private int skip;
-    private int take = 25;
+    private int take = Catalog.DefaultPageSize;
     private int request;
     private int version;
     private string? search, notice, formError;

@@ -1032,7 +1032,7 @@ public partial class MediaItems : ComponentBase, IAsyncDisposable
         device ??= Services.GetService(typeof(IDevicePhotoTools)) as IDevicePhotoTools;
         if (Tenant is { } id)
         {
-            var page = await Client.LoadTagsAsync(id, new ListQuery(0, 200, null));
+            var page = await Client.LoadTagsAsync(id, new ListQuery(0, Catalog.MaximumPageSize, null));
             if (Tenant == id)
             {
                 tags = page?.Items ?? [];
@@ -1438,7 +1438,7 @@ public partial class MediaItems : ComponentBase, IAsyncDisposable
         deviceResult = null;
         try
         {
-            var page = await Client.LoadTagsAsync(id, new(0, 200, null));
+            var page = await Client.LoadTagsAsync(id, new(0, Catalog.MaximumPageSize, null));
             if (Tenant != id || page is null)
             {
                 return;

@@ -13,7 +13,7 @@ public partial class People
     private long? loadedTenant;
     private long? selected;
     private int skip;
-    private int take = 25;
+    private int take = Catalog.DefaultPageSize;
     private string? search;
     private string? notice;
     private string? formError;

@@ -7,7 +7,7 @@ namespace Ixvotix.Frontend.Shared.Pages;
 [Route("/rules")]
 public partial class Rules
 {
-    private int take = 25, skip, request, editorVersion;
+    private int take = Catalog.DefaultPageSize, skip, request, editorVersion;
     private CatalogPage<RuleSetItem>? page;
     private long? loadedTenant, selected;
     [CascadingParameter] private Appearance Look { get; set; } = default!;

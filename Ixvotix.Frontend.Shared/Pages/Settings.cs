@@ -595,9 +595,9 @@ public class Settings : ComponentBase
 		builder.AddContent(2, Look[label]);
 		builder.OpenElement(3, "input");
 		builder.AddAttribute(4, "type", "number");
-		builder.AddAttribute(5, "min", "32");
-		builder.AddAttribute(6, "max", "4096");
-		builder.AddAttribute(7, "step", "32");
+		builder.AddAttribute(5, "min", InferenceSettings.MinimumDetectionSize);
+		builder.AddAttribute(6, "max", InferenceSettings.MaximumDetectionSize);
+		builder.AddAttribute(7, "step", InferenceSettings.DetectionSizeStep);
 		builder.AddAttribute(8, "required");
 		builder.AddAttribute(9, "disabled", original);
 		builder.AddAttribute(10, "value", BindConverter.FormatValue(value, CultureInfo.InvariantCulture));
@@ -744,8 +744,8 @@ public class Settings : ComponentBase
 		var value = await Client.LoadSettingsAsync(id);
 		if (request != version) return;
 		settings = value;
-		width = value?.Preferences?.DetectionWidth ?? 640;
-		height = value?.Preferences?.DetectionHeight ?? 640;
+		width = value?.Preferences?.DetectionWidth ?? InferenceSettings.DefaultDetectionSize;
+		height = value?.Preferences?.DetectionHeight ?? InferenceSettings.DefaultDetectionSize;
 		original = value?.Preferences?.OriginalSize ?? false;
 		gps = value?.Preferences?.ExtractGps ?? false;
 		nightly = value?.Preferences?.NightlyMaintenance ?? true;
@@ -789,9 +789,9 @@ public class Settings : ComponentBase
 		null => Look["SourceImagesChecking"],
 		{ Ok: false } => Look.Text("StorageTest_" + sourceCheck.Code) ?? Look["SourceImagesUnknown"],
 		{ Enough: true } => Look.Format("SourceCheckEnough",
-			sourceCheck.Sources.First(source => source.Images >= 500).Number, 500),
+			sourceCheck.Sources.First(source => source.Images >= PerformanceAdjustment.RequiredImages).Number, PerformanceAdjustment.RequiredImages),
 		var check => Look.Format("SourceCheckTooFew",
-			check.Sources.Select(source => source.Images ?? 0).DefaultIfEmpty(0).Max(), 500),
+			check.Sources.Select(source => source.Images ?? 0).DefaultIfEmpty(0).Max(), PerformanceAdjustment.RequiredImages),
 	};
 
 	private async Task StartAdjustmentAsync()

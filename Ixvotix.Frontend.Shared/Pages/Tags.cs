@@ -16,7 +16,7 @@ public class Tags : ComponentBase
     [CascadingParameter] private Appearance Look { get; set; } = null!;
     [CascadingParameter(Name = "SelectedTenant")] private long? Tenant { get; set; }
     [Inject] private IIxvotixClient Client { get; set; } = null!;
-    private CatalogPage<TagItem>? page; private long? loadedTenant, selected; private int skip, take = 25, request, version; private string? search, notice, formError, name = "", description = "", color = "#5242b2"; private bool unavailable; private bool busy; private Dialog dialog = Dialog.None; private TagItem? editing; private IReadOnlyList<RuleUsage>? usages;
+    private CatalogPage<TagItem>? page; private long? loadedTenant, selected; private int skip, take = Catalog.DefaultPageSize, request, version; private string? search, notice, formError, name = "", description = "", color = "#5242b2"; private bool unavailable; private bool busy; private Dialog dialog = Dialog.None; private TagItem? editing; private IReadOnlyList<RuleUsage>? usages;
     private TagItem? Current => page?.Items.FirstOrDefault(x => x.Id == selected);
 
     protected override void BuildRenderTree(RenderTreeBuilder builder)

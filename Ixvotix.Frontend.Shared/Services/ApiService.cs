@@ -32,7 +32,7 @@ namespace Ixvotix.Frontend.Shared.Services
         string Code,
         IReadOnlyList<SourceImageCount> Sources)
     {
-        public bool Enough => Sources.Any(source => source.Images >= 500);
+        public bool Enough => Sources.Any(source => source.Images >= PerformanceAdjustment.RequiredImages);
     }
 
     public record ProblemMediaItem(

@@ -279,7 +279,7 @@ internal sealed class AccountService(
         var account = await db.User.SingleAsync(x => x.Id == user, ct);
         if (PasswordRules.Problem(change.New, account.Username) is { } violation)
             return new(violation);
-        if (change.Current is not { Length: > 0 and <= 512 }
+        if (change.Current is not { Length: > 0 and <= PasswordRules.MaximumLength }
             || hasher.VerifyHashedPassword(account, account.Password, change.Current) == PasswordVerificationResult.Failed)
             return new("WrongPassword");
         account.Password = hasher.HashPassword(account, change.New);

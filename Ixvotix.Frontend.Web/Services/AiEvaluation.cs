@@ -205,7 +205,7 @@ internal static class AiEvaluation
         var imageScore = new Score(imageRight, imageWrong, 0, Average(imageTimes));
         progress?.Invoke($"Bilder: {imageRight}/{imageRight + imageWrong} richtig, {imageScore.Seconds:0.0} s pro Bild");
 
-        return new Result(model, profile.Id, 5, sameScore, deriveScore, factScore, imageScore,
+        return new Result(model, profile.Id, AiProfile.Version, sameScore, deriveScore, factScore, imageScore,
             // Ein falsches Urteil wiegt schwerer als ein verpasster Vorschlag.
             deriveWrong == 0 && factWrong == 0, failures);
 

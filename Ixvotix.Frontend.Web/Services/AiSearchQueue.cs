@@ -40,7 +40,7 @@ internal sealed class AiSearchQueue(IDbContextFactory<IxvotixDbContext> contexts
     {
         var from = started ?? (request ? requested : null);
         if (status != "Started" || from is null) return null;
-        var until = seen is { } last && now - last > TimeSpan.FromSeconds(20) ? last : now;
+        var until = seen is { } last && now - last > SearchCoordinator.Stale ? last : now;
         return until > from.Value ? until - from.Value : TimeSpan.Zero;
     }
 
@@ -48,7 +48,7 @@ internal sealed class AiSearchQueue(IDbContextFactory<IxvotixDbContext> contexts
     // the coordinator's lease, or with less than half the progress that runs of its kind usually make.
     internal static bool Slow(TimeSpan? active, int? activity, int? average, TimeSpan? elapsed, DateTime? seen) =>
         active is not null && (elapsed ?? active) >= TimeSpan.FromMinutes(1)
-        && (seen is { } last && DateTime.UtcNow - last > TimeSpan.FromSeconds(20) || average is > 0 && (activity ?? 0) < average / 2.0);
+        && (seen is { } last && DateTime.UtcNow - last > SearchCoordinator.Stale || average is > 0 && (activity ?? 0) < average / 2.0);
 
     internal async Task<AiSearchJob> StartAsync(long user, long tenant, string query, string language,
         bool recheck, CancellationToken ct)

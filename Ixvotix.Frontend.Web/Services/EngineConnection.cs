@@ -134,7 +134,7 @@ internal sealed class EngineConnection(IDbContextFactory<IxvotixDbContext> conte
     private async Task<List<Endpoint>> OnlineAsync(long? tenantId, CancellationToken cancellation)
     {
         await using var context = await contexts.CreateDbContextAsync(cancellation);
-        var limit = DateTime.UtcNow.AddSeconds(-60);
+        var limit = DateTime.UtcNow.AddSeconds(-EngineRules.StaleSeconds);
         var engines = await context.ExecutionEngine.AsNoTracking()
             .Where(x => x.IsEnabled && x.IsRunning && x.LastSeen >= limit && x.Host != null
                 && x.ApiPort != null && x.ApiKey != null && (tenantId == null || x.IdTenant == null || x.IdTenant == tenantId))

@@ -216,9 +216,9 @@ internal sealed class EngineService(IDbContextFactory<IxvotixDbContext> contexts
 
 		// the form cannot send these, so the save refuses them instead of writing them
 		var name = change.Name?.Trim() ?? "";
-		if (name.Length is > 100 or 0 || name.Any(char.IsControl) || !EngineRules.Modes.Contains(change.Mode) ||
-		    change.ParallelJobs is < 1 or > 64 || change.Instances is < 1 or > 32 ||
-		    change.Threads is < 1 or > 256)
+		if (name.Length is > EngineRules.MaximumNameLength or 0 || name.Any(char.IsControl) || !EngineRules.Modes.Contains(change.Mode) ||
+		    change.ParallelJobs is < 1 or > EngineRules.MaximumParallelJobs || change.Instances is < 1 or > PerformanceAdjustment.MaximumInstances ||
+		    change.Threads is < 1 or > PerformanceAdjustment.MaximumThreads)
 		{
 			return new WorkspaceAction("Invalid");
 		}

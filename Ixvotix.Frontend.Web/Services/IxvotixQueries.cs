@@ -42,7 +42,7 @@ internal sealed class IxvotixQueries
 		var username = login.Username?.Trim();
 		if (string.IsNullOrWhiteSpace(username) ||
 			username.Length > 50 ||
-			login.Password is not ({ Length: > 0 and <= 512 }))
+			login.Password is not ({ Length: > 0 and <= PasswordRules.MaximumLength }))
 			return new LoginOutcome(null, false, null);
 
 		if (guard.IsLocked(username))
@@ -62,7 +62,7 @@ internal sealed class IxvotixQueries
 			var locked = guard.Failed(username);
 			if (locked)
 				logger.LogWarning("Sign-in for user name {Username} locked for {Minutes} minutes after {Failures} failures.",
-					username, LoginGuard.LockTime.TotalMinutes, 10);
+					username, LoginGuard.LockTime.TotalMinutes, LoginGuard.MaximumFailures);
 			return new LoginOutcome(null, locked, null);
 		}
 

@@ -888,5 +888,5 @@ internal static class SessionEndpoints
     }
 
     internal static ListQuery BuildListQuery(int? skip, int? take, string? search) =>
-        new(skip ?? 0, take ?? 25, search);
+        new(skip ?? 0, take ?? Catalog.DefaultPageSize, search);
 }

@@ -32,8 +32,8 @@ internal sealed partial class TenantWorkspaceService
             .Select(x => x.CameraUtc!.Value)
             .ToList();
         if (captures.Count == 0) return [];
-        DateTime from = captures.Min().AddDays(-2);
-        DateTime to = captures.Max().AddDays(2);
+        DateTime from = captures.Min().AddDays(-PairWindowDays);
+        DateTime to = captures.Max().AddDays(PairWindowDays);
         return await db.MediaItem.AsNoTracking()
             .Where(x => x.IdTenant == tenant && x.TimeSource == "IxvotixApp" && x.CaptureTimeUtc >= from && x.CaptureTimeUtc <= to)
             .Select(x => new CapturedMediaItem(x.Id, x.Name ?? "", x.CreationDate, x.CaptureTimeUtc, x.TimeCorrection, x.TimeSource, x.DeviceMake, x.DeviceModel, x.DeviceSerial, x.IdEvent, null, null, x.PerceptualHash))

@@ -17,7 +17,7 @@ sealed partial class TenantWorkspaceService
         ClaimsPrincipal principal, long tenant, long execution, TimeCorrectionInput input, CancellationToken ct = default)
     {
         long? user = await UserAsync(principal, ct);
-        if (!user.HasValue || Math.Abs((long)input.Correction) > 316224000L)
+        if (!user.HasValue || Math.Abs((long)input.Correction) > MaxCorrection)
             return null;
         await using IxvotixDbContext db = await dbContextFactory.CreateDbContextAsync(ct);
         TenantAccess access = await AccessAsync(db, tenant, user.Value, ct);
@@ -50,7 +50,7 @@ sealed partial class TenantWorkspaceService
     {
         if ((await UserAsync(principal, ct)) is not { } user)
             return new WorkspaceAction("Forbidden");
-        if (Math.Abs((long)input.Correction) > 3660L * 24 * 60 * 60) // ±10 years bounds the applied offset
+        if (Math.Abs((long)input.Correction) > MaxCorrection) // ±10 years bounds the applied offset
             return new WorkspaceAction("Invalid");
         if (ValidateLength(input.Make) == false) return new WorkspaceAction("Invalid");
         if (ValidateLength(input.Model) == false) return new WorkspaceAction("Invalid");
@@ -114,7 +114,7 @@ sealed partial class TenantWorkspaceService
                 recorded.Add(new SuggestionPair(picture.Id, best.app.Id, (int)Math.Round((best.app.Utc!.Value - picture.CameraUtc!.Value).TotalSeconds)));
             }
         }
-        if (recorded.Count < 3) return null;
+        if (recorded.Count < PairMinimum) return null;
         var byOffset = recorded.OrderBy(x => x.Seconds).ToList();
         var (start, length) = (0, 0);
         var first = 0;
@@ -123,14 +123,14 @@ sealed partial class TenantWorkspaceService
             while (byOffset[end].Seconds - byOffset[first].Seconds > PairSpread) first++;
             if (end - first + 1 > length) (start, length) = (first, end - first + 1);
         }
-        if (length < 3) return null;
+        if (length < PairMinimum) return null;
         var run = byOffset.Skip(start).Take(length).ToList();
         return new TimeSuggestion("Pairs", (int)Math.Round(Median(run.Select(x => (double)x.Seconds).ToList())), run.Count, run.Take(5).ToArray());
     }
 
     private static float? Similarity(CapturedMediaItem a, CapturedMediaItem b, SemanticIndex.Entry? vectors, Dictionary<long, int> positions)
     {
-        if (a.Hash is { } hashA && b.Hash is { } hashB && BitOperations.PopCount((ulong)(hashA ^ hashB)) <= 4) return 2;
+        if (a.Hash is { } hashA && b.Hash is { } hashB && BitOperations.PopCount((ulong)(hashA ^ hashB)) <= PairHashDistance) return 2;
         if (vectors is null || !positions.TryGetValue(a.Id, out var indexA) || !positions.TryGetValue(b.Id, out var indexB)) return null;
         var similarity = SemanticText.Dot(vectors.Vectors.AsSpan(indexA * EmbeddingLength, EmbeddingLength), vectors.Vectors.AsSpan(indexB * EmbeddingLength, EmbeddingLength));
         return similarity >= PairSimilarity ? similarity : null;
@@ -144,8 +144,8 @@ sealed partial class TenantWorkspaceService
 
     private static (int Skip, int Take, string? Search) Paging(ListQuery? query)
     {
-        query ??= new ListQuery(0, 25, null);
-        var take = Math.Clamp(query.Take, 1, 200);
+        query ??= new ListQuery(0, Catalog.DefaultPageSize, null);
+        var take = Math.Clamp(query.Take, 1, Catalog.MaximumPageSize);
         var search = string.IsNullOrWhiteSpace(query.Search) ? null : query.Search.Trim();
         return (Math.Max(0, query.Skip), take, search is { Length: > 100 } ? search[..100] : search);
     }

@@ -250,7 +250,7 @@ internal sealed class TwoFactorService(
     /// <summary>Re-checks the password against the stored hash; every second-factor action
     /// asks for it again so a stolen session cannot switch anything off.</summary>
     private bool PasswordMatches(User account, string? password)
-        => !string.IsNullOrEmpty(password) && password.Length <= 512
+        => !string.IsNullOrEmpty(password) && password.Length <= PasswordRules.MaximumLength
             && hasher.VerifyHashedPassword(account, account.Password, password) != PasswordVerificationResult.Failed;
 
     /// <summary>Replaces all recovery codes (only the hashes are stored) and returns the

@@ -166,9 +166,8 @@ internal sealed partial class TenantWorkspaceService
             _ => foundFormat
         };
 
-        return new MediaItemVideoInfo(await clapText.ReadyAsync(tenant, item, ct), long.TryParse(dataProtection.CreateProtector("Ixvotix.MediaItem.Video")
+        return new MediaItemVideoInfo(await clapText.ReadyAsync(tenant, item, ct), dataProtection.CreateProtector("Ixvotix.MediaItem.Video")
                 .Protect(media.File.Id.ToString("D")),
-                NumberStyles.Integer, CultureInfo.InvariantCulture, out long secret) ? secret : null,
             media.File.Duration / 1000, format);
     }
 

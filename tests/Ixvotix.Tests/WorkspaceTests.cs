@@ -108,13 +108,15 @@ public class WorkspaceTests
         Assert.Equal(("RebaseStarted", "Rebase"), (rebase.Code, Assert.Single(await w.RequestsAsync()).ExecutionType));
         Assert.Equal(0, (await w.Service.EventsAsync(w.Writer, w.Tenant, new()))!.Total);
 
-        // A person whose teaching run has finished can be deleted; a pending teach request blocks it.
+        // A person whose teaching run has finished can be deleted; a pending teach request, by id or by name, blocks it.
         var person = new Person { IdTenant = w.Tenant, Name = "Oma", DisplayName = "Oma" };
         await using (var db = await w.Site.Contexts.CreateDbContextAsync())
         {
             db.Person.Add(person);
             await db.SaveChangesAsync();
         }
+        var named = await w.Service.CreateAsync(w.Writer, w.Tenant, new("LearnPerson", "oma"));
+        Assert.Equal("LearnPending", (await w.Service.DeleteCatalogEntryAsync(w.Writer, w.Tenant, "persons", person.Id, false)).Code);
         var learn = await w.Service.LearnPersonAsync(w.Writer, w.Tenant, new("", "", person.Id));
         Assert.Equal("LearnPending", (await w.Service.DeleteCatalogEntryAsync(w.Writer, w.Tenant, "persons", person.Id, false)).Code);
         await using (var db = await w.Site.Contexts.CreateDbContextAsync())
@@ -124,6 +126,7 @@ public class WorkspaceTests
             db.Execution.Add(run);
             await db.SaveChangesAsync();
             await db.ExecutionRequest.Where(x => x.Id == learn.Id).ExecuteUpdateAsync(x => x.SetProperty(r => r.Status, "STARTED").SetProperty(r => r.IdExecution, run.Id));
+            await db.ExecutionRequest.Where(x => x.Id == named.Id).ExecuteUpdateAsync(x => x.SetProperty(r => r.Status, "Completed"));
         }
         Assert.Equal("Saved", (await w.Service.DeleteCatalogEntryAsync(w.Writer, w.Tenant, "persons", person.Id, false)).Code);
     }
